@@ -1,0 +1,9 @@
+using WELROREL.User.ViewModels.Messages;
+using WELROREL.User.ViewModels.Wrappers.Models;
+
+namespace WELROREL.User.Desktop.Adapters.Messages;
+
+/// <summary>
+/// Carries the estimate that has just been created.
+/// </summary>
+public record EstimateCreatedMessage(ModelEstimate CreatedEstimate);

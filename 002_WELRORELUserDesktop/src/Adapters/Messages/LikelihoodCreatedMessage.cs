@@ -1,0 +1,8 @@
+using WELROREL.User.ViewModels.Wrappers.Models;
+
+namespace WELROREL.User.Desktop.Adapters.Messages;
+
+/// <summary>
+/// Carries the likelihood that has just been created.
+/// </summary>
+public record LikelihoodCreatedMessage(ModelLikelihood CreatedLikelihood);

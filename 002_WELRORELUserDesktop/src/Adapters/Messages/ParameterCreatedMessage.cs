@@ -1,0 +1,8 @@
+using WELROREL.User.ViewModels.Wrappers.Models;
+
+namespace WELROREL.User.Desktop.Adapters.Messages;
+
+/// <summary>
+/// Carries the parameter that has just been created.
+/// </summary>
+public record ParameterCreatedMessage(ModelParameter CreatedParameter);

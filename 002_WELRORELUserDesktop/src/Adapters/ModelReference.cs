@@ -1,0 +1,11 @@
+namespace WELROREL.User.Desktop.Adapters
+{
+    /// <summary>
+    /// Record equality covers all three members, so RemoveReference only removes an entry equal in
+    /// Reference, IsDependency and Level.
+    /// </summary>
+    public record ModelReference<T>(T Reference, bool IsDependency, int Level) : IDocumentSourceProvider where T : class
+    {
+        public object DocumentSource => Reference;
+    }
+}

@@ -1,0 +1,39 @@
+using System.Collections.Generic;
+
+namespace WELROREL.User.Desktop.Model;
+
+/// <summary>
+/// Placeholder for an absent operand. It takes one position of term length, though ToString returns
+/// only OperandTrivia.
+/// </summary>
+public record MissingOperandExpression(string OperandTrivia) : ErrorExpression
+{
+    public override int TextLength => OperandTrivia.Length + 1;
+
+    public override int TermLength => 1;
+
+    public override TermExpression GetTermAtOffset(int offset) => this;
+    
+    public override IEnumerable<TermExpression> GetAncestors(TermExpression term) => GetAncestorsFrom(term, []);
+
+    public override TermExpression? GetParent(TermExpression term) => null;
+
+    public override bool TryGetOffsetOfTerm(TermExpression term, out int offset)
+    {
+        // Offset is -1 whether or not the term matches.
+        offset = -1;
+        return term == this;
+    }
+
+    public override IEnumerable<TDescendant> DescendantsOfType<TDescendant>()
+    {
+        if (this is TDescendant descendant)
+        {
+            yield return descendant;
+        }
+    }
+
+    public override void Visit(IExpressionVisitor visitor) => visitor.Visit(this);
+
+    public override string ToString() => OperandTrivia;
+}

@@ -1,0 +1,22 @@
+using System.Diagnostics.CodeAnalysis;
+
+#nullable restore
+namespace UserLib.Equation
+{
+    /// <summary>
+    /// Visit dispatches on this exact type. ToString uses the shared binary formatting with "-".
+    /// </summary>
+    [ExcludeFromCodeCoverage]
+    public record SubtractExpression(TermExpression Left, TermExpression Right, string OperatorTrivia) : BinaryOperationExpression(Left, Right, OperatorTrivia)
+    {
+        public override void Visit(IExpressionVisitor visitor)
+        {
+            visitor.Visit(this);
+        }
+
+        public override string ToString()
+        {
+            return ToString("-");
+        }
+    }
+}
