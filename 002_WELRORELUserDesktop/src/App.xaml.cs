@@ -51,8 +51,8 @@ public partial class App : Application
         // argument count are the format values.
         if (!commandLineHandled && e.Args.Length > 0)
         {
-            ((TaskDialog) FindResource("UnknownCommandLineArgumentsDialog")).ShowFormat(null, string.Join(' ', e.Args),
-                                                                                        e.Args.Length);
+            ((TaskDialog) FindResource("UnknownCommandLineArgumentsDialog")).ShowFormat(null, [string.Join(' ', e.Args),
+                                                                                         e.Args.Length]);
             Shutdown();
         }
 

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using WELROREL.User.Desktop.Model;
-using WELROREL.User.Desktop.Utilities;
-using WELROREL.User.Desktop.Ui.Documents.Sections;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -1,10 +1,6 @@
 using WELROREL.User.Desktop.Adapters;
-using WELROREL.User.Desktop.Commands.Model;
 using WELROREL.User.Desktop.Model;
 using WELROREL.User.Desktop.Model.Data;
-using WELROREL.User.Desktop.Ui.Documents.Sections;
-using WELROREL.User.Desktop.Utilities;
-using WELROREL.User.Desktop.Windows.Document;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;

@@ -72,7 +72,7 @@ public partial class ModelConvenienceFunction : ObservableIssueProvider,
         initializing = true;
     }
 
-    public string Type => nameof(ConvenienceFunction);
+    public string Type => "ConvenienceFunction";
     public string Identifier => Name;
     public bool CanClose => true;
     public DocumentFragment CurrentFragment => new(this);

@@ -4,7 +4,7 @@ namespace WELROREL.User.Desktop.Adapters
     /// Record equality covers all three members, so RemoveReference only removes an entry equal in
     /// Reference, IsDependency and Level.
     /// </summary>
-    public record ModelReference<T>(T Reference, bool IsDependency, int Level) : IDocumentSourceProvider where T : class
+    public record ModelReference<T>(T Reference, bool IsDependency = true, int Level = 0) : IDocumentSourceProvider where T : class
     {
         public object DocumentSource => Reference;
     }

@@ -12,7 +12,8 @@ namespace WELROREL.User.Desktop.Adapters
     using WELROREL.User.Desktop.Adapters.Messages;
     using WELROREL.User.Desktop.Data;
     using WELROREL.User.Desktop.Helpers;
-    using WELROREL.User.Desktop.Messages;
+    using WELROREL.User.Desktop.Extensions;
+    using WELROREL.User.Desktop.Properties;
     using WELROREL.User.Desktop.Model;
     using WELROREL.User.Desktop.Model.Data;
     using WELROREL.User.Desktop.Services;

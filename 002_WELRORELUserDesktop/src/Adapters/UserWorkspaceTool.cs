@@ -50,7 +50,7 @@ namespace WELROREL.User.Desktop.Adapters {
         /// Constructs an instance of the <see cref="UserWorkspaceTool"/> type.
         /// </summary>
         /// <param name="application">Provides access to the active workspace and document.</param>
-        public UserWorkspaceTool(UserApplication application) : base(application, useParentLogger: true)
+        public UserWorkspaceTool(UserApplication application) : base(application, isVisible: true)
         {
             this.application = application;
             Workspace = application.ActiveWorkspace;
@@ -160,7 +160,7 @@ namespace WELROREL.User.Desktop.Adapters {
                     estimate.IsSelected = true;
                 }
             } 
-            catch (WELROREL.Common.ValidationException) {
+            catch (ValidationException) {
                 // The pending name is reset to the current one before rethrowing, so the edit box
                 // shows the valid name and the caller still sees the error.
                 renamable.NewName = renamable.Name;

@@ -1,4 +1,3 @@
-using WELROREL.User.Desktop.Model.UI;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;

@@ -14,6 +14,11 @@ public partial class WorkspaceConvenienceFunction : WorkspaceItem<ModelConvenien
 {
     private WorkspaceModel Model;
 
+    public WorkspaceConvenienceFunction(ModelConvenienceFunction convenienceFunction, WorkspaceModel model) : base(convenienceFunction, convenienceFunction.Name)
+    {
+        Model = model;
+    }
+
     public override string ItemType => "ConvenienceFunction";
 
     public override string Name

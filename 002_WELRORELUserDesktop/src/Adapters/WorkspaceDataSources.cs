@@ -29,6 +29,20 @@ public partial class WorkspaceDataSources : ObservableIssueProvider, IDocumentSo
         EditDataSourceOperation = new RelayOperation(CreateEditDataSourceOperation) { CanExecute = false };
     }
 
+    /// <summary>
+    /// Loads saved data sources. The type is not saved, so it is decided from the extension as
+    /// DataSourceOperation does: ".csv" is CSV, anything else a counts file.
+    /// </summary>
+    public WorkspaceDataSources(Workspace workspace, IEnumerable<Model.Data.DataSource> dataSources) : this(workspace)
+    {
+        foreach (Model.Data.DataSource dataSource in dataSources)
+        {
+            WorkspaceDataSource loaded = new(workspace, dataSource);
+            loaded.Type = Path.GetExtension(loaded.AbsolutePath) == ".csv" ? DataSourceType.CSV : DataSourceType.Counts;
+            DataSources.Add(loaded);
+        }
+    }
+
     public string Type => "DataSources";
 
     public string Identifier => string.Empty; // singleton
@@ -135,8 +149,8 @@ public partial class WorkspaceDataSources : ObservableIssueProvider, IDocumentSo
             settings: new CountsDataSourceSettings(),
             validate: EnsureDataSourcePathUnique,
             accept: AddDataSource,
-            cancel: _ => { }, // do nothing
-            enableChangeType: true)
+            reject: _ => { }, // do nothing
+            isAdding: true)
         {
             // After AddDataSource runs, the new source is the selected one, so this command
             // imports it.
@@ -164,8 +178,8 @@ public partial class WorkspaceDataSources : ObservableIssueProvider, IDocumentSo
             settings: settingsCopy,
             validate: _ => { }, // do nothing
             accept: UpdateSelectedDataSource,
-            cancel: _ => { }, // do nothing
-            enableChangeType: false)
+            reject: _ => { }, // do nothing
+            isAdding: false)
         {
             Filename = SelectedDataSource.AbsolutePath,
             IsAutoImport = SelectedDataSource.IsAutoImport

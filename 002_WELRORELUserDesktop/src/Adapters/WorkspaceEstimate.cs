@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace WELROREL.User.Desktop.Adapters;
 
-public partial class WorkspaceEstimate(Workspace workspace) : WorkspaceItem<ModelEstimate>
+public partial class WorkspaceEstimate(ModelEstimate estimate, Workspace workspace) : WorkspaceItem<ModelEstimate>(estimate, estimate.Name)
 {
     private Workspace workspace = workspace;
 

@@ -6,7 +6,7 @@ using YamlDotNet.RepresentationModel;
 
 namespace WELROREL.User.Desktop.Adapters;
 
-public partial class WorkspaceLikelihood(WorkspaceModel model, ModelLikelihood likelihood)
+public partial class WorkspaceLikelihood(ModelLikelihood likelihood, WorkspaceModel model)
     : WorkspaceItem<ModelLikelihood>(likelihood, likelihood.Name)
 {
     public override string ItemType => "Likelihood";

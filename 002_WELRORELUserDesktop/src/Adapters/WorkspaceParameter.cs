@@ -17,6 +17,11 @@ public partial class WorkspaceParameter : WorkspaceItem<ModelParameter>
     // Reference to workspace model
     private WorkspaceModel model;
 
+    public WorkspaceParameter(ModelParameter parameter, WorkspaceModel model) : base(parameter, parameter.Name)
+    {
+        this.model = model;
+    }
+
     /// <inheritdoc />
     public override string ItemType => "Parameter";
 

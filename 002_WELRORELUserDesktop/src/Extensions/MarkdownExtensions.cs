@@ -13,7 +13,7 @@ public static partial class MarkdownExtensions
     /// </summary>
     public static MarkdownPipelineBuilder UseAnchorsForInternalLinks(this MarkdownPipelineBuilder self)
     {
-        self.Extensions.ReplaceOrAdd(new InternalLinkReplacer());
+        self.Extensions.ReplaceOrAdd<InternalLinkReplacer>(new InternalLinkReplacer());
         return self;
     }
 

@@ -9,12 +9,17 @@ public static class PlotExtensions
 {
 
     /// <summary>
+    /// Hides the axis' tick marks and labels.
+    /// </summary>
+    public static void RemoveTickGenerator(this ScottPlot.IAxis self) => self.TickGenerator = new EmptyTickGenerator();
+
+    /// <summary>
     /// Draws observed against expected with a y = x reference line on a square plot whose two axes
     /// share the range 0 to the largest value.
     /// </summary>
     public static Scatter AddObservedExpected(this ScottPlot.Plot self, IList<EstimateResidual> data)
     {
-        double[] observed = data.Select(r => r.Observed).ToArray();
+        double[] observed = data.Select(r => (double)r.Observed).ToArray();
         double[] expected = data.Select(r => r.Expected).ToArray();
         
         // An empty series counts as 1, so empty data still gives a 0..1 range. Example: observed
@@ -101,15 +106,15 @@ public static class PlotExtensions
     /// </summary>
     private class SquareLayoutManager : ScottPlot.ILayoutEngine
     {
-        public ScottPlot.Layout GetLayout(ScottPlot.PixelRect figureRect, ScottPlot.Plot plot)
+        public ScottPlot.Layout GetLayout(ScottPlot.PixelRect figureRect, ScottPlot.Plot plot, ScottPlot.Paint paint)
         {
             ScottPlot.IPanel[] panels = plot.Axes.GetPanels();
 
             // Ticks are regenerated before measuring because tick labels decide each panel's size.
-            panels.OfType<ScottPlot.IXAxis>().ToList().ForEach(x => x.RegenerateTicks(figureRect.Width));
-            panels.OfType<ScottPlot.IYAxis>().ToList().ForEach(x => x.RegenerateTicks(figureRect.Height));
+            panels.OfType<ScottPlot.IXAxis>().ToList().ForEach(x => x.RegenerateTicks(figureRect.Width, paint));
+            panels.OfType<ScottPlot.IYAxis>().ToList().ForEach(x => x.RegenerateTicks(figureRect.Height, paint));
 
-            Dictionary<ScottPlot.IPanel, float> sizes = panels.Select(p => new KeyValuePair<ScottPlot.IPanel, float>(p, MeasurePanel(p))).ToDictionary();
+            Dictionary<ScottPlot.IPanel, float> sizes = panels.Select(p => new KeyValuePair<ScottPlot.IPanel, float>(p, MeasurePanel(p, paint))).ToDictionary();
             Dictionary<ScottPlot.IPanel, float> offsets = GetPanelOffsets(panels, sizes);
 
             // Max throws on an empty sequence, so each of the four edges needs at least one panel.
@@ -138,10 +143,10 @@ public static class PlotExtensions
             return new ScottPlot.Layout(figureRect, dataRect, sizes, offsets);
         }
         
-        private static float MeasurePanel(ScottPlot.IPanel p)
+        private static float MeasurePanel(ScottPlot.IPanel p, ScottPlot.Paint paint)
         {
             // Fixed-size panels are not measured.
-            return p.MinimumSize == p.MaximumSize ? p.MinimumSize : ScottPlot.NumericConversion.Clamp(p.Measure(), p.MinimumSize, p.MaximumSize);
+            return p.MinimumSize == p.MaximumSize ? p.MinimumSize : ScottPlot.NumericConversion.Clamp(p.Measure(paint), p.MinimumSize, p.MaximumSize);
         }
         
         /// <summary>

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using WELROREL.User.Desktop.ViewModels;
 using System.Windows.Forms;
 
 namespace WELROREL.User.Desktop.Helpers;

@@ -1,4 +1,3 @@
-using WELROREL.User.Desktop.ViewModels;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Input;

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
-using static WELROREL.User.Desktop.Helpers.NativeMethods;
+using static WELROREL.User.Desktop.NativeMethods;
 using Window = System.Windows.Window;
 
 namespace WELROREL.User.Desktop.Helpers;

@@ -44,7 +44,7 @@ public class ExceptionMessage : Freezable
       Buttons = { TaskDialogButton.OK },
     };
     // Blocks until the user closes the dialog.
-    TaskDialog.ShowDialog(hwndOwner, page, TaskDialogStartupLocation.CenterOwner);
+    System.Windows.Forms.TaskDialog.ShowDialog(hwndOwner, page, TaskDialogStartupLocation.CenterOwner);
   }
 
   protected override Freezable CreateInstanceCore()

@@ -105,9 +105,9 @@ public static partial class Placeholder
 		return true;
 	}
 
-	private partial class PlaceholderAdorner : Adorner
+	private partial class PlaceholderAdorner(TextBox textBox) : Adorner(textBox)
 	{
-		private TextBox _TextBox;
+		private TextBox _TextBox = textBox;
 
 		protected override void OnRender(DrawingContext drawingContext)
 		{

@@ -9,7 +9,7 @@ public class SeparatorItem : CompositeMenuItem
 	{
 		FrameworkElementFactory element = new(typeof(Separator));
 		// Uses the application's menu separator style so it matches built-in separators.
-		element.SetValue(StyleProperty, Application.Current.TryFindResource(MenuItem.SeparatorStyleKey));
+		element.SetValue(FrameworkElement.StyleProperty, Application.Current.TryFindResource(MenuItem.SeparatorStyleKey));
 		Template = new DataTemplate()
 		{
 			VisualTree = element

@@ -9,7 +9,7 @@ public static class TreeHelper
     /// The search starts at the parent, so target itself is never returned; the result is null when
     /// no ancestor is a T.
     /// </summary>
-    public static T? FindParentOrDefault<T>(DependencyObject target) where T : DependencyObject
+    public static T? FindParentOrDefault<T>(this DependencyObject target) where T : DependencyObject
     {
         var parent = GetVisualOrLogicalParent(target);
         while (parent is not null and not T)

@@ -12,7 +12,7 @@ public class CountsFileReader : IDisposable
     public int  LineNumber  { get; private set; }
     public bool EndOfStream => reader.EndOfStream;
 
-    public async Task<(string name, uint count)?> ReadAsync(CancellationToken cancellationToken = default)
+    public async Task<(string Label, uint Counts)?> ReadAsync(CancellationToken cancellationToken = default)
     {
         var line = await reader.ReadLineAsync(cancellationToken);
         // Skips blank lines but still counts them, so LineNumber stays a true line number.

@@ -1,4 +1,3 @@
-using WELROREL.User.Desktop.ViewModel;
 
 namespace WELROREL.User.Desktop.Model;
 

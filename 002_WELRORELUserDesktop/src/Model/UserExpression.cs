@@ -174,13 +174,13 @@ public record UserExpression(string LeadingTrivia, TermExpression Expression)
     private static readonly IdentifierOptions IdentifierOptions
         = new(null, null, null, null, null, null, null, null, null, null);
     private static readonly FSharpFunc<CharStream<Unit>, Reply<string>>
-        IdentifierParser = identifier(IdentifierOptions);
+        IdentifierParser = identifier<Unit>(IdentifierOptions);
 
     /// <summary>
     /// manySatisfy always succeeds, returning an empty string when no whitespace follows.
     /// </summary>
     private static readonly FSharpFunc<CharStream<Unit>, Reply<string>>
-        TriviaParser = manySatisfy(From<char, bool>(IsWhitespace));
+        TriviaParser = manySatisfy<Unit>(From<char, bool>(IsWhitespace));
 
     /// <summary>
     /// Only these four characters count as trivia. Other Unicode whitespace, such as a non-breaking

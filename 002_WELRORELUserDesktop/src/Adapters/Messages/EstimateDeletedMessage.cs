@@ -1,5 +1,3 @@
-using WELROREL.User.ViewModels.Messages;
-using WELROREL.User.ViewModels.Wrappers.Models;
 
 namespace WELROREL.User.Desktop.Adapters.Messages;
 

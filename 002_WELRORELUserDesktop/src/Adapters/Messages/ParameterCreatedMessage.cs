@@ -1,4 +1,3 @@
-using WELROREL.User.ViewModels.Wrappers.Models;
 
 namespace WELROREL.User.Desktop.Adapters.Messages;
 

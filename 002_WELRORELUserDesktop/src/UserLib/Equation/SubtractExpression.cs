@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 
 #nullable restore
-namespace UserLib.Equation
+namespace WELROREL.User.Desktop.Model
 {
     /// <summary>
     /// Visit dispatches on this exact type. ToString uses the shared binary formatting with "-".

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace UserLib.Equation
+namespace WELROREL.User.Desktop.Model
 {
     public abstract record TermExpression
     {

@@ -1,4 +1,4 @@
-namespace UserLib.Equation
+namespace WELROREL.User.Desktop.Model
 {
     /// <summary>
     /// Base for single-operand expressions. It carries the operator's trivia string.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace UserLib.Equation
+namespace WELROREL.User.Desktop.Model
 {
     /// <summary>
     /// Text layout: Name, NameTrivia, "(", ArgumentLeadingTrivia, Argument, ")", TrailingTrivia.

@@ -1,0 +1,7 @@
+namespace WELROREL.User.Desktop.Adapters;
+
+public enum DataSourceType
+{
+    Counts,
+    CSV
+}

@@ -1,0 +1,8 @@
+namespace WELROREL.User.Desktop.Adapters;
+
+/// <summary>
+/// Marks what the dock shows: documents and tools.
+/// </summary>
+public interface ILayoutItem
+{
+}

@@ -1,0 +1,6 @@
+namespace WELROREL.User.Desktop.Adapters;
+
+public interface ISearchable
+{
+    bool Match(string search);
+}

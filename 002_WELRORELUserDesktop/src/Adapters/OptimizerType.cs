@@ -1,0 +1,6 @@
+namespace WELROREL.User.Desktop.Adapters;
+
+public enum OptimizerType
+{
+    Fletch
+}

@@ -1,0 +1,8 @@
+namespace WELROREL.User.Desktop.Adapters;
+
+public enum ParameterType
+{
+    Generic,
+    Fixed,
+    Abundance
+}

@@ -1,0 +1,12 @@
+namespace WELROREL.User.Desktop.Helpers;
+
+public interface ILayoutSynchronizer
+{
+    event EventHandler<DockStateRequestedEventArgs>? DockStateRequested;
+
+    event EventHandler<DockStateUpdatedEventArgs>? DockStateUpdated;
+
+    string? InitialDockLayout { get; }
+
+    object? ResolveContentId(string contentId);
+}
