@@ -36,6 +36,7 @@ public static class EquationParser
 
         var column = startingColumn;
         var inputLine = startingline;
+        var wordStartLine = startingline;
         var wordStartColumn = 0;
         var word = "";
         var state = State.Initial;
@@ -54,12 +55,14 @@ public static class EquationParser
                         {
                             word = inputChar.ToString();
                             state = State.ParsingNumber;
+                            wordStartLine = inputLine;
                             wordStartColumn = column;
                         }
                         else if (char.IsLetter(inputChar))
                         {
                             word = inputChar.ToString();
                             state = State.ParsingSymbol;
+                            wordStartLine = inputLine;
                             wordStartColumn = column;
                         }
                         else if (inputChar == '(')
@@ -81,13 +84,13 @@ public static class EquationParser
                         }
                         else if (char.IsWhiteSpace(inputChar))
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             word = "";
                             state = State.AfterToken;
                         }
                         else if (IsOperator(inputChar))
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             var operatorToken = new EquationToken(inputLine, column, inputChar.ToString());
                             word = "";
                             ProcessOperatorToken(outputQueue, operatorStack, operatorToken);
@@ -98,7 +101,7 @@ public static class EquationParser
                             // A ')' directly after a number closes the group without needing a
                             // space. The state then becomes AfterToken, so only an operator,
                             // another ')' or whitespace may follow.
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             word = "";
                             ProcessClosedParen(outputQueue, operatorStack, inputLine, column);
                             state = State.AfterToken;
@@ -116,13 +119,13 @@ public static class EquationParser
                             word += inputChar;
                         else if (char.IsWhiteSpace(inputChar))
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             word = "";
                             state = State.AfterToken;
                         }
                         else if (IsOperator(inputChar))
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             word = "";
                             var operatorToken = new EquationToken(inputLine, column, inputChar.ToString());
                             ProcessOperatorToken(outputQueue, operatorStack, operatorToken);
@@ -130,7 +133,7 @@ public static class EquationParser
                         }
                         else if (inputChar == ')')
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             ProcessClosedParen(outputQueue, operatorStack, inputLine, column);
                             word = "";
                             state = State.AfterToken;
@@ -148,13 +151,13 @@ public static class EquationParser
                             word += inputChar;
                         else if (char.IsWhiteSpace(inputChar))
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             word = "";
                             state = State.AfterToken;
                         }
                         else if (IsOperator(inputChar))
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             word = "";
                             var operatorToken = new EquationToken(inputLine, column, inputChar.ToString());
                             ProcessOperatorToken(outputQueue, operatorStack, operatorToken);
@@ -163,7 +166,7 @@ public static class EquationParser
                         else if (inputChar == '(')
                         {
                             operatorStack.Push(
-                                new EquationToken(inputLine, wordStartColumn, word)); // this is a function call
+                                new EquationToken(wordStartLine, wordStartColumn, word)); // this is a function call
                             // The name sits beneath its '(' so the matching ')' leaves it on the
                             // stack. It is released later by a following operator, an enclosing
                             // ')' or the final drain. word still holds the name until a digit,
@@ -173,7 +176,7 @@ public static class EquationParser
                         }
                         else if (inputChar == ')')
                         {
-                            outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                            outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
                             ProcessClosedParen(outputQueue, operatorStack, inputLine, column);
                             state = State.AfterToken;
                             word = "";
@@ -217,7 +220,7 @@ public static class EquationParser
         if (word != "")
         {
             if (state is State.ParsingNumber or State.ParsingNumberExponent or State.ParsingSymbol)
-                outputQueue.Enqueue(new EquationToken(inputLine, wordStartColumn, word));
+                outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
             else
                 throw new WorkspaceFileException(inputLine, column, "Invalid Syntax");
         }

@@ -212,6 +212,8 @@ public class Likelihood
             {
                 foreach (var line in symbol.Lines)
                     foundSymbol.Lines.Add(line);
+                // The new node evaluates through the merged symbol, which Model binds.
+                symbol.Equation = foundSymbol;
             }
             else
                 SymbolsUsed.Add(symbol);

@@ -45,7 +45,7 @@ namespace UserLib
 
         public override bool DerivativeAvailable()
         {
-            return !Lhs.DerivativeAvailable() || !Rhs.DerivativeAvailable();
+            return Lhs.DerivativeAvailable() && Rhs.DerivativeAvailable() && !(Lhs.UsesParameters() && Rhs.UsesParameters());
         }
 
         /// <summary>
