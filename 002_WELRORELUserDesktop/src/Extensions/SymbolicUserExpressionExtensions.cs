@@ -103,6 +103,16 @@ namespace WELROREL.User.Desktop.Extensions
             {
                 throw new NotSupportedException();
             }
+            public void Visit<T>(LiteralExpression<T> expression)
+            {
+                // The literal is added as an exact number: 0.1 is one tenth, not the nearest double.
+                elements.Add(new(expression.Value switch
+                {
+                    int i => SymbolicExpression.Number(i),
+                    double d => SymbolicExpression.Number(d),
+                    _ => throw new NotSupportedException(),
+                }));
+            }
             public void Visit(LogarithmExpression expression)
             {
                 var visitor = new ExpressionBuilderVisitor(e => e.Single().Value.Ln(), parameterMap);
