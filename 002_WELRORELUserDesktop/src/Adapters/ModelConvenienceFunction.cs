@@ -481,7 +481,7 @@ public partial class ModelConvenienceFunction : ObservableIssueProvider,
     {
         public override void Visit<T>(ConvenienceFunctionExpression<T> expression)
         {
-            if (function == expression.ConvenienceFunction)
+            if (ReferenceEquals(function, expression.ConvenienceFunction))
             {
                 definitionExpression.TryGetSpan(expression, out var start, out var end);
                 addIssue(WorkspaceValidationIssue.SelfReferenceInConvenienceFunction(function, start, end));

@@ -103,7 +103,7 @@ namespace WELROREL.User.Desktop.View.Controls
             if (Keyboard.FocusedElement is null)
             {
                 // Reset focus to top-level element
-                var topLevelElement = FindParentOrDefault<Window>(this);
+                var topLevelElement = this.FindParentOrDefault<Window>();
 
                 if (topLevelElement != null)
                 {
