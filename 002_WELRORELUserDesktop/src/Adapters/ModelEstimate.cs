@@ -62,11 +62,11 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		{
 			IsCovarianceEstimateRequested = true;
 			IsCovarianceEstimateComplete = true;
-			CovarianceMatrix = new EstimateMatrix(estimate.CovarianceMatrix, [.. estimate.ModelSnapshot.Parameters.Select(p => p.Name)]);
+			CovarianceMatrix = new EstimateMatrix(estimate.CovarianceMatrix, FreeParameterNames);
 		}
 		if (estimate.CorrelationMatrix is not null)
 		{
-			CorrelationMatrix = new EstimateMatrix(estimate.CorrelationMatrix, [.. estimate.ModelSnapshot.Parameters.Select(p => p.Name)]);
+			CorrelationMatrix = new EstimateMatrix(estimate.CorrelationMatrix, FreeParameterNames);
 		}
 		LogLikelihoods.AddRange(estimate.LogLikelihoods.Select(p => new EstimateLogLikelihood(p.Key, p.Value)));
 		Residuals.AddRange(estimate.Residuals.Select(r => new EstimateResidual(r.Category, r.Observed, r.Expected, r.AnscombeResidual)));
@@ -181,6 +181,12 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 
 	[ObservableProperty]
 	public partial DataModel ModelSnapshot { get; private set; } = DataModel.EmptyModel;
+
+	/// <summary>
+	/// The parameters that were estimated, in order: fixed ones are handed to UserLib as variables,
+	/// so the covariance and correlation matrices have a row for each of these only.
+	/// </summary>
+	private List<string> FreeParameterNames => [.. ModelSnapshot.Parameters.Where(p => p.Type != ParameterType.Fixed).Select(p => p.Name)];
 
 	[ObservableProperty]
 	public partial ObservableCollection<WorkspaceDataSourceSnapshot> DataSources { get; private set; } = [];
@@ -458,9 +464,9 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 					return;
 				}
 				OverallLogLikelihood = -model.EvaluateNegLogLikelihood(estimator.Solution);
-				// AIC = 2k − 2·lnL, with k taken as the count of snapshot parameters. For example,
+				// AIC = 2k − 2·lnL, with k the count of estimated (free) parameters. For example,
 				// 3 parameters with lnL = −100 gives 6 + 200 = 206.
-				AkaikeInformationCriterion = (2 * snapshot.Parameters.Count) - (2 * OverallLogLikelihood);
+				AkaikeInformationCriterion = (2 * model.Parameters.Count) - (2 * OverallLogLikelihood);
 				foreach (Likelihood likelihood in model.Likelihoods)
 				{
 					var logLikelihood = 0d;
@@ -472,9 +478,9 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 				{
 					for (int i = 0; i < estimator.Solution.Length; i++)
 					{
-						// Solution[i] is paired with snapshot.Parameters[i] by index.
+						// Solution[i] is paired with the model's own parameter i by index.
 						Estimates.Add(new EstimateValue(
-							snapshot.Parameters[i].Name,
+							model.Parameters[i].Name,
 							estimator.Solution[i]));
 					}
 					foreach (Symbol function in model.ConvenienceFunctions)
@@ -518,6 +524,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 					logger.CreateLogger().LogMessage("Estimation cancelled.");
 					return;
 				}
+				IsProfileLikelihoodEstimateComplete = IsProfileLikelihoodEstimateRequested;
 
 				var estimateValues = new List<DataEstimateValue>();
 				foreach (var estimatedValue in Estimates)
@@ -581,7 +588,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 			return;
 		}
 
-		var parameterNames = ModelSnapshot.Parameters.Select(p => p.Name).ToList();
+		var parameterNames = model.Parameters.Select(p => p.Name).ToList();
 		var correlationMatrix = GetCorrelationFromCovariance(calculator.CovarianceMatrix);
 		cancellationToken.SuspendOrCancelIfNeeded(continueHandle);
 		// The matrices are published only after the checkpoint above, so a cancelled run leaves
@@ -875,7 +882,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 	private void ExportCovariance(Stream stream)
 	{
 		using StreamWriter writer = new(stream);
-		var paramNames = ModelSnapshot.Parameters.Select(p => p.Name).ToList();
+		var paramNames = FreeParameterNames;
 		writer.WriteLine("Covariance," + string.Join(',', paramNames));
 		for (var i = 0; i < paramNames.Count; i++)
 		{
@@ -894,7 +901,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 	private void ExportCorrelation(Stream stream)
 	{
 		using StreamWriter writer = new(stream);
-		var paramNames = ModelSnapshot.Parameters.Select(p => p.Name).ToList();
+		var paramNames = FreeParameterNames;
 		writer.WriteLine("Correlation," + string.Join(',', paramNames));
 		for (var i = 0; i < paramNames.Count; i++)
 		{

@@ -12,7 +12,6 @@ namespace WELROREL.User.Desktop.Adapters
     using WELROREL.User.Desktop.Adapters.Messages;
     using WELROREL.User.Desktop.Data;
     using WELROREL.User.Desktop.Helpers;
-    using WELROREL.User.Desktop.Extensions;
     using WELROREL.User.Desktop.Properties;
     using WELROREL.User.Desktop.Model;
     using WELROREL.User.Desktop.Model.Data;
@@ -86,8 +85,10 @@ namespace WELROREL.User.Desktop.Adapters
             InitialDockLayout = settings.LastDockLayout;
 
             // The number shown is the 1-based position in the recent files list; the first file is
-            // 1.
-            RecentWorkspaces = settings.RecentFiles.Transform(f => new RecentWorkspace(f, settings.RecentFiles.IndexOf(f) + 1));
+            // 1. New files go in at the top, so every change renumbers the whole list.
+            RecentWorkspaces = [.. settings.RecentFiles.Select((f, i) => new RecentWorkspace(f, i + 1))];
+            settings.RecentFiles.CollectionChanged += (_, _) =>
+                RecentWorkspaces = [.. settings.RecentFiles.Select((f, i) => new RecentWorkspace(f, i + 1))];
 
             Documents.CollectionChanged += DocumentsCollectionChanged;
 

@@ -253,7 +253,7 @@ namespace WELROREL.User.Desktop.Adapters {
             // complement of the insertion point, and ~ turns it back. For example, with [a, c, d]
             // and "b" it returns -2, and ~(-2) = 1. If the name is already present, the index
             // comes out negative and Insert throws.
-            workspaceCollection.Insert(~workspaceNames.BinarySearch(getItemName(item)), ResortOnRename(workspaceCollection, newWorkspaceItem(item)));
+            workspaceCollection.Insert(~workspaceNames.BinarySearch(getItemName(item), StringComparer.Ordinal), ResortOnRename(workspaceCollection, newWorkspaceItem(item)));
         }
 
         private static void RemoveSorted<TItem, TWorkspaceItem>(TItem item, ObservableCollection<TWorkspaceItem> workspaceCollection,
@@ -261,7 +261,7 @@ namespace WELROREL.User.Desktop.Adapters {
             List<string> workspaceNames = workspaceCollection.Select(w => w.Name).ToList();
             // The item must be in the list. A miss gives a negative index, and the indexer below
             // throws.
-            var index = workspaceNames.BinarySearch(getItemName(item));
+            var index = workspaceNames.BinarySearch(getItemName(item), StringComparer.Ordinal);
             var reusableWorkspaceItem = workspaceCollection[index];
             workspaceCollection.RemoveAt(index);
 
@@ -280,9 +280,9 @@ namespace WELROREL.User.Desktop.Adapters {
             Func<TItem, string> getItemName, Func<TItem, TWorkspaceItem> newWorkspaceItem) where TWorkspaceItem: ICanRename, INotifyPropertyChanged {
             var workspaceCollection = new ObservableCollection<TWorkspaceItem>();
 
-            // Each list starts sorted, so InsertSorted and ResortCollection can rely on order from
-            // the first message. Each item is wired for resorting on rename as it is added.
-            foreach (TItem item in itemCollection.OrderBy(getItemName)) {
+            // Each list starts sorted in ordinal order, as InsertSorted, RemoveSorted and
+            // ResortCollection expect, from the first message. Each item is wired for resorting on rename as it is added.
+            foreach (TItem item in itemCollection.OrderBy(getItemName, StringComparer.Ordinal)) {
                 workspaceCollection.Add(ResortOnRename(workspaceCollection, newWorkspaceItem(item)));
             }
 

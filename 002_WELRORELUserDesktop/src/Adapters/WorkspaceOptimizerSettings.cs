@@ -56,8 +56,9 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
         }
         else
         {
-            // The stored precision text is kept and shown as CustomPrecision.
+            // The stored precision text is kept, shown as CustomPrecision and used.
             UseDefaultPrecision = false;
+            UseCustomPrecision = true;
         }
 
         // Created with this as parent. ErrorsChanged is forwarded so that Fletch issues show up on

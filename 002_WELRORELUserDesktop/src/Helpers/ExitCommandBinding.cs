@@ -87,7 +87,7 @@ public class ExitCommandBinding : CommandBindingBase
       if (e.NewValue is Window newWindow)
       {
         newWindow.Closing += binding.WindowClosing;
-        binding.Warnings.Detach(newWindow);
+        binding.Warnings.Attach(newWindow);
       }
     }
   }

@@ -12,4 +12,6 @@ public record ExponentialExpression(
 {
     public override void Visit(IExpressionVisitor visitor)
         => visitor.Visit(this);
+
+    public override string ToString() => base.ToString();
 }

@@ -133,12 +133,11 @@ public static partial class LegacyWorkspace
         {
             var components = variableComponent.ComponentLines[0].Content.Split('=');
             var name = components[0].Trim();
-            // The cast to object lets the first-line text join the remaining ComponentLine items;
-            // string.Join then calls ToString on each. For "x = a + b", the name is "x" and the
-            // definition is "a + b".
+            // The first line's text after '=' is joined with the content of the continuation
+            // lines. For "x = a + b", the name is "x" and the definition is "a + b".
             var definition = string.Join('\n', 
-                new [] { (object)components[1].Trim() }.Concat(
-                    variableComponent.ComponentLines.Skip(1)));
+                new [] { components[1].Trim() }.Concat(
+                    variableComponent.ComponentLines.Skip(1).Select(l => l.Content)));
             var mNewConvenienceFunction = new ModelConvenienceFunction(newModel, name);
             mNewConvenienceFunction.BeginInit();
             mNewConvenienceFunction.Definition = definition;

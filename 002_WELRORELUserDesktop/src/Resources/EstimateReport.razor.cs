@@ -13,9 +13,8 @@ using Microsoft.AspNetCore.Components;
 public partial class EstimateReport
 {
     /// <summary>
-    /// Covariance and correlation rows are labelled by index into ModelSnapshot.Parameters, so
-    /// neither matrix may have more rows than there are parameters; CorrelationMatrix is read
-    /// whenever CovarianceMatrix is non-null.
+    /// Covariance and correlation rows are labelled by index into EstimatedParameters;
+    /// CorrelationMatrix is read whenever CovarianceMatrix is non-null.
     /// </summary>
     [Parameter]
     public required DataEstimate Estimate { get; set; }
@@ -33,6 +32,10 @@ public partial class EstimateReport
     /// </summary>
     [Parameter]
     public required MarkdownPipeline MarkdownPipeline { get; set; }
+
+    /// <summary>The parameters that were estimated: fixed ones have no row in the matrices.</summary>
+    private List<DataParameter> EstimatedParameters =>
+        [.. Estimate.ModelSnapshot.Parameters.Where(p => p.Type != Adapters.ParameterType.Fixed)];
 
     /// <summary>Counts recorded for <paramref name="label"/> in a data source, or zero when absent.</summary>
     private Func<DataSourceSnapshot, int> MatchingCounts(string label) =>

@@ -18,9 +18,9 @@ namespace WELROREL.User.Desktop.Services
         public bool OnSessionEnding()
         {
             // The close is queued rather than run inline, so it happens after this handler
-            // returns. The result reflects whether the main window currently reports warnings.
+            // returns. False (cancel) only while the main window reports warnings.
             App.Current.Dispatcher.BeginInvoke(() => App.Current.MainWindow.Close());
-            return ExitCommandBinding.GetHasWarnings(App.Current.MainWindow);
+            return !ExitCommandBinding.GetHasWarnings(App.Current.MainWindow);
         }
 
         public void OnStartup()
