@@ -73,6 +73,7 @@ namespace WELROREL.User.Desktop.Adapters
             CalculateConfidence05 = item.CalculateConfidence05;
             CalculateConfidence10 = item.CalculateConfidence10;
             Documentation = item.Documentation;
+            DefinitionExpression = item.DefinitionExpression;
         }
 
         /// <inheritdoc />
@@ -90,8 +91,8 @@ namespace WELROREL.User.Desktop.Adapters
         /// <inheritdoc />
         protected override void UpdatePropertyFromItem(string propertyName, ModelConvenienceFunction item)
         {
-            // Names without a case, such as DefinitionExpression, are ignored and leave the row
-            // unchanged.
+            // Names without a case are ignored and leave the row unchanged. The parsed definition
+            // follows the item's, so the grid can underline its errors.
             switch (propertyName)
             {
                 case nameof(Name):
@@ -111,6 +112,9 @@ namespace WELROREL.User.Desktop.Adapters
                     break;
                 case nameof(Documentation):
                     Documentation = item.Documentation;
+                    break;
+                case nameof(DefinitionExpression):
+                    DefinitionExpression = item.DefinitionExpression;
                     break;
             }
         }

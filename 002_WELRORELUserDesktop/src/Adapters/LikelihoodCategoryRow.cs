@@ -42,6 +42,7 @@ public partial class LikelihoodCategoryRow(WorkspaceModel model, ModelLikelihood
         Label = item.Label;
         Probability = item.Probability;
         Counts = item.Counts;
+        ProbabilityExpression = item.ProbabilityExpression!;
     }
 
     protected override void UpdateItem(LikelihoodCategory item)
@@ -52,7 +53,8 @@ public partial class LikelihoodCategoryRow(WorkspaceModel model, ModelLikelihood
     }
 
     /// <summary>
-    /// Unknown property names are ignored.
+    /// Unknown property names are ignored. The parsed expression follows the item's, so the grid can
+    /// underline its errors.
     /// </summary>
     protected override void UpdatePropertyFromItem(string propertyName, LikelihoodCategory item)
     {
@@ -61,6 +63,7 @@ public partial class LikelihoodCategoryRow(WorkspaceModel model, ModelLikelihood
             case nameof(Label): Label = item.Label; break;
             case nameof(Probability): Probability = item.Probability; break;
             case nameof(Counts): Counts = item.Counts; break;
+            case nameof(ProbabilityExpression): ProbabilityExpression = item.ProbabilityExpression!; break;
         }
     }
 

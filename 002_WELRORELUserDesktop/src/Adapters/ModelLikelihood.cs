@@ -317,6 +317,24 @@ public partial class ModelLikelihood : ObservableIssueProvider, IDocumentSource,
         }
     }
     
+    /// <summary>
+    /// Turning abundance off also clears the parameter, so the saved likelihood (which has
+    /// abundance exactly when it names a parameter) agrees with the flag. Either way the
+    /// missing-parameter check and the leftover probability are redone.
+    /// </summary>
+    partial void OnHasAbundanceChanged(bool value)
+    {
+        if (!value)
+        {
+            AbundanceParameter = null;
+        }
+        OnAbundanceParameterChanged(AbundanceParameter);
+        if (!initializing && Categories != null)
+        {
+            ValidateCategories();
+        }
+    }
+
     partial void OnAbundanceParameterChanged(ModelParameter? value)
     {
         ClearIssues(nameof(AbundanceParameter));
@@ -326,6 +344,7 @@ public partial class ModelLikelihood : ObservableIssueProvider, IDocumentSource,
         }
         // An unset parameter is stored as an empty name, so CurrentState follows the selection.
         data = data with{AbundanceParameterName = value?.Name ?? string.Empty};
+        OnStateChanged();
     }
     
     private record State(string Name, string AbundanceParameterName, string Documentation)
