@@ -178,10 +178,14 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
     public void ResetFletchSettings()
     {
         // The old child is removed before the replacement is added, so only one Fletch child is
-        // registered at a time.
+        // registered at a time. Its lifted issues go with it, and the new child's are lifted from
+        // now on.
+        FletchSettings.ErrorsChanged -= LiftAlgorithmSettingsErrors;
         RemoveChild(FletchSettings);
         FletchSettings = new FletchOptimizerSettings(Messenger, this);
         AddChild(FletchSettings);
+        FletchSettings.ErrorsChanged += LiftAlgorithmSettingsErrors;
+        ClearIssues(nameof(FletchSettings));
     }
     
     /// <summary>
