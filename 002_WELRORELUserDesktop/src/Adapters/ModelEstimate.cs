@@ -428,6 +428,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		// WPF bindings may read these collections while background tasks add to them, provided
 		// every writer holds the same lock object passed here.
 		BindingOperations.EnableCollectionSynchronization(Estimates, estimatesLock);
+		BindingOperations.EnableCollectionSynchronization(LogLikelihoods, estimatesLock);
 		BindingOperations.EnableCollectionSynchronization(Residuals, residualsLock);
 		BindingOperations.EnableCollectionSynchronization(ProfileLikelihoodEstimates, profileLock);
 		return Task.Run(async () =>
@@ -466,7 +467,10 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 					var logLikelihood = 0d;
 					// The accumulator starts at 0 for each likelihood. A null result is stored as
 					// double.MaxValue.
-					LogLikelihoods.Add(new EstimateLogLikelihood(likelihood.Name, likelihood.EvaluateLogLikelihood(ref logLikelihood, estimator.Solution) ?? double.MaxValue));
+					lock (estimatesLock)
+					{
+						LogLikelihoods.Add(new EstimateLogLikelihood(likelihood.Name, likelihood.EvaluateLogLikelihood(ref logLikelihood, estimator.Solution) ?? double.MaxValue));
+					}
 				}
 				lock (estimatesLock)
 				{
