@@ -95,6 +95,9 @@ public static class UserCommands
     public static RoutedCommand RejectRename { get; } =
         new("RejectRename", typeof(UserCommands), []);
 
+    public static RoutedCommand AcceptDialog { get; } =
+        new("AcceptDialog", typeof(UserCommands), []);
+
     public static RoutedCommand ClearWorkspaceData { get; } =
         new("ClearWorkspaceData", typeof(UserCommands), []);
 

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows.Controls;
+using CommunityToolkit.Mvvm.Input;
 
 namespace WELROREL.User.Desktop.Helpers;
 
@@ -117,9 +118,14 @@ public class RelayCommandBinding : CommandBindingBase
 			if(ScheduledRelayCommand is not null)
 			{
 				// Queued at Background priority so it runs after the current command and any
-				// pending higher-priority work. It uses the same resolved parameter, and its
-				// result is not returned.
-				Dispatcher.InvokeAsync(() => ExecuteCommand(ScheduledRelayCommand, ExceptionMessage, ValidationErrorMessage, parameter), DispatcherPriority.Background);
+				// pending higher-priority work. An async command has only started here, so the
+				// queueing waits until its task has run to completion; a fault queues nothing. It
+				// uses the same resolved parameter, and its result is not returned.
+				void Schedule() => Dispatcher.InvokeAsync(() => ExecuteCommand(ScheduledRelayCommand, ExceptionMessage, ValidationErrorMessage, parameter), DispatcherPriority.Background);
+				if(RelayCommand is IAsyncRelayCommand { ExecutionTask: { } task })
+					task.ContinueWith(_ => Schedule(), CancellationToken.None, TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext());
+				else
+					Schedule();
 			}
 			return true;
 		}
