@@ -94,7 +94,9 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
 
         try
         {
-            loadSemaphore.Wait();
+            // Awaited, not blocked on: the earlier load ends only when its continuation runs on
+            // this (UI) thread.
+            await loadSemaphore.WaitAsync();
             await foreach (object row in LoadDataAsync(file, combinedCancellation))
                 {
                 dataPreview.Add(row);

@@ -7,7 +7,7 @@ public partial class OptionsDialog : Window
 {
     public OptionsDialog()
     {
-        // Builds the name field from the XAML; the window then sizes itself to that content.
+        // Builds the options fields from the XAML; the window then sizes itself to that content.
         InitializeComponent();
     }
 }

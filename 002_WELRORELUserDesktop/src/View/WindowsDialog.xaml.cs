@@ -7,7 +7,7 @@ public partial class WindowsDialog : Window
 {
     public WindowsDialog()
     {
-        // Loads the XAML; the window content is only an empty grid.
+        // Loads the XAML: the open documents with their activate and close buttons.
         InitializeComponent();
     }
 }
