@@ -54,6 +54,8 @@ public partial class App : Application
             ((TaskDialog) FindResource("UnknownCommandLineArgumentsDialog")).ShowFormat(null, [string.Join(' ', e.Args),
                                                                                          e.Args.Length]);
             Shutdown();
+
+            return;
         }
 
         MainWindow = new MainWindow { DataContext = Services.GetRequiredService<UserApplication>() };

@@ -104,6 +104,7 @@ namespace WELROREL.User.Desktop.Adapters
         public partial Workspace ActiveWorkspace { get; private set; }
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(ActiveDocument))]
         public partial ILayoutItem ActiveItem { get; set; }
 
         public UserDocument? ActiveDocument
@@ -421,7 +422,7 @@ namespace WELROREL.User.Desktop.Adapters
             }
         }
 
-        [RelayCommand]
+        [RelayCommand(CanExecute = nameof(IsDocument))]
         public void CloseDocument(UserDocument document)
         {
             document.Close();
@@ -554,18 +555,18 @@ namespace WELROREL.User.Desktop.Adapters
                 return null;
             }
 
-            // First throws when no item has the identifier; a tool name not listed here yields
-            // null.
+            // An identifier that no item has, as in a layout saved for another workspace, and a
+            // tool name not listed here both yield null.
             IDocumentSource? documentSource = tool switch
             {
                 "AllConvenienceFunctions" => ActiveWorkspace.Model.AllConvenienceFunctions,
                 "AllParameters" => ActiveWorkspace.Model.AllParameters,
                 "DataSources" => ActiveWorkspace.DataSources,
                 "OptimizerSettings" => ActiveWorkspace.OptimizerSettings,
-                "ConvenienceFunction" => ActiveWorkspace.Model.ConvenienceFunctions.First(f => f.Identifier == docIdentifier),
-                "Parameter" => ActiveWorkspace.Model.Parameters.First(p => p.Identifier == docIdentifier),
-                "Likelihood" => ActiveWorkspace.Model.Likelihoods.First(l => l.Identifier == docIdentifier),
-                "Estimate" => ActiveWorkspace.Estimates.First(e => e.Identifier == docIdentifier),
+                "ConvenienceFunction" => ActiveWorkspace.Model.ConvenienceFunctions.FirstOrDefault(f => f.Identifier == docIdentifier),
+                "Parameter" => ActiveWorkspace.Model.Parameters.FirstOrDefault(p => p.Identifier == docIdentifier),
+                "Likelihood" => ActiveWorkspace.Model.Likelihoods.FirstOrDefault(l => l.Identifier == docIdentifier),
+                "Estimate" => ActiveWorkspace.Estimates.FirstOrDefault(e => e.Identifier == docIdentifier),
                 _ => null,
             };
 
@@ -693,6 +694,11 @@ namespace WELROREL.User.Desktop.Adapters
         private bool HasOpenDocuments()
         {
             return Documents.Count > 0;
+        }
+
+        private static bool IsDocument(UserDocument? document)
+        {
+            return document is not null;
         }
 
         private OptionsOperation CreateOptionsOperation()

@@ -192,7 +192,10 @@ public partial class Workspace : ObservableIssueProvider, System.ComponentModel.
     public void Save(string? filename = null)
     {
         if (filename is not null)
+        {
             Filename = filename;
+            HasFile = true;
+        }
 
         using StreamWriter stream = new(Filename!);
 

@@ -72,19 +72,20 @@ public class CloseCommandBinding : CommandBindingBase
 
 					case DialogResult.Yes:
 						// A known file is saved in place with no path. Otherwise the user picks a
-						// path.
+						// path. A failed save shows ErrorDialog and the window stays open.
 						if (HasFile && SaveCommand != null)
-							SaveCommand.Execute(null);
+						{
+							if (!ExecuteCommand(SaveCommand, ErrorDialog, null, null))
+								return;
+						}
 						else
 						{
 							var path = SaveDialog.ShowDialog(Window);
 
 							// A null path means the save dialog was dismissed, so the window stays
 							// open.
-							if (path == null)
+							if (path == null || !ExecuteCommand(SaveCommand, ErrorDialog, null, path))
 								return;
-
-							SaveCommand.Execute(path);
 						}
 						break;
 				}

@@ -15,7 +15,11 @@ public class CollectionMenuItem : CompositeMenuItem
 		typeof(CollectionMenuItem),
 		new PropertyMetadata(null, ItemsSourcePropertyChanged));
 
-	private CollectionContainer container;
+	/// <summary>
+	/// One container for the item's lifetime, so a menu built before ItemsSource is bound sees the
+	/// bound collection once it arrives.
+	/// </summary>
+	private readonly CollectionContainer container = new();
 
 	public object ItemsSource
 	{
@@ -31,9 +35,6 @@ public class CollectionMenuItem : CompositeMenuItem
 	{
 		if (d is CollectionMenuItem m)
 		{
-			// This makes a new container on every change. A menu built earlier keeps the container
-			// it captured. Until ItemsSource is first set, the container is null.
-			m.container = new CollectionContainer();
 			BindingOperations.SetBinding(m.container, CollectionContainer.CollectionProperty, new Binding()
 			{
 				Source = e.NewValue

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -53,21 +54,27 @@ public static class CompositeMenu
 			}
 			else if (e.NewValue is FreezableCollection<CompositeMenuItem> items)
 			{
-				// Built once for each assignment. Items added to the collection afterwards do not
-				// reach the menu.
-				var newCollection = new CompositeCollection();
-				foreach (var item in items.Select(i => i.ToCompositeCollectionItem()))
-					newCollection.Add(item);
-
-				// SingleOrDefault throws if there is more than one CollectionMenuItem. Its
-				// template renders the items that come from the bound collection.
-				var defaultTemplate = items.SingleOrDefault(i => i is CollectionMenuItem)?.Template;
-
-				subMenu.ItemsSource = newCollection;
-				subMenu.UsesItemContainerTemplate = true;
-				subMenu.ItemContainerTemplateSelector = new CompositeTemplateSelector(defaultTemplate);
+				// XAML adds the items after GetItems has stored the empty collection, so the menu
+				// is built again whenever the collection changes.
+				((INotifyCollectionChanged)items).CollectionChanged += (_, _) => BuildMenu(subMenu, items);
+				BuildMenu(subMenu, items);
 			}
 		}
+	}
+
+	private static void BuildMenu(MenuItem subMenu, FreezableCollection<CompositeMenuItem> items)
+	{
+		var newCollection = new CompositeCollection();
+		foreach (var item in items.Select(i => i.ToCompositeCollectionItem()))
+			newCollection.Add(item);
+
+		// SingleOrDefault throws if there is more than one CollectionMenuItem. Its template
+		// renders the items that come from the bound collection.
+		var defaultTemplate = items.SingleOrDefault(i => i is CollectionMenuItem)?.Template;
+
+		subMenu.ItemsSource = newCollection;
+		subMenu.UsesItemContainerTemplate = true;
+		subMenu.ItemContainerTemplateSelector = new CompositeTemplateSelector(defaultTemplate);
 	}
 
 	private class CompositeTemplateSelector : ItemContainerTemplateSelector

@@ -42,7 +42,7 @@ public class SaveFileCommandBinding : CommandBindingBase
 			// A null parameter means saving to the current file.
 			if(HasFile && SaveCommand is not null)
 			{
-				SaveCommand.Execute(null);
+				ExecuteCommand(SaveCommand, ErrorDialog, null, null);
 				return;
 			}
 			// SaveDialog must be set whenever HasFile is false. The dialog opens with its own
@@ -52,7 +52,7 @@ public class SaveFileCommandBinding : CommandBindingBase
 			{
 				return;
 			}
-			SaveCommand.Execute(file);
+			ExecuteCommand(SaveCommand, ErrorDialog, null, file);
 		};
 	}
 

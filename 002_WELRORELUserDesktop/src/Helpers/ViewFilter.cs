@@ -28,7 +28,7 @@ public static class ViewFilter
         return (Predicate<object>)target.GetValue(PredicateProperty);
     }
 
-    public static void SetPredicate(CollectionViewSource target, Action<FilterEventArgs> value)
+    public static void SetPredicate(CollectionViewSource target, Predicate<object> value)
     {
         target.SetValue(PredicateProperty, value);
     }

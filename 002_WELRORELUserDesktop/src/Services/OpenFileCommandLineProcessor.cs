@@ -33,6 +33,7 @@ namespace WELROREL.User.Desktop.Services
                 {
                     ((TaskDialog)App.Current.FindResource("CommandLineOpenFileError")).ShowFormat(null, args);
                     App.Current.Shutdown();
+                    return true;
                 }
         
             }
