@@ -7,7 +7,7 @@ public partial class IssuesTool : UserControl
 {
     public IssuesTool()
     {
-        // Loads the XAML, which holds only an empty grid.
+        // Loads the XAML: the list of the workspace's issues.
         InitializeComponent();
     }
 }
