@@ -83,8 +83,9 @@ public partial class Workspace : ObservableIssueProvider, System.ComponentModel.
 
     public Workspace(string filename, WorkspaceModel model, WorkspaceOptimizerSettings optimizerSettings) : this(model.Messenger)
     {
+        // The file is a model, estimate or text workspace, not a workspace file, so HasFile stays
+        // false and saving asks for a workspace file instead of writing over this one.
         Filename = filename;
-        HasFile = true;
         Name = Path.GetFileName(filename);
 
         // The chained constructor already added a default model and default settings as children.
@@ -218,7 +219,10 @@ public partial class Workspace : ObservableIssueProvider, System.ComponentModel.
 
         // Only the first document is read; a file with no documents throws.
         DataModel model = DataModel.FromYaml(data.Documents[0].RootNode);
+        // The new model replaces the old one as a child, so its changes are tracked.
+        RemoveChild(Model);
         Model = new WorkspaceModel(Messenger, model);
+        AddChild(Model);
         HasChanged();
     }
 
