@@ -180,8 +180,12 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
         // The old child is removed before the replacement is added, so only one Fletch child is
         // registered at a time.
         RemoveChild(FletchSettings);
+        FletchSettings.ErrorsChanged -= LiftAlgorithmSettingsErrors;
         FletchSettings = new FletchOptimizerSettings(Messenger, this);
         AddChild(FletchSettings);
+        // The new settings' issues are lifted from now on, and lifting them now drops the old ones.
+        FletchSettings.ErrorsChanged += LiftAlgorithmSettingsErrors;
+        LiftAlgorithmSettingsErrors(FletchSettings, new DataErrorsChangedEventArgs(null));
     }
     
     /// <summary>
