@@ -1,29 +1,481 @@
+using System.Text;
 using CommunityToolkit.Mvvm.Messaging;
+using UserLib;
 using WELROREL.User.Desktop.Adapters;
+using WELROREL.User.Desktop.Data;
+using WELROREL.User.Desktop.Model;
+using WELROREL.User.Desktop.Model.Data;
 using WELROREL.User.Desktop.Services;
 using Xunit;
+using YamlDotNet.RepresentationModel;
 
 namespace Desktop.Tests;
 
+// The desktop's jobs (shared/docs/jobs.md D2-D23) through the view-models, where they run without WPF.
 public class DesktopTests
 {
-    static DesktopTests()
+    const string Groups = """
+        parameters
+        s1, s2;
+
+        variables
+        diff = s1 - s2;
+
+        likelihood "groupA"
+        aliveA, s1,
+        deadA, 1 - s1;
+
+        likelihood "groupB"
+        aliveB, s2,
+        deadB, 1 - s2;
+
+        optimizer
+        fletch, usePreviousEstimatesAsSeeds = no,
+        calculateCovariance = yes;
+
+        parameterSeeds
+        s1 = 0.5,
+        s2 = 0.5;
+
+        aliveA : 30
+        deadA : 20
+        aliveB : 12
+        deadB : 28
+        """;
+
+    const string Estimate = """
+        name: fit
+        aic: 4
+        overall-log-likelihood: -2
+        log-likelihoods:
+          groupA: -2
+        min-sufficient-statistic: 1
+        estimates:
+        - name: s1
+          estimate: 0.6
+          se: 0.07
+          profile-likelihoods:
+          - alpha: 0.05
+            lb: 0.46
+            ub: 0.73
+            precision: 5
+        residuals:
+        - category: aliveA
+          observed: 30
+          expected: 30
+          residual: 0
+        log: done
+        model:
+          parameters:
+          - s1
+        data-sources:
+        - data:
+            aliveA: 30
+        covariance:
+        - - 0.0048
+        correlation:
+        - - 1
+        """;
+
+    static readonly string Folder = Directory.CreateTempSubdirectory("desktop-tests").FullName;
+
+    // StorageService keeps settings.yaml under the application data folder, on Linux $XDG_CONFIG_HOME.
+    static DesktopTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Folder);
+
+    static string TempFile(string name, string text = null)
     {
-        // StorageService keeps its settings under the application data folder; on Linux that is here.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("desktop-tests").FullName);
+        var path = Path.Combine(Folder, name);
+        if (text != null)
+            File.WriteAllText(path, text);
+        return path;
     }
 
-    static UserApplication NewApplication()
+    static UserApplication NewApplication(out SettingsService settings)
     {
         var messenger = new WeakReferenceMessenger();
-        return new UserApplication(new SettingsService(new StorageService(), messenger), new VersionInformationService(), messenger);
+        settings = new SettingsService(new StorageService(), messenger);
+        return new UserApplication(settings, new VersionInformationService(), messenger);
+    }
+
+    static UserApplication NewApplication() => NewApplication(out _);
+
+    static UserApplication ImportGroups()
+    {
+        var app = NewApplication();
+        app.ImportWorkspace(TempFile("groups.txt", Groups));
+        return app;
+    }
+
+    static string Yaml(DataBase data)
+    {
+        var writer = new StringWriter();
+        new YamlStream(new YamlDocument(data.ToYaml())).Save(writer, false);
+        return writer.ToString();
+    }
+
+    static ModelParameter AddParameter(UserApplication app, string name)
+    {
+        var operation = (AddParameterOperation)app.AddParameterOperation.StartNew();
+        operation.Name = name;
+        operation.AcceptChanges();
+        return app.ActiveWorkspace.Model.GetParameter(name);
+    }
+
+    static ModelConvenienceFunction AddFunction(UserApplication app, string name, string definition)
+    {
+        var operation = (AddConvenienceFunctionOperation)app.AddConvenienceFunctionOperation.StartNew();
+        operation.Name = name;
+        operation.AcceptChanges();
+        var function = app.ActiveWorkspace.Model.GetConvenienceFunction(name);
+        function.Definition = definition;
+        return function;
+    }
+
+    // Adds the categories as the likelihood's grid does, labelled c0, c1, ...
+    static ModelLikelihood AddLikelihood(UserApplication app, bool hasAbundance, params string[] probabilities)
+    {
+        var operation = (AddLikelihoodOperation)app.AddLikelihoodOperation.StartNew();
+        operation.HasAbundance = hasAbundance;
+        operation.AcceptChanges();
+        var likelihood = app.ActiveWorkspace.Model.Likelihoods[^1];
+        for (var i = 0; i < probabilities.Length; i++)
+        {
+            var row = (LikelihoodCategoryRow)likelihood.CategoriesList.AddNew();
+            row.Label = "c" + i;
+            row.Probability = probabilities[i];
+            likelihood.CategoriesList.EndNew(i);
+        }
+        return likelihood;
     }
 
     [Fact]
-    public void NewWorkspaceIsEmpty()
+    public void NewWorkspaceReplacesTheWorkspace()
     {
-        var app = NewApplication();
+        var app = ImportGroups();
         app.NewWorkspace();
         Assert.Empty(app.ActiveWorkspace.Model.Parameters);
+        Assert.Null(app.ActiveWorkspace.Filename);
+    }
+
+    [Fact]
+    public async Task ImportedWorkspaceSavesAndOpens()
+    {
+        var app = ImportGroups();
+        var model = app.ActiveWorkspace.Model;
+        Assert.Equal(["s1", "s2"], model.Parameters.Select(p => p.Name));
+        Assert.Equal("s1 - s2", model.ConvenienceFunctions[0].Definition);
+        Assert.Equal(["30", "20", "12", "28"], model.Likelihoods.SelectMany(l => l.Categories).Select(c => c.Counts));
+        Assert.Empty(app.ActiveWorkspace.Issues);
+        var before = Yaml(app.ActiveWorkspace.ToData());
+        var file = TempFile("groups.cbruser-workspace");
+        app.Save(file);
+        app.NewWorkspace();
+        await app.OpenWorkspace(file);
+        Assert.Equal(before, Yaml(app.ActiveWorkspace.ToData()));
+        Assert.False(app.ActiveWorkspace.NeedsSaving);
+    }
+
+    [Fact]
+    public void ExportedTextWorkspaceImportsTheSame()
+    {
+        var app = ImportGroups();
+        var before = Yaml(app.ActiveWorkspace.ToData());
+        var file = TempFile("exported.txt");
+        app.ExportWorkspace(file);
+        app.ImportWorkspace(file);
+        Assert.Equal(before, Yaml(app.ActiveWorkspace.ToData()));
+    }
+
+    [Fact]
+    public async Task OpenRejectsAnUnknownExtension()
+    {
+        var e = await Assert.ThrowsAsync<ValidationException>(() => NewApplication().OpenWorkspace(TempFile("groups.txt", Groups)));
+        Assert.Equal("UnknownFileFormat", e.MessageKey);
+    }
+
+    [Fact]
+    public async Task ExportedModelImportsAndOpens()
+    {
+        var app = ImportGroups();
+        var before = Yaml(app.ActiveWorkspace.Model.ToData());
+        var file = TempFile("groups.cbruser-model");
+        app.ActiveWorkspace.Model.Export(file);
+        app.NewWorkspace();
+        app.ActiveWorkspace.ImportModel(file);
+        Assert.Equal(before, Yaml(app.ActiveWorkspace.Model.ToData()));
+        await app.OpenWorkspace(file);
+        Assert.Equal(before, Yaml(app.ActiveWorkspace.Model.ToData()));
+        Assert.True(app.ActiveWorkspace.NeedsSaving);
+    }
+
+    [Fact]
+    public void AddedParameterIsCheckedByItsType()
+    {
+        var app = NewApplication();
+        var k = AddParameter(app, "k");
+        Assert.Same(k, app.ActiveDocument.Source);
+        k.ParameterType = ParameterType.Abundance;
+        Assert.Equal("100", k.Seed);
+        k.Seed = "1.5";
+        Assert.Equal("P0003", Assert.Single(app.ActiveWorkspace.Issues).Code);
+        k.ParameterType = ParameterType.Fixed;
+        Assert.Equal("P0002", Assert.Single(app.ActiveWorkspace.Issues).Code);
+    }
+
+    [Theory]
+    [InlineData("", "ParameterNameEmpty")]
+    [InlineData(" ", "ParameterNameEmpty")]
+    [InlineData("1a", "ParameterNameNotIdentifier")]
+    [InlineData("a-b", "ParameterNameNotIdentifier")]
+    [InlineData("s1", "NewParameterNameInUse")]
+    [InlineData("diff", "NewParameterNameIsFunction")]
+    public void AddParameterRejectsABadName(string name, string key)
+    {
+        var app = ImportGroups();
+        Assert.Equal(key, Assert.Throws<ValidationException>(() => AddParameter(app, name)).MessageKey);
+        Assert.Equal(2, app.ActiveWorkspace.Model.Parameters.Count);
+    }
+
+    [Fact]
+    public void UnknownNameInADefinitionIsAnIssueUntilDefined()
+    {
+        var app = NewApplication();
+        AddFunction(app, "f", "2 * k");
+        Assert.Equal("EX0002", Assert.Single(app.ActiveWorkspace.Issues).Code);
+        AddParameter(app, "k");
+        Assert.Empty(app.ActiveWorkspace.Issues);
+    }
+
+    [Theory]
+    [InlineData("1 - p", null)]
+    [InlineData("q", "L0001")]
+    public void CategoriesMustSumToOne(string second, string code)
+    {
+        var app = NewApplication();
+        AddParameter(app, "p");
+        AddParameter(app, "q");
+        AddLikelihood(app, false, "p", second);
+        Assert.Equal(code, app.ActiveWorkspace.Issues.SingleOrDefault()?.Code);
+    }
+
+    [Fact]
+    public void AbundanceProbabilityIsWhatTheCategoriesLeave()
+    {
+        var app = NewApplication();
+        AddParameter(app, "p");
+        AddParameter(app, "q");
+        var likelihood = AddLikelihood(app, true, "p", "q");
+        Assert.Equal("1 - p - q", likelihood.AbundanceProbability);
+        likelihood.Categories[0].Counts = "-1";
+        Assert.Equal("LC0003", Assert.Single(app.ActiveWorkspace.Issues).Code);
+    }
+
+    [Fact]
+    public void LikelihoodsDialogAddsRenamesDeletesAndOpens()
+    {
+        var app = ImportGroups();
+        var dialog = (LikelihoodsOperation)app.LikelihoodsOperation.StartNew();
+        dialog.New();
+        dialog.SelectedLikelihood.NewName = "groupA";
+        Assert.Equal("RenameLikelihoodNameInUse", Assert.Throws<ValidationException>(dialog.AcceptRename).MessageKey);
+        dialog.SelectedLikelihood.NewName = "groupC";
+        dialog.AcceptRename();
+        dialog.SelectedLikelihood = dialog.Likelihoods[0];
+        dialog.Delete();
+        dialog.OpenLikelihood();
+        dialog.AcceptChanges();
+        Assert.Equal(["groupB", "groupC"], app.ActiveWorkspace.Model.Likelihoods.Select(l => l.Name));
+        Assert.Same(app.ActiveWorkspace.Model.Likelihoods[0], app.ActiveDocument.Source);
+    }
+
+    [Fact]
+    public void AllParametersGridAddsAParameter()
+    {
+        var app = ImportGroups();
+        var grid = app.ActiveWorkspace.Model.AllParameters;
+        var row = (AllParametersRow)grid.Parameters.AddNew();
+        row.Name = "s1";
+        Assert.Throws<ValidationException>(() => grid.Validate(row));
+        row.Name = "k";
+        grid.Validate(row);
+        grid.Parameters.EndNew(2);
+        Assert.Equal("k", app.ActiveWorkspace.Model.Parameters[2].Name);
+        Assert.Equal(["k", "s1", "s2"], ((UserWorkspaceTool)app.Tools[0]).Parameters.Select(p => p.Name));
+    }
+
+    [Theory]
+    [InlineData("counts.txt", "aliveA: 3\n\ndeadA:4\naliveA:1\n", false, false, -1)]
+    [InlineData("counts.csv", "label,n\n\"aliveA\",4\ndeadA,4\n", true, true, 1)]
+    [InlineData("rows.csv", "aliveA\ndeadA\naliveA\ndeadA\naliveA\ndeadA\naliveA\ndeadA\n", false, false, -1)]
+    public async Task DataSourceCountsLoadIntoTheWorkspace(string name, string text, bool headers, bool quotes, int countsColumn)
+    {
+        var app = ImportGroups();
+        var workspace = app.ActiveWorkspace;
+        workspace.DataSources.DataSources.Add(new WorkspaceDataSource(workspace)
+        {
+            AbsolutePath = TempFile(name, text),
+            CsvHasHeaders = headers,
+            CsvHasQuotes = quotes,
+            CsvLabelsColumn = 0,
+            CsvCountsColumn = countsColumn,
+        });
+        // Saved and opened again, the source takes its type from its extension.
+        app.Save(TempFile("sources.cbruser-workspace"));
+        await app.OpenWorkspace(workspace.Filename);
+        var sources = app.ActiveWorkspace.DataSources;
+        sources.ClearWorkspaceData();
+        sources.SelectedDataSource = sources.DataSources[0];
+        await sources.ImportSelectedDataSource(default);
+        Assert.Equal(["4", "4", "0", "0"], app.ActiveWorkspace.Model.Likelihoods.SelectMany(l => l.Categories).Select(c => c.Counts));
+    }
+
+    [Fact]
+    public void OptimizerSettingsFlagABadValueUntilReset()
+    {
+        var app = NewApplication();
+        var settings = app.ActiveWorkspace.OptimizerSettings;
+        settings.FletchSettings.MaxIterations = "x";
+        Assert.Equal("OS0002", Assert.Single(app.ActiveWorkspace.Issues).Code);
+        settings.ResetFletchSettings();
+        Assert.Empty(app.ActiveWorkspace.Issues);
+        settings.FletchSettings.StepSize = "x";
+        Assert.Equal("OS0004", Assert.Single(app.ActiveWorkspace.Issues).Code);
+    }
+
+    [Fact]
+    public void MinimumSufficientStatisticWarnsWhenBelowTheParameters()
+    {
+        var app = ImportGroups();
+        Assert.Equal(2, app.ActiveWorkspace.Model.MinimumSufficientStatistic);
+        Assert.False(app.ActiveWorkspace.ShouldWarnMSS);
+        AddParameter(app, "k");
+        Assert.True(app.ActiveWorkspace.ShouldWarnMSS);
+    }
+
+    [Fact]
+    public async Task ProfileLikelihoodBoundsOfABinomial()
+    {
+        // 30 of 50: the 95% profile-likelihood interval of p around 0.6.
+        var (lower, upper, _) = await ProfileLikelihoodEstimator.CalculateBoundsAsync(new NullMessageLogger(), new NullMessageLogger(),
+            ProfileLikelihoodEstimator.Confidence05, null, [0.6], new Parameter("p", 0),
+            v => -(30 * Math.Log(v[0]) + 20 * Math.Log(1 - v[0])), new ManualResetEvent(true), default);
+        Assert.Equal(0.46172, lower.Value, 3);
+        Assert.Equal(0.72827, upper.Value, 3);
+    }
+
+    [Fact]
+    public async Task EstimateFileOpensAndExports()
+    {
+        var app = NewApplication();
+        await app.OpenWorkspace(TempFile("fit.cbruser-estimate", Estimate));
+        var estimate = Assert.Single(app.ActiveWorkspace.Estimates);
+        Assert.Equal("s1", Assert.Single(app.ActiveWorkspace.Model.Parameters).Name);
+        estimate.ExportEstimatedValues(TempFile("values.csv"));
+        Assert.Equal("Name,Estimate,StandardError\ns1,0.6,0.07\n", File.ReadAllText(TempFile("values.csv")));
+        estimate.ExportEstimateFile(TempFile("first.cbruser-estimate"));
+        await app.OpenWorkspace(TempFile("first.cbruser-estimate"));
+        app.ActiveWorkspace.Estimates[0].ExportEstimateFile(TempFile("second.cbruser-estimate"));
+        Assert.Equal(File.ReadAllText(TempFile("first.cbruser-estimate")), File.ReadAllText(TempFile("second.cbruser-estimate")));
+        Assert.Contains("0.0048", File.ReadAllText(TempFile("second.cbruser-estimate")));
+    }
+
+    [Fact]
+    public void WorkspaceTreeRenameRewritesTheUses()
+    {
+        var app = ImportGroups();
+        var tool = (UserWorkspaceTool)app.Tools[0];
+        var s1 = tool.Parameters[0];
+        s1.NewName = "a";
+        tool.AcceptRename(s1);
+        Assert.Equal("a - s2", app.ActiveWorkspace.Model.ConvenienceFunctions[0].Definition);
+        Assert.Equal("1 - a", app.ActiveWorkspace.Model.Likelihoods[0].Categories[1].Probability);
+        s1.NewName = "s2";
+        Assert.Throws<ValidationException>(() => tool.AcceptRename(s1));
+        Assert.Equal("a", s1.NewName);
+    }
+
+    [Fact]
+    public void IssuesListLeadsToTheIssue()
+    {
+        var app = NewApplication();
+        var f = AddFunction(app, "f", "");
+        app.CloseAllTabs();
+        var tool = (UserIssuesTool)app.Tools[1];
+        var issue = Assert.Single(tool.Issues);
+        Assert.Equal("CF0001", issue.Code);
+        app.OpenDocument(issue);
+        Assert.Same(f, app.ActiveDocument.Source);
+        app.NewWorkspace();
+        Assert.Equal(ValidationIssueSeverity.None, Assert.Single(tool.Issues).Severity);
+    }
+
+    [Fact]
+    public void LinksOpenDocumentsAndHistoryGoesBack()
+    {
+        var app = ImportGroups();
+        app.OpenDocumentByName("parameter/s1");
+        app.OpenDocumentByName("likelihood/groupB");
+        app.NavigateBackward();
+        Assert.Equal("s1", ((ModelParameter)app.ActiveDocument.Source).Name);
+        app.NavigateForward();
+        Assert.Equal("groupB", ((ModelLikelihood)app.ActiveDocument.Source).Name);
+        Assert.Equal("UnknownLink", Assert.Throws<ValidationException>(() => app.OpenDocumentByName("x/y")).MessageKey);
+    }
+
+    [Fact]
+    public void PastedPartOfAModelIsRenamedAroundClashes()
+    {
+        var app = ImportGroups();
+        app.PastePartialModel(new MemoryStream(Encoding.UTF8.GetBytes("parameters:\n- s1\nconvenience-functions:\n- diff: s1 * 2\n")));
+        var model = app.ActiveWorkspace.Model;
+        Assert.Equal(["s1", "s2", "s3"], model.Parameters.Select(p => p.Name));
+        Assert.Equal("diff2", model.ConvenienceFunctions[1].Name);
+        Assert.Empty(app.ActiveWorkspace.Issues);
+    }
+
+    [Fact]
+    public async Task OpenedFileComesFirstInRecentFiles()
+    {
+        var app = ImportGroups();
+        var file = TempFile("recent.cbruser-workspace");
+        app.Save(file);
+        await app.OpenWorkspace(file);
+        Assert.Equal(file, app.RecentWorkspaces[0].WorkspacePath);
+    }
+
+    [Fact]
+    public void OptionsAndWindowsDialogsApply()
+    {
+        var app = NewApplication(out var settings);
+        var options = (OptionsOperation)app.OptionsOperation.StartNew();
+        options.MaxRecentFiles = 5;
+        options.AcceptChanges();
+        Assert.Equal(5, settings.MaxRecentFiles);
+        var a = AddParameter(app, "a");
+        AddParameter(app, "b");
+        var windows = (WindowsOperation)app.WindowsOperation.StartNew();
+        windows.SelectedWindow = windows.Windows[0];
+        windows.Activate();
+        windows.AcceptChanges();
+        Assert.Same(a, app.ActiveDocument.Source);
+        app.CloseAllTabs();
+        Assert.Empty(app.Documents);
+    }
+
+    [Fact]
+    public async Task SettingsAndSessionAreKeptBetweenRuns()
+    {
+        var app = NewApplication(out var settings);
+        app.ImportWorkspace(TempFile("groups.txt", Groups));
+        app.WindowLeft = 12;
+        var state = new YamlStream();
+        state.Load(new StringReader(Yaml(app.ToData())));
+        settings.OnExit();
+
+        var next = NewApplication();
+        Assert.Equal(12, next.WindowLeft);
+        await next.RecoverSession(DataApplicationState.FromYaml(state.Documents[0].RootNode));
+        Assert.Equal(Yaml(app.ActiveWorkspace.ToData()), Yaml(next.ActiveWorkspace.ToData()));
+        Assert.True(next.ActiveWorkspace.NeedsSaving);
     }
 }
