@@ -21,10 +21,10 @@ public class CsvFileReader : IDisposable
     private static readonly FSharpFunc<CharStream<Unit>, Reply<char>> EscapedQuoteParser     = StringP<char>("\\\"", '"');
     private static readonly FSharpFunc<CharStream<Unit>, Reply<char>> EscapedBackslashParser = StringP<char>("\\\\", '\\');
     /// <summary>
-    /// Inside quotes, a bare backslash, a quote or a comma cannot appear.
+    /// Inside quotes, a bare backslash or a quote cannot appear; a comma can.
     /// </summary>
     private static readonly FSharpFunc<CharStream<Unit>, Reply<char>> UnescapedQuotedCharacterParser =
-        NoneOf(new []{ '\\', '"', ',' });
+        NoneOf(new []{ '\\', '"' });
 
     private static readonly FSharpFunc<CharStream<Unit>, Reply<string>> QuotedValueParser =
         Between('"', ManyChars(Choice(EscapedBackslashParser, EscapedQuoteParser, UnescapedQuotedCharacterParser)), '"');
