@@ -43,6 +43,70 @@ public class DesktopTests
         deadB : 28
         """;
 
+    const string Catch = """
+        parameters
+        p, N;
+
+        variables
+        q = 1 - p;
+
+        likelihood
+        "catch" caught, p * q,
+        , 1 - p * q, N;
+
+        optimizer
+        fletch, maxIterations = 0500;
+
+        parameterSeeds
+        p = 0.5,
+        N = 100;
+
+        profileLikelihoodRequests
+        p = 0.05,
+        q = 0.10;
+
+        caught : 7
+        """;
+
+    const string Workspace = """
+        workspace:
+          version: 1
+          model:
+            parameters:
+            - s
+            - name: N
+              type: abundance
+              seed: 100
+              confidence: [0.01, 0.10]
+            - f: 0.25
+            - name: g
+              seed: 0.5
+              documentation: see *s*
+            convenience-functions:
+            - name: p2
+              definition: s * s
+              confidence: 0.05
+            likelihoods:
+            - name: Survival
+              categories:
+              - label: alive
+                probability: p2 * f
+                counts: 42
+              - label: dead
+                probability: s * (1 - s) * f
+              abundance: N
+          data-sources:
+          - /data/a.txt
+          - path: [/data/b.csv, b.csv]
+            auto-import: True
+            has-headers: True
+            counts-column: 2
+          optimizer:
+            calculate-covariance: True
+            fletch:
+              max-iterations: 50
+        """;
+
     const string Estimate = """
         name: fit
         aic: 4
@@ -152,9 +216,11 @@ public class DesktopTests
     public void NewWorkspaceReplacesTheWorkspace()
     {
         var app = ImportGroups();
+        app.OpenDocumentByName("parameter/s1");
         app.NewWorkspace();
         Assert.Empty(app.ActiveWorkspace.Model.Parameters);
-        Assert.Null(app.ActiveWorkspace.Filename);
+        Assert.Empty(((UserWorkspaceTool)app.Tools[0]).Parameters);
+        Assert.Empty(app.Documents);
     }
 
     [Fact]
@@ -175,15 +241,57 @@ public class DesktopTests
         Assert.False(app.ActiveWorkspace.NeedsSaving);
     }
 
-    [Fact]
-    public void ExportedTextWorkspaceImportsTheSame()
+    [Theory]
+    [InlineData(Groups)]
+    [InlineData(Catch)]
+    public void ExportedTextWorkspaceImportsTheSame(string text)
     {
-        var app = ImportGroups();
+        var app = NewApplication();
+        app.ImportWorkspace(TempFile("imported.txt", text));
         var before = Yaml(app.ActiveWorkspace.ToData());
         var file = TempFile("exported.txt");
         app.ExportWorkspace(file);
         app.ImportWorkspace(file);
         Assert.Equal(before, Yaml(app.ActiveWorkspace.ToData()));
+    }
+
+    [Fact]
+    public void ImportReadsAbundanceAndProfileRequests()
+    {
+        var app = NewApplication();
+        app.ImportWorkspace(TempFile("catch.txt", Catch));
+        var model = app.ActiveWorkspace.Model;
+        var likelihood = Assert.Single(model.Likelihoods);
+        Assert.Equal("catch", likelihood.Name);
+        Assert.Equal("caught", likelihood.Categories[0].Label);
+        Assert.Equal("7", likelihood.Categories[0].Counts);
+        Assert.Same(model.Parameters[1], likelihood.AbundanceParameter);
+        Assert.Equal(ParameterType.Abundance, model.Parameters[1].ParameterType);
+        Assert.True(model.Parameters[0].CalculateConfidence05);
+        Assert.True(model.ConvenienceFunctions[0].CalculateConfidence10);
+        Assert.Equal("500", app.ActiveWorkspace.OptimizerSettings.FletchSettings.MaxIterations);
+        Assert.Empty(app.ActiveWorkspace.Issues);
+    }
+
+    [Fact]
+    public async Task WorkspaceFileKeepsEverySetting()
+    {
+        var app = NewApplication();
+        await app.OpenWorkspace(TempFile("all.cbruser-workspace", Workspace));
+        var workspace = app.ActiveWorkspace;
+        Assert.Empty(workspace.Issues);
+        Assert.Equal(["Generic", "Abundance", "Fixed", "Generic"], workspace.Model.Parameters.Select(p => p.ParameterType.ToString()));
+        Assert.Equal("0.25", workspace.Model.Parameters[2].FixedValue);
+        Assert.Same(workspace.Model.Parameters[1], workspace.Model.Likelihoods[0].AbundanceParameter);
+        var csv = workspace.DataSources.DataSources[1];
+        Assert.Equal((DataSourceType.CSV, "b.csv", true, true, 2), (csv.Type, csv.RelativePath, csv.IsAutoImport, csv.CsvHasHeaders, csv.CsvCountsColumn));
+        Assert.Equal("50", workspace.OptimizerSettings.FletchSettings.MaxIterations);
+        var first = TempFile("first.cbruser-workspace");
+        app.Save(first);
+        await app.OpenWorkspace(first);
+        app.Save(TempFile("second.cbruser-workspace"));
+        Assert.Equal(File.ReadAllText(first), File.ReadAllText(TempFile("second.cbruser-workspace")));
+        Assert.Contains("documentation: see *s*", File.ReadAllText(first));
     }
 
     [Fact]
@@ -247,14 +355,39 @@ public class DesktopTests
     }
 
     [Theory]
-    [InlineData("1 - p", null)]
-    [InlineData("q", "L0001")]
-    public void CategoriesMustSumToOne(string second, string code)
+    [InlineData("2 * k", "EX0002")]
+    [InlineData("p +", "EX0007")]
+    [InlineData("* p", "EX0006")]
+    [InlineData("p p", "EX0005")]
+    [InlineData("(p", "EX0004")]
+    [InlineData("p ? 2", "EX0001")]
+    [InlineData("foo(p)", "EX0003")]
+    [InlineData("log()", "EX0008")]
+    [InlineData("p * ()", "EX0009")]
+    [InlineData("2 * f", "CF0003")]
+    [InlineData("", "CF0001")]
+    public void DefinitionFaultIsItsIssue(string definition, string code)
+    {
+        var app = NewApplication();
+        AddParameter(app, "p");
+        AddFunction(app, "f", definition);
+        Assert.Equal(code, Assert.Single(app.ActiveWorkspace.Issues).Code);
+    }
+
+    [Theory]
+    [InlineData("p;1 - p", null)]
+    [InlineData("p;q", "L0001")]
+    [InlineData("p * q;p * (1 - q);1 - p", null)]
+    [InlineData("p ^ 2;2 * p * (1 - p);(1 - p) ^ 2", null)]
+    [InlineData("p / 2;p / 2;1 - p", null)]
+    [InlineData("p / q;1 - p / q", null)]
+    [InlineData("p;p", "L0001")]
+    public void CategoriesMustSumToOne(string categories, string code)
     {
         var app = NewApplication();
         AddParameter(app, "p");
         AddParameter(app, "q");
-        AddLikelihood(app, false, "p", second);
+        AddLikelihood(app, false, categories.Split(';'));
         Assert.Equal(code, app.ActiveWorkspace.Issues.SingleOrDefault()?.Code);
     }
 
@@ -352,6 +485,21 @@ public class DesktopTests
         Assert.True(app.ActiveWorkspace.ShouldWarnMSS);
     }
 
+    [Theory]
+    [InlineData(false, false, "WorkspaceHasNoParameters")]
+    [InlineData(true, false, "WorkspaceHasNoLikelihoods")]
+    [InlineData(true, true, "WorkspaceHasErrors")]
+    public async Task EstimateRefusesAnUnreadyWorkspace(bool parameter, bool likelihood, string key)
+    {
+        var app = NewApplication();
+        if (parameter)
+            AddParameter(app, "p");
+        if (likelihood)
+            AddLikelihood(app, false, "p");
+        Assert.Equal(key, (await Assert.ThrowsAsync<ValidationException>(() => app.Estimate(default))).MessageKey);
+        Assert.False(app.IsBusy);
+    }
+
     [Fact]
     public async Task ProfileLikelihoodBoundsOfABinomial()
     {
@@ -390,7 +538,7 @@ public class DesktopTests
         Assert.Equal("a - s2", app.ActiveWorkspace.Model.ConvenienceFunctions[0].Definition);
         Assert.Equal("1 - a", app.ActiveWorkspace.Model.Likelihoods[0].Categories[1].Probability);
         s1.NewName = "s2";
-        Assert.Throws<ValidationException>(() => tool.AcceptRename(s1));
+        Assert.Equal("RenameParameterNameInUse", Assert.Throws<ValidationException>(() => tool.AcceptRename(s1)).MessageKey);
         Assert.Equal("a", s1.NewName);
     }
 
@@ -477,5 +625,33 @@ public class DesktopTests
         await next.RecoverSession(DataApplicationState.FromYaml(state.Documents[0].RootNode));
         Assert.Equal(Yaml(app.ActiveWorkspace.ToData()), Yaml(next.ActiveWorkspace.ToData()));
         Assert.True(next.ActiveWorkspace.NeedsSaving);
+    }
+
+    [Theory]
+    [InlineData("a:1:2", typeof(FormatException), 1)]
+    [InlineData("\n\na", typeof(FormatException), 3)]
+    [InlineData("a:x", typeof(FormatException), 1)]
+    [InlineData("a: 1\nb:-1", typeof(OverflowException), 2)]
+    public async Task CountsFileReaderRejectsABadLine(string text, Type exception, int line)
+    {
+        using var reader = new CountsFileReader(new MemoryStream(Encoding.UTF8.GetBytes(text)));
+        await Assert.ThrowsAsync(exception, async () => { while (await reader.ReadAsync() != null) { } });
+        Assert.Equal(line, reader.LineNumber);
+    }
+
+    [Theory]
+    [InlineData("a,3", false, "a|3")]
+    [InlineData("a,,\"b\"", false, "a||\"b\"")]
+    [InlineData("\"a\",3", true, "a|3")]
+    [InlineData("\"a \\\"b\\\\\",3", true, "a \"b\\|3")]
+    [InlineData("\"a,b\",3", true, "a,b|3")]
+    [InlineData("\"a,3", true, null)]
+    public async Task CsvFileReaderSplitsALine(string line, bool quotes, string values)
+    {
+        using var reader = new CsvFileReader(new MemoryStream(Encoding.UTF8.GetBytes(line)), quotes);
+        if (values == null)
+            await Assert.ThrowsAsync<FormatException>(() => reader.ReadAsync());
+        else
+            Assert.Equal(values, string.Join('|', await reader.ReadAsync()));
     }
 }
