@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using UserLib;
 using WELROREL.User.Desktop.Adapters;
 using WELROREL.User.Desktop.Data;
+using WELROREL.User.Desktop.Helpers.Undo;
 using WELROREL.User.Desktop.Model;
 using WELROREL.User.Desktop.Model.Data;
 using WELROREL.User.Desktop.Services;
@@ -579,6 +580,27 @@ public class DesktopTests
         Assert.Equal(["s1", "s2", "s3"], model.Parameters.Select(p => p.Name));
         Assert.Equal("diff2", model.ConvenienceFunctions[1].Name);
         Assert.Empty(app.ActiveWorkspace.Issues);
+    }
+
+    [Fact]
+    public void GridEditUndoesAndRedoes()
+    {
+        var app = ImportGroups();
+        var rows = app.ActiveWorkspace.Model.AllParameters.Parameters;
+        var row = (AllParametersRow)rows[0];
+        var undo = new UndoManager();
+        // Recorded as UndoService records an edit of a grid row.
+        var unit = new ListItemEditParentUndoUnit(rows, 0, row.CurrentState);
+        undo.Open(unit);
+        row.BeginEdit();
+        row.Seed = "0.2";
+        row.EndEdit();
+        undo.Close(unit, true);
+        Assert.Equal("0.2", app.ActiveWorkspace.Model.Parameters[0].Seed);
+        undo.Undo();
+        Assert.Equal("0.5", app.ActiveWorkspace.Model.Parameters[0].Seed);
+        undo.Redo();
+        Assert.Equal("0.2", app.ActiveWorkspace.Model.Parameters[0].Seed);
     }
 
     [Fact]
