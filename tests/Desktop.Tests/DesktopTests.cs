@@ -104,6 +104,7 @@ public class DesktopTests
             counts-column: 2
           optimizer:
             calculate-covariance: True
+            profile-likelihood-estimation-precision: 0.01
             fletch:
               max-iterations: 50
         """;
@@ -287,12 +288,14 @@ public class DesktopTests
         var csv = workspace.DataSources.DataSources[1];
         Assert.Equal((DataSourceType.CSV, "b.csv", true, true, 2), (csv.Type, csv.RelativePath, csv.IsAutoImport, csv.CsvHasHeaders, csv.CsvCountsColumn));
         Assert.Equal("50", workspace.OptimizerSettings.FletchSettings.MaxIterations);
+        Assert.Equal(0.01, workspace.OptimizerSettings.CustomPrecisionValue);
         var first = TempFile("first.cbruser-workspace");
         app.Save(first);
         await app.OpenWorkspace(first);
         app.Save(TempFile("second.cbruser-workspace"));
         Assert.Equal(File.ReadAllText(first), File.ReadAllText(TempFile("second.cbruser-workspace")));
         Assert.Contains("documentation: see *s*", File.ReadAllText(first));
+        Assert.Contains("profile-likelihood-estimation-precision: 0.01", File.ReadAllText(first));
     }
 
     [Fact]
@@ -610,7 +613,11 @@ public class DesktopTests
         var file = TempFile("recent.cbruser-workspace");
         app.Save(file);
         await app.OpenWorkspace(file);
-        Assert.Equal(file, app.RecentWorkspaces[0].WorkspacePath);
+        var other = TempFile("other.cbruser-workspace");
+        app.Save(other);
+        await app.OpenWorkspace(other);
+        Assert.Equal([other, file], app.RecentWorkspaces.Take(2).Select(r => r.WorkspacePath));
+        Assert.Equal(["_1", "_2"], app.RecentWorkspaces.Take(2).Select(r => r.MenuHeader.Split(' ')[0]));
     }
 
     [Fact]
@@ -647,6 +654,48 @@ public class DesktopTests
         await next.RecoverSession(DataApplicationState.FromYaml(state.Documents[0].RootNode));
         Assert.Equal(Yaml(app.ActiveWorkspace.ToData()), Yaml(next.ActiveWorkspace.ToData()));
         Assert.True(next.ActiveWorkspace.NeedsSaving);
+    }
+
+    [Fact]
+    public async Task FixedParameterHasNoCovarianceRow()
+    {
+        var app = NewApplication();
+        await app.OpenWorkspace(TempFile("fixed.cbruser-estimate", Estimate.Replace("  parameters:\n  - s1", "  parameters:\n  - a: 0.25\n  - s1")));
+        app.ActiveWorkspace.Estimates[0].ExportCovariance(TempFile("covariance.csv"));
+        Assert.Equal("Covariance,s1\ns1,0.0048\n", File.ReadAllText(TempFile("covariance.csv")));
+    }
+
+    [Fact]
+    public void ContinuedVariableImportsItsText()
+    {
+        var app = NewApplication();
+        app.ImportWorkspace(TempFile("continued.txt", Groups.Replace("diff = s1 - s2;", "diff = s1 -\ns2;")));
+        Assert.Equal("s1 -\ns2", app.ActiveWorkspace.Model.ConvenienceFunctions[0].Definition);
+    }
+
+    [Fact]
+    public void RenamedParameterIsRewrittenInsideExp()
+    {
+        var app = NewApplication();
+        var a = AddParameter(app, "a");
+        var f = AddFunction(app, "f", "exp(a) + 1");
+        a.Name = "b";
+        Assert.Equal("exp(b) + 1", f.Definition);
+    }
+
+    [Fact]
+    public void WorkspaceTreeKeepsOrdinalOrder()
+    {
+        var app = NewApplication();
+        var tool = (UserWorkspaceTool)app.Tools[0];
+        AddParameter(app, "B");
+        var x = AddParameter(app, "x");
+        tool.Parameters[1].NewName = "a";
+        tool.AcceptRename(tool.Parameters[1]);
+        AddParameter(app, "C");
+        Assert.Equal(["B", "C", "a"], tool.Parameters.Select(p => p.Name));
+        app.ActiveWorkspace.Model.Parameters.Remove(x);
+        Assert.Equal(["B", "C"], tool.Parameters.Select(p => p.Name));
     }
 
     [Theory]
