@@ -6,13 +6,13 @@ namespace WELROREL.User.Desktop.Properties;
 /// </summary>
 internal static class Strings
 {
-    public const string UnknownFileFormat = "The file's format is not known.";
+    public const string UnknownFileFormat = nameof(UnknownFileFormat);
 
-    public const string ParameterNotFound = "There is no parameter named {0}.";
+    public const string ParameterNotFound = nameof(ParameterNotFound);
 
-    public const string ConvenienceFunctionNotFound = "There is no convenience function named {0}.";
+    public const string ConvenienceFunctionNotFound = nameof(ConvenienceFunctionNotFound);
 
-    public const string LikelihoodNotFound = "There is no likelihood named {0}.";
+    public const string LikelihoodNotFound = nameof(LikelihoodNotFound);
 
-    public const string UnknownLink = "The link {0} leads nowhere.";
+    public const string UnknownLink = nameof(UnknownLink);
 }
