@@ -86,9 +86,10 @@ namespace WELROREL.User.Desktop.Adapters
 
             // The number shown is the 1-based position in the recent files list; the first file is
             // 1. New files go in at the top, so every change renumbers the whole list.
-            RecentWorkspaces = [.. settings.RecentFiles.Select((f, i) => new RecentWorkspace(f, i + 1))];
-            settings.RecentFiles.CollectionChanged += (_, _) =>
+            void NumberRecentWorkspaces() =>
                 RecentWorkspaces = [.. settings.RecentFiles.Select((f, i) => new RecentWorkspace(f, i + 1))];
+            NumberRecentWorkspaces();
+            settings.RecentFiles.CollectionChanged += (_, _) => NumberRecentWorkspaces();
 
             Documents.CollectionChanged += DocumentsCollectionChanged;
 
