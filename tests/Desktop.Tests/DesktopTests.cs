@@ -725,4 +725,15 @@ public class DesktopTests
         else
             Assert.Equal(values, string.Join('|', await reader.ReadAsync()));
     }
+
+    [Fact]
+    public void EditOfAnAddedParameterNeedsSaving()
+    {
+        var app = NewApplication();
+        var k = AddParameter(app, "k");
+        app.Save(TempFile("added.cbruser-workspace"));
+        Assert.False(app.ActiveWorkspace.NeedsSaving);
+        k.Seed = "0.2";
+        Assert.True(app.ActiveWorkspace.NeedsSaving);
+    }
 }

@@ -194,12 +194,17 @@ public abstract partial class ObservableIssueProvider : ObservableRecipient, INo
 
     /// <summary>
     /// Call once per collection, because Dictionary.Add throws on a second registration. Items
-    /// present now are treated as the saved baseline.
+    /// present now are treated as the saved baseline. Items are children while in the collection,
+    /// whether present now or added later.
     /// </summary>
     protected void RegisterChildCollection<T>(ObservableCollection<T> collection)
     {
         collection.HandleCollectionChanges(item =>
         {
+            if (item is ObservableIssueProvider child)
+            {
+                AddChild(child);
+            }
             if (!removedCollectionItems[collection].Remove(item))
             {
                 addedCollectionItems[collection].Add(item);
@@ -207,6 +212,10 @@ public abstract partial class ObservableIssueProvider : ObservableRecipient, INo
             UpdateNeedsSaving();
         }, item =>
         {
+            if (item is ObservableIssueProvider child)
+            {
+                RemoveChild(child);
+            }
             if (!addedCollectionItems[collection].Remove(item))
             {
                 removedCollectionItems[collection].Add(item);
