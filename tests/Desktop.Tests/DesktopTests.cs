@@ -736,4 +736,23 @@ public class DesktopTests
         k.Seed = "0.2";
         Assert.True(app.ActiveWorkspace.NeedsSaving);
     }
+
+    [Fact]
+    public void OptimizerSettingsEditNeedsSaving()
+    {
+        var app = NewApplication();
+        var settings = app.ActiveWorkspace.OptimizerSettings;
+        Assert.False(app.ActiveWorkspace.NeedsSaving);
+        settings.CalculateCovariance = false;
+        Assert.True(app.ActiveWorkspace.NeedsSaving);
+        settings.CalculateCovariance = true;
+        Assert.False(app.ActiveWorkspace.NeedsSaving);
+        var file = TempFile("settings.cbruser-workspace");
+        app.Save(file);
+        settings.FletchSettings.MaxIterations = "7";
+        Assert.True(app.ActiveWorkspace.NeedsSaving);
+        app.Save(file);
+        settings.ResetFletchSettings();
+        Assert.True(app.ActiveWorkspace.NeedsSaving);
+    }
 }

@@ -16,7 +16,7 @@ public class FletchOptimizerSettings : ObservableIssueProvider
         : this(messenger, optimizerSettings, DataFletchSettings.DefaultValue) { }
 
     public FletchOptimizerSettings(IMessenger messenger, WorkspaceOptimizerSettings optimizerSettings, DataFletchSettings fletchSettings)
-        : base(messenger)
+        : base(messenger, fletchSettings)
     {
         this.optimizerSettings = optimizerSettings;
         // Settings passed in here are not validated; issues appear only after a property is
@@ -62,6 +62,8 @@ public class FletchOptimizerSettings : ObservableIssueProvider
     }
 
     public DataFletchSettings ToData() => data;
+
+    protected override object? CurrentState => data;
 
     #region Issue Tracking
 

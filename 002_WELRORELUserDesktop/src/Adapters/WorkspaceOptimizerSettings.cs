@@ -66,6 +66,9 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
         FletchSettings = new FletchOptimizerSettings(messenger, this, settings.FletchSettings);
         AddChild(FletchSettings);
         FletchSettings.ErrorsChanged += LiftAlgorithmSettingsErrors;
+
+        // The state built above is the baseline that OnStateChanged compares against.
+        OnSaved();
     }
 
     /// <inheritdoc />
@@ -166,6 +169,11 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
     /// </summary>
     public double? CustomPrecisionValue => UseCustomPrecision ? double.Parse(CustomPrecision) : null;
 
+    /// <summary>
+    /// The state compared against the one last saved
+    /// </summary>
+    protected override object? CurrentState => data;
+
     /// <inheritdoc />
     public void OnClose()
     {
@@ -187,6 +195,8 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
         AddChild(FletchSettings);
         FletchSettings.ErrorsChanged += LiftAlgorithmSettingsErrors;
         ClearIssues(nameof(FletchSettings));
+        // The new child starts with its defaults as baseline, so the reset itself is the change.
+        HasChanged();
     }
     
     /// <summary>
