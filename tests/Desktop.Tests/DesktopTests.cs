@@ -755,4 +755,13 @@ public class DesktopTests
         settings.ResetFletchSettings();
         Assert.True(app.ActiveWorkspace.NeedsSaving);
     }
+
+    [Fact]
+    public async Task RecoveredImportedWorkspaceHasNoFile()
+    {
+        var app = ImportGroups();
+        var next = NewApplication();
+        await next.RecoverSession(app.ToData());
+        Assert.False(next.ActiveWorkspace.HasFile);
+    }
 }

@@ -506,7 +506,9 @@ namespace WELROREL.User.Desktop.Adapters
                     (int)WindowTop,
                     (int)WindowWidth,
                     (int)WindowHeight),
-                ActiveWorkspace.Filename,
+                // Only a workspace file is kept: a text, model or estimate file it was imported
+                // from is not one, and RestoreFrom takes any path as the workspace's own file.
+                ActiveWorkspace.HasFile ? ActiveWorkspace.Filename : null,
                 ActiveWorkspace.NeedsSaving,
                 ActiveWorkspace.ToData(),
                 RequestDockLayout(),
