@@ -202,6 +202,7 @@ namespace WELROREL.User.Desktop.Adapters
         public string InitialDockLayout
         {
             get;
+            private set;
         }
 
         public new IMessenger Messenger => base.Messenger;
@@ -523,13 +524,15 @@ namespace WELROREL.User.Desktop.Adapters
             WindowWidth = state.WindowState.Width;
             WindowHeight = state.WindowState.Height;
 
-            // Window placement is restored first. The dock layout is applied only after the
-            // workspace is restored, and only when one was saved.
+            // Window placement is restored first. Recovery runs before the main window exists, so
+            // a saved dock layout becomes the one the window applies when it attaches, with the
+            // restored workspace's documents resolved.
             ActiveWorkspace = await Workspace.RestoreFrom(Messenger, state.WorkspacePath, state.NeedsSaving, state.Workspace);
 
             if (state.DockLayout is not null)
             {
-                UpdateDockLayout(state.DockLayout);
+                InitialDockLayout = state.DockLayout;
+                initialLayout = false;
             }
 
             workspaceTool.RestoreFrom(state.WorkspaceToolState);
@@ -552,7 +555,7 @@ namespace WELROREL.User.Desktop.Adapters
             }
 
             // Tool panes always resolve, but document ids are withheld until a workspace has been
-            // opened.
+            // opened or recovered.
             if (initialLayout)
             {
                 // Prevent tools from being resolved before the workspace is (or should be) loaded.
