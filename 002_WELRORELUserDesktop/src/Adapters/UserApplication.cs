@@ -267,6 +267,8 @@ namespace WELROREL.User.Desktop.Adapters
             forwardStack.Clear();
 
             Messenger.Send(message);
+            // The message has set the last layout to the one remembered for this file, if any.
+            UpdateDockLayout(settings.LastDockLayout);
         }
 
         [RelayCommand(CanExecute = nameof(CanSave))]
