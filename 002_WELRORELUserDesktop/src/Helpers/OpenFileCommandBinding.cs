@@ -100,23 +100,23 @@ public class OpenFileCommandBinding : CommandBindingBase
         if (dialogResult == WinForms.DialogResult.Yes)
         {
           // A document that already has a file is saved in place. Otherwise the user picks a save
-          // path, and cancelling that dialog aborts the open too, so unsaved changes are not
-          // dropped.
+          // path, and cancelling that dialog or a failed save aborts the open too, so unsaved
+          // changes are not dropped.
           if (HasFile && SaveCommand is not null)
           {
-            ExecuteCommand(SaveCommand, SaveErrorDialog, null, null);
+            if (!ExecuteCommand(SaveCommand, SaveErrorDialog, null, null))
+              return;
           }
           else
           {
             var savePath = SaveDialog.ShowDialog(Window);
-            if (savePath is null)
+            if (savePath is null || !ExecuteCommand(SaveCommand, SaveErrorDialog, null, savePath))
               return;
-            ExecuteCommand(SaveCommand, SaveErrorDialog, null, savePath);
           }
         }
       }
 
-      // Reached after Yes or No, or when nothing needs saving.
+      // Reached after a successful save or No, or when nothing needs saving.
       ExecuteCommand(OpenCommand, OpenErrorDialog, OpenValidationErrorMessage, selectedPath);
     };
   }
