@@ -725,4 +725,21 @@ public class DesktopTests
         else
             Assert.Equal(values, string.Join('|', await reader.ReadAsync()));
     }
+
+    [Fact]
+    public void OpeningAfterBackKeepsHistoryAndRestoresThePlace()
+    {
+        var app = ImportGroups();
+        app.OpenDocumentByName("parameter/s1");
+        var s1 = app.ActiveDocument;
+        DocumentFragment restored = null;
+        s1.FragmentNavigationRequested += (_, e) => restored = e.Fragment;
+        app.OpenDocumentByName("parameter/s2");
+        app.NavigateBackward();
+        Assert.Equal(s1.Source.CurrentFragment, restored);
+        app.OpenDocumentByName("likelihood/groupA");
+        Assert.False(app.NavigateForwardCommand.CanExecute(null));
+        app.NavigateBackward();
+        Assert.Same(s1, app.ActiveDocument);
+    }
 }

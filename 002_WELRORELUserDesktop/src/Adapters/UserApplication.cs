@@ -366,8 +366,10 @@ namespace WELROREL.User.Desktop.Adapters
             }
 
             // Pop throws on an empty stack, so this relies on CanNavigateBackward guarding the
-            // command.
-            OpenDocument(backStack.Pop());
+            // command. GoToFragment restores the place within the document and clears isNavigating.
+            object target = backStack.Pop();
+            OpenDocument(target);
+            GoToFragment(target);
         }
 
         [RelayCommand(CanExecute = nameof(CanNavigateForward))]
@@ -381,7 +383,9 @@ namespace WELROREL.User.Desktop.Adapters
 
             // Pop throws on an empty stack, so this relies on CanNavigateForward guarding the
             // command.
-            OpenDocument(forwardStack.Pop());
+            object target = forwardStack.Pop();
+            OpenDocument(target);
+            GoToFragment(target);
         }
 
         [RelayCommand]
