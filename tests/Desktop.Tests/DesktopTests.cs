@@ -742,4 +742,17 @@ public class DesktopTests
         app.NavigateBackward();
         Assert.Same(s1, app.ActiveDocument);
     }
+
+    [Fact]
+    public void ImportedModelClosesTheOldModelsDocumentsAndHistory()
+    {
+        var app = ImportGroups();
+        var file = TempFile("imported.cbruser-model");
+        app.ActiveWorkspace.Model.Export(file);
+        app.OpenDocumentByName("parameter/s1");
+        app.OpenDocumentByName("parameter/s2");
+        app.ActiveWorkspace.ImportModel(file);
+        Assert.Empty(app.Documents);
+        Assert.False(app.NavigateBackwardCommand.CanExecute(null));
+    }
 }

@@ -19,9 +19,10 @@ namespace WELROREL.User.Desktop.Adapters
     using CommunityToolkit.Mvvm.ComponentModel;
     using CommunityToolkit.Mvvm.Input;
     using CommunityToolkit.Mvvm.Messaging;
+    using CommunityToolkit.Mvvm.Messaging.Messages;
     using YamlDotNet.RepresentationModel;
 
-    public partial class UserApplication : ObservableRecipient, ILayoutSynchronizer, IRecipient<ParameterDeletedMessage>, IRecipient<ConvenienceFunctionDeletedMessage>, IRecipient<LikelihoodDeletedMessage>, IRecipient<EstimateDeletedMessage>
+    public partial class UserApplication : ObservableRecipient, ILayoutSynchronizer, IRecipient<ParameterDeletedMessage>, IRecipient<ConvenienceFunctionDeletedMessage>, IRecipient<LikelihoodDeletedMessage>, IRecipient<EstimateDeletedMessage>, IRecipient<PropertyChangedMessage<WorkspaceModel>>
     {
         public const string ParameterRelativeUri = "parameter/";
 
@@ -599,6 +600,19 @@ namespace WELROREL.User.Desktop.Adapters
         public void Receive(EstimateDeletedMessage message)
         {
             Documents.FirstOrDefault(d => d.Source == message.DeletedEstimate)?.Close();
+        }
+
+        public void Receive(PropertyChangedMessage<WorkspaceModel> message)
+        {
+            // A model imported into the active workspace leaves its documents editing items that
+            // are gone, so they are closed and the history is cleared, as for a new workspace.
+            // Workspaces still being built send this too, and are not the active one.
+            if (message.Sender == ActiveWorkspace)
+            {
+                CloseAllTabs();
+                backStack.Clear();
+                forwardStack.Clear();
+            }
         }
 
         private async Task EstimateAsync(CancellationToken cancellationToken)
