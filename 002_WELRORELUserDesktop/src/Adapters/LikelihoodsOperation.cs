@@ -13,6 +13,7 @@ public partial class LikelihoodsOperation : OperationBase<LikelihoodsOperation>
     public partial ObservableCollection<LikelihoodListItem> Likelihoods { get; private set; }
 
     [ObservableProperty]
+    [NotifyCanExecuteChangedFor(nameof(DeleteCommand))]
     public partial LikelihoodListItem? SelectedLikelihood { get; set; }
 
     public bool ShouldOpen { get; private set; }
