@@ -668,8 +668,10 @@ namespace WELROREL.User.Desktop.Adapters
             }
             finally
             {
-                // Clears IsBusy on every exit, including cancellation and faults.
+                // Clears IsBusy and EstimationPaused on every exit, including cancellation and
+                // faults.
                 IsBusy = false;
+                EstimationPaused = false;
             }
         }
 
