@@ -764,4 +764,34 @@ public class DesktopTests
         await next.RecoverSession(app.ToData());
         Assert.False(next.ActiveWorkspace.HasFile);
     }
+
+    [Fact]
+    public void OpeningAfterBackKeepsHistoryAndRestoresThePlace()
+    {
+        var app = ImportGroups();
+        app.OpenDocumentByName("parameter/s1");
+        var s1 = app.ActiveDocument;
+        DocumentFragment restored = null;
+        s1.FragmentNavigationRequested += (_, e) => restored = e.Fragment;
+        app.OpenDocumentByName("parameter/s2");
+        app.NavigateBackward();
+        Assert.Equal(s1.Source.CurrentFragment, restored);
+        app.OpenDocumentByName("likelihood/groupA");
+        Assert.False(app.NavigateForwardCommand.CanExecute(null));
+        app.NavigateBackward();
+        Assert.Same(s1, app.ActiveDocument);
+    }
+
+    [Fact]
+    public void ImportedModelClosesTheOldModelsDocumentsAndHistory()
+    {
+        var app = ImportGroups();
+        var file = TempFile("imported.cbruser-model");
+        app.ActiveWorkspace.Model.Export(file);
+        app.OpenDocumentByName("parameter/s1");
+        app.OpenDocumentByName("parameter/s2");
+        app.ActiveWorkspace.ImportModel(file);
+        Assert.Empty(app.Documents);
+        Assert.False(app.NavigateBackwardCommand.CanExecute(null));
+    }
 }

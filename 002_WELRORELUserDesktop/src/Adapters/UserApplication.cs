@@ -19,9 +19,10 @@ namespace WELROREL.User.Desktop.Adapters
     using CommunityToolkit.Mvvm.ComponentModel;
     using CommunityToolkit.Mvvm.Input;
     using CommunityToolkit.Mvvm.Messaging;
+    using CommunityToolkit.Mvvm.Messaging.Messages;
     using YamlDotNet.RepresentationModel;
 
-    public partial class UserApplication : ObservableRecipient, ILayoutSynchronizer, IRecipient<ParameterDeletedMessage>, IRecipient<ConvenienceFunctionDeletedMessage>, IRecipient<LikelihoodDeletedMessage>, IRecipient<EstimateDeletedMessage>
+    public partial class UserApplication : ObservableRecipient, ILayoutSynchronizer, IRecipient<ParameterDeletedMessage>, IRecipient<ConvenienceFunctionDeletedMessage>, IRecipient<LikelihoodDeletedMessage>, IRecipient<EstimateDeletedMessage>, IRecipient<PropertyChangedMessage<WorkspaceModel>>
     {
         public const string ParameterRelativeUri = "parameter/";
 
@@ -369,8 +370,10 @@ namespace WELROREL.User.Desktop.Adapters
             }
 
             // Pop throws on an empty stack, so this relies on CanNavigateBackward guarding the
-            // command.
-            OpenDocument(backStack.Pop());
+            // command. GoToFragment restores the place within the document and clears isNavigating.
+            object target = backStack.Pop();
+            OpenDocument(target);
+            GoToFragment(target);
         }
 
         [RelayCommand(CanExecute = nameof(CanNavigateForward))]
@@ -384,7 +387,9 @@ namespace WELROREL.User.Desktop.Adapters
 
             // Pop throws on an empty stack, so this relies on CanNavigateForward guarding the
             // command.
-            OpenDocument(forwardStack.Pop());
+            object target = forwardStack.Pop();
+            OpenDocument(target);
+            GoToFragment(target);
         }
 
         [RelayCommand]
@@ -604,6 +609,19 @@ namespace WELROREL.User.Desktop.Adapters
             Documents.FirstOrDefault(d => d.Source == message.DeletedEstimate)?.Close();
         }
 
+        public void Receive(PropertyChangedMessage<WorkspaceModel> message)
+        {
+            // A model imported into the active workspace leaves its documents editing items that
+            // are gone, so they are closed and the history is cleared, as for a new workspace.
+            // Workspaces still being built send this too, and are not the active one.
+            if (message.Sender == ActiveWorkspace)
+            {
+                CloseAllTabs();
+                backStack.Clear();
+                forwardStack.Clear();
+            }
+        }
+
         private async Task EstimateAsync(CancellationToken cancellationToken)
         {
             try
@@ -657,8 +675,10 @@ namespace WELROREL.User.Desktop.Adapters
             }
             finally
             {
-                // Clears IsBusy on every exit, including cancellation and faults.
+                // Clears IsBusy and EstimationPaused on every exit, including cancellation and
+                // faults.
                 IsBusy = false;
+                EstimationPaused = false;
             }
         }
 
