@@ -725,4 +725,39 @@ public class DesktopTests
         else
             Assert.Equal(values, string.Join('|', await reader.ReadAsync()));
     }
+
+    // The estimate job through UserApplication.Estimate; WPF's one call in it is answered by
+    // stubs/PresentationFramework (see TestAssembly.cs).
+    static async Task<ModelEstimate> Estimated(string text, Action<WorkspaceModel> change = null)
+    {
+        var app = NewApplication();
+        app.ImportWorkspace(TempFile("estimated.txt", text));
+        change?.Invoke(app.ActiveWorkspace.Model);
+        await app.Estimate(default);
+        var estimate = Assert.Single(app.ActiveWorkspace.Estimates);
+        Assert.True(estimate.IsEstimationComplete);
+        Assert.NotEmpty(estimate.Report);
+        return estimate;
+    }
+
+    // An estimate and its standard error, to four decimals.
+    static (double, double) Rounded(ModelEstimate estimate, string name)
+    {
+        var value = estimate.Estimates.Single(v => v.Name == name);
+        return (Math.Round(value.Estimate, 4), Math.Round(value.StandardError, 4));
+    }
+
+    const string ProfileRequest = "profileLikelihoodRequests\ns1 = 0.05;\n\naliveA : 30";
+
+    [Fact]
+    public async Task EstimateRunsThroughTheDesktop()
+    {
+        var estimate = await Estimated(Groups.Replace("aliveA : 30", ProfileRequest));
+        Assert.Equal((0.6, 0.0693), Rounded(estimate, "s1"));
+        Assert.Equal(0.1002, Rounded(estimate, "diff").Item2);
+        var profile = Assert.Single(estimate.ProfileLikelihoodEstimates);
+        Assert.Equal(("s1", 0.4617, 0.7283), (profile.Name, Math.Round(profile.LowerBound, 4), Math.Round(profile.UpperBound, 4)));
+        Assert.True(estimate.IsProfileLikelihoodEstimateComplete);
+        Assert.Equal(["aliveA", "deadA", "aliveB", "deadB"], estimate.Residuals.Select(r => r.Category));
+    }
 }
