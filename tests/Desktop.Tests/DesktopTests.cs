@@ -760,4 +760,16 @@ public class DesktopTests
         Assert.True(estimate.IsProfileLikelihoodEstimateComplete);
         Assert.Equal(["aliveA", "deadA", "aliveB", "deadB"], estimate.Residuals.Select(r => r.Category));
     }
+
+    [Fact]
+    public async Task FixedParameterGetsNoProfileLikelihood()
+    {
+        var estimate = await Estimated(Groups.Replace("aliveA : 30", ProfileRequest), model =>
+        {
+            model.Parameters[0].ParameterType = ParameterType.Fixed;
+            model.Parameters[0].FixedValue = "0.5";
+        });
+        Assert.Equal((0.3, 0.0725), Rounded(estimate, "s2"));
+        Assert.Empty(estimate.ProfileLikelihoodEstimates);
+    }
 }

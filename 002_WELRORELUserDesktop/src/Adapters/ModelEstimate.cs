@@ -747,9 +747,9 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		if (IsProfileLikelihoodEstimateRequested)
 		{
 			logger.CreateLogger().LogMessage("Estimating profile likelihood confidence intervals...");
-			foreach (var parameter in ModelSnapshot.Parameters)
+			// A fixed parameter is not estimated (SnapshotParser passes it as a variable), so it gets none.
+			foreach (var parameter in ModelSnapshot.Parameters.Where(p => p.Type != ParameterType.Fixed))
 			{
-				// First throws if a snapshot parameter name has no counterpart in the built model.
 				var modelParameter = model.Parameters.First(p => p.Name == parameter.Name);
 				if (parameter.Confidence.CalculateConfidence01)
 				{
