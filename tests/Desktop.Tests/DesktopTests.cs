@@ -772,4 +772,35 @@ public class DesktopTests
         Assert.Equal((0.3, 0.0725), Rounded(estimate, "s2"));
         Assert.Empty(estimate.ProfileLikelihoodEstimates);
     }
+
+    [Fact]
+    public async Task ContinuedProbabilityIsImportedWhole()
+    {
+        var estimate = await Estimated("""
+            parameters
+            p1, p2;
+
+            variables
+            miss = (1 - p1) * (1 - p2);
+
+            likelihood "detection"
+            first, p1,
+            second, (1 - p1) *
+                    p2,                 # a formula may continue on the next line
+            never, miss;
+
+            optimizer
+            fletch;
+
+            parameterSeeds
+            p1 = 0.5,
+            p2 = 0.5;
+
+            first : 40
+            second : 30
+            never : 30
+            """);
+        Assert.Equal(0.4, Rounded(estimate, "p1").Item1);
+        Assert.Equal(0.5, Rounded(estimate, "p2").Item1);
+    }
 }

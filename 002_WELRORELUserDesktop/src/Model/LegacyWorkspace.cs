@@ -300,7 +300,7 @@ public static partial class LegacyWorkspace
                 case CategoryParserState.Probability:
                     var newCategory = new LikelihoodCategory(newModel, newLikelihood, categoryName);
                     newCategory.BeginInit();
-                    newCategory.Probability = component.ComponentLines[0].Content;
+                    newCategory.Probability = string.Join('\n', component.ComponentLines.Select(l => l.Content));
                     categories.Add(newCategory);
                     // The map is shared by every likelihood, so a category name may appear only
                     // once in the whole workspace. Add throws on a repeat.
