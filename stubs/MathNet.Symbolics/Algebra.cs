@@ -209,4 +209,20 @@ internal static class Algebra
                 throw new NotSupportedException();
         }
     }
+
+    /// <summary>
+    /// Brings a sum over one denominator: the factors with negative powers, each at the highest
+    /// power a term has it. Numerator and denominator are expanded; when they are equal they cancel.
+    /// </summary>
+    public static Expression OverOneDenominator(Poly sum)
+    {
+        Poly denominator = Poly.Constant(Num.One);
+        foreach (var factor in sum.Terms.Values.SelectMany(t => t.Factors.Values).Where(f => f.Power < 0)
+            .GroupBy(f => f.Atom.ToString()).Select(g => (g.First().Atom, Power: -g.Min(f => f.Power))))
+            denominator *= Poly.Atom(factor.Atom, factor.Power);
+        if (denominator.AsConstant is not null) return sum.ToExpression();
+        Poly numerator = Expand((sum * denominator).ToExpression()), below = Expand(denominator.ToExpression());
+        return ((numerator.Terms.Count > 1 ? Poly.Atom(numerator.ToExpression()) : numerator)
+            * (below.Terms.Count > 1 ? Poly.Atom(below.ToExpression(), -1) : below.Pow(-1))).ToExpression();
+    }
 }

@@ -63,10 +63,17 @@ public sealed class SymbolicExpression(Expression expression)
     public SymbolicExpression Ln() => new(Expression.NewLn(Expression));
 
     /// <summary>
-    /// Multiplies out products and integer powers of sums and collects like terms. exp, log, other
-    /// powers and division by a sum are kept as opaque factors, with their arguments expanded.
+    /// Multiplies out products and integer powers of sums, collects like terms and brings the sum
+    /// over one denominator, until nothing changes. exp, log and other powers are kept as opaque
+    /// factors, with their arguments expanded.
     /// </summary>
-    public SymbolicExpression RationalExpand() => new(Algebra.Expand(Expression).ToExpression());
+    public SymbolicExpression RationalExpand()
+    {
+        Expression last, next = Expression;
+        do (last, next) = (next, Algebra.OverOneDenominator(Algebra.Expand(next)));
+        while (next.ToString() != last.ToString());
+        return new(next);
+    }
 
     /// <summary>The value, each variable taken from <paramref name="values"/>.</summary>
     /// <exception cref="KeyNotFoundException">A variable has no value.</exception>

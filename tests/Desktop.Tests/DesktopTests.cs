@@ -803,4 +803,32 @@ public class DesktopTests
         Assert.Equal(0.4, Rounded(estimate, "p1").Item1);
         Assert.Equal(0.5, Rounded(estimate, "p2").Item1);
     }
+
+    [Fact]
+    public async Task CategoriesOverOneDenominatorSumToOne()
+    {
+        var estimate = await Estimated("""
+            parameters
+            a, b;
+
+            variables
+            d = 1 + exp(a) + exp(b);
+
+            likelihood "outcome"
+            one, exp(a) / d,
+            two, exp(b) / d,
+            three, 1 / d;
+
+            optimizer
+            fletch;
+
+            parameterSeeds
+            a = 0, b = 0;
+
+            categoryCounts
+            one, 50, two, 30, three, 20;
+            """);
+        Assert.Equal(0.9163, Rounded(estimate, "a").Item1);
+        Assert.Equal(0.4055, Rounded(estimate, "b").Item1);
+    }
 }
