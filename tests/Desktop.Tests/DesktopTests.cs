@@ -794,4 +794,110 @@ public class DesktopTests
         Assert.Empty(app.Documents);
         Assert.False(app.NavigateBackwardCommand.CanExecute(null));
     }
+
+    // The estimate job through UserApplication.Estimate; WPF's one call in it is answered by
+    // stubs/PresentationFramework (see TestAssembly.cs).
+    static async Task<ModelEstimate> Estimated(string text, Action<WorkspaceModel> change = null)
+    {
+        var app = NewApplication();
+        app.ImportWorkspace(TempFile("estimated.txt", text));
+        change?.Invoke(app.ActiveWorkspace.Model);
+        await app.Estimate(default);
+        var estimate = Assert.Single(app.ActiveWorkspace.Estimates);
+        Assert.True(estimate.IsEstimationComplete);
+        Assert.NotEmpty(estimate.Report);
+        return estimate;
+    }
+
+    // An estimate and its standard error, to four decimals.
+    static (double, double) Rounded(ModelEstimate estimate, string name)
+    {
+        var value = estimate.Estimates.Single(v => v.Name == name);
+        return (Math.Round(value.Estimate, 4), Math.Round(value.StandardError, 4));
+    }
+
+    const string ProfileRequest = "profileLikelihoodRequests\ns1 = 0.05;\n\naliveA : 30";
+
+    [Fact]
+    public async Task EstimateRunsThroughTheDesktop()
+    {
+        var estimate = await Estimated(Groups.Replace("aliveA : 30", ProfileRequest));
+        Assert.Equal((0.6, 0.0693), Rounded(estimate, "s1"));
+        Assert.Equal(0.1002, Rounded(estimate, "diff").Item2);
+        var profile = Assert.Single(estimate.ProfileLikelihoodEstimates);
+        Assert.Equal(("s1", 0.4617, 0.7283), (profile.Name, Math.Round(profile.LowerBound, 4), Math.Round(profile.UpperBound, 4)));
+        Assert.True(estimate.IsProfileLikelihoodEstimateComplete);
+        Assert.Equal(["aliveA", "deadA", "aliveB", "deadB"], estimate.Residuals.Select(r => r.Category));
+    }
+
+    [Fact]
+    public async Task FixedParameterGetsNoProfileLikelihood()
+    {
+        var estimate = await Estimated(Groups.Replace("aliveA : 30", ProfileRequest), model =>
+        {
+            model.Parameters[0].ParameterType = ParameterType.Fixed;
+            model.Parameters[0].FixedValue = "0.5";
+        });
+        Assert.Equal((0.3, 0.0725), Rounded(estimate, "s2"));
+        Assert.Empty(estimate.ProfileLikelihoodEstimates);
+    }
+
+    [Fact]
+    public async Task ContinuedProbabilityIsImportedWhole()
+    {
+        var estimate = await Estimated("""
+            parameters
+            p1, p2;
+
+            variables
+            miss = (1 - p1) * (1 - p2);
+
+            likelihood "detection"
+            first, p1,
+            second, (1 - p1) *
+                    p2,                 # a formula may continue on the next line
+            never, miss;
+
+            optimizer
+            fletch;
+
+            parameterSeeds
+            p1 = 0.5,
+            p2 = 0.5;
+
+            first : 40
+            second : 30
+            never : 30
+            """);
+        Assert.Equal(0.4, Rounded(estimate, "p1").Item1);
+        Assert.Equal(0.5, Rounded(estimate, "p2").Item1);
+    }
+
+    [Fact]
+    public async Task CategoriesOverOneDenominatorSumToOne()
+    {
+        var estimate = await Estimated("""
+            parameters
+            a, b;
+
+            variables
+            d = 1 + exp(a) + exp(b);
+
+            likelihood "outcome"
+            one, exp(a) / d,
+            two, exp(b) / d,
+            three, 1 / d;
+
+            optimizer
+            fletch;
+
+            parameterSeeds
+            a = 0, b = 0;
+
+            categoryCounts
+            one, 50, two, 30, three, 20;
+            """);
+        Assert.Equal(0.9163, Rounded(estimate, "a").Item1);
+        Assert.Equal(0.4055, Rounded(estimate, "b").Item1);
+    }
 }
