@@ -757,6 +757,18 @@ public class DesktopTests
     }
 
     [Fact]
+    public void PrecisionChoiceNeedsSaving()
+    {
+        var app = ImportGroups();
+        var settings = app.ActiveWorkspace.OptimizerSettings;
+        app.Save(TempFile("precision.cbruser-workspace"));
+        settings.UseCustomPrecision = true;
+        Assert.True(app.ActiveWorkspace.NeedsSaving);
+        settings.UseCustomPrecision = false;
+        Assert.False(app.ActiveWorkspace.NeedsSaving);
+    }
+
+    [Fact]
     public async Task RecoveredImportedWorkspaceHasNoFile()
     {
         var app = ImportGroups();

@@ -170,9 +170,10 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
     public double? CustomPrecisionValue => UseCustomPrecision ? double.Parse(CustomPrecision) : null;
 
     /// <summary>
-    /// The state compared against the one last saved
+    /// The state compared against the one last saved, with the choice of a custom precision, which
+    /// decides whether the precision is saved
     /// </summary>
-    protected override object? CurrentState => data;
+    protected override object? CurrentState => (data, UseCustomPrecision);
 
     /// <inheritdoc />
     public void OnClose()
@@ -266,6 +267,7 @@ public partial class WorkspaceOptimizerSettings : ObservableIssueProvider, IDocu
         {
             ClearIssues(nameof(CustomPrecision));
         }
+        OnStateChanged();
     }
     
     /// <summary>
