@@ -15,5 +15,15 @@ namespace WELROREL.User.Desktop.View
         {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// Edits the data source on a double-click. The item handles the mouse-down itself, so
+        /// an input binding on the list never sees a double-click on an item.
+        /// </summary>
+        private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+        {
+            var listViewItem = (ListViewItem)sender;
+            UserCommands.EditDataSource.Execute(null, listViewItem);
+        }
     }
 }
