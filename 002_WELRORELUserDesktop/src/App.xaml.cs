@@ -109,4 +109,13 @@ public partial class App : Application
 
         return serviceCollection.BuildServiceProvider();
     }
+
+    /// <summary>
+    /// Opens the document of a double-clicked item of a list styled with OpenDocumentOnDoubleClick.
+    /// </summary>
+    private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        var listViewItem = (ListViewItem)sender;
+        UserCommands.OpenDocument.Execute(listViewItem.DataContext, listViewItem);
+    }
 }

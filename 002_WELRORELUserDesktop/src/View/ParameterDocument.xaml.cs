@@ -11,14 +11,4 @@ public partial class ParameterDocument : UserControl
         // lists.
         InitializeComponent();
     }
-
-    /// <summary>
-    /// Opens the reference's document on a double-click. The item handles the mouse-down itself, so
-    /// an input binding on the list never sees a double-click on an item.
-    /// </summary>
-    private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-    {
-        var listViewItem = (ListViewItem)sender;
-        UserCommands.OpenDocument.Execute(listViewItem.DataContext, listViewItem);
-    }
 }

@@ -10,14 +10,4 @@ public partial class IssuesTool : UserControl
         // Loads the XAML: the list of the workspace's issues.
         InitializeComponent();
     }
-
-    /// <summary>
-    /// Opens the issue's source on a double-click. The item handles the mouse-down itself, so an
-    /// input binding on the list never sees a double-click on an item.
-    /// </summary>
-    private void ListViewItem_MouseDoubleClick(object sender, MouseButtonEventArgs e)
-    {
-        var listViewItem = (ListViewItem)sender;
-        UserCommands.OpenDocument.Execute(listViewItem.DataContext, listViewItem);
-    }
 }
