@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace UserLib
@@ -23,9 +24,9 @@ namespace UserLib
                 EquationToken nextToken = postfixEquation.Dequeue();
                 string tokenLabel = nextToken.Contents;
 
-                // Numbers are tested first, using the current culture, so any token that parses as
-                // a double becomes a literal rather than a symbol.
-                if (double.TryParse(tokenLabel, out double tokenValue))
+                // Numbers are tested first, with '.' as the decimal point whatever the culture, so any
+                // token that parses as a double becomes a literal rather than a symbol.
+                if (double.TryParse(tokenLabel, CultureInfo.InvariantCulture, out double tokenValue))
                 {
                     stack.Push(new Literal(tokenValue));
                 }

@@ -113,9 +113,9 @@ public static class EquationParser
 
                         break;
                     case State.ParsingNumberExponent:
-                        // Only digits are taken into the exponent. A '+' or '-' after the 'e' ends
-                        // the number and is handled as a binary operator.
-                        if (char.IsDigit(inputChar))
+                        // Digits are taken into the exponent, and a '+' or '-' directly after the
+                        // 'e' is its sign.
+                        if (char.IsDigit(inputChar) || (inputChar is '+' or '-' && char.ToLower(word[^1]) == 'e'))
                             word += inputChar;
                         else if (char.IsWhiteSpace(inputChar))
                         {
@@ -210,13 +210,21 @@ public static class EquationParser
                 column++;
             }
 
+            // A line break ends an operand as whitespace does.
+            if (state is State.ParsingNumber or State.ParsingNumberExponent or State.ParsingSymbol)
+            {
+                outputQueue.Enqueue(new EquationToken(wordStartLine, wordStartColumn, word));
+                word = "";
+                state = State.AfterToken;
+            }
+
             column = 0;
             inputLine++;
         }
 
-        // A word still open at the end of input is the last operand. A word left in Initial state
-        // can only be a function name whose '(' had no operand after it, e.g. "exp(". That case is
-        // rejected at one line past the last, column 0.
+        // The line break has ended the last operand. A word left in Initial state can only be a
+        // function name whose '(' had no operand after it, e.g. "exp(". That case is rejected at
+        // one line past the last, column 0.
         if (word != "")
         {
             if (state is State.ParsingNumber or State.ParsingNumberExponent or State.ParsingSymbol)

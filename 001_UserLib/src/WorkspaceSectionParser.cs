@@ -150,6 +150,7 @@ namespace UserLib
             SectionComponent sc = new SectionComponent();
 
             string[] toks = line.Split(':');
+            if (toks.Length < 2) throw new WorkspaceFileException(lineNumber, "Invalid counts");
 
             sc.ComponentLines.Add(new ComponentLine() { Content = toks[0].Trim(), LineNumber = lineNumber });
             categegoryCountsSection.SectionComponents.Add(sc);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using MathNet.Numerics;
 using Solver;
@@ -100,6 +101,24 @@ public class UserLibTests
         Assert.Equal([0.5, 0.5], model.ParameterSeeds);
     }
 
+    // Literals read the same in a culture with a decimal comma.
+    [Theory]
+    [InlineData("1.0 - s1;")]
+    [InlineData("1 - s1 + 1e-5 - 1E+5 * 1e-10;")]
+    public void ReadsNumberLiterals(string probability)
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(0.3, Build(Groups.Replace("1 - s1;", probability)).Likelihoods[0].CategoryProbabilities[1].Evaluate([0.7, 0.2]), 10);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     [Fact]
     public void ReadsCategoryCountsFile()
     {
@@ -189,8 +208,10 @@ public class UserLibTests
     [InlineData("deadA, 1 - s1;", "deadA, 1 - t1;", "Undefined symbol \"t1\" at line 12.")]
     [InlineData("aliveB, s2,", "aliveB, t2\n* 2,", "Undefined symbol \"t2\" at line 15.")]
     [InlineData("deadB, 1 - s2;", "deadB, 1 s2;", "Invalid syntax at line 16, column 2.")]
+    [InlineData("deadB, 1 - s2;", "deadB, 1 - s2\ns1;", "Invalid syntax at line 17, column 0.")]
     [InlineData("s2 = 0.5;", "s2 = x;", "Invalid parameter seed specification at line 24.")]
     [InlineData("deadB : 28", "deadC : 28", "Undefined category \"deadC\" at line 29.")]
+    [InlineData("deadB : 28", "deadB 28", "Invalid counts at line 29.")]
     public void ReportsWorkspaceErrors(string text, string replacement, string message)
     {
         Assert.Contains(text, Groups);
