@@ -51,7 +51,8 @@ namespace UserLib
                         } 
                
                     }
-                    UsedSymbols.Add(sym);
+                    else
+                        UsedSymbols.Add(sym);
                 }
             }
         }

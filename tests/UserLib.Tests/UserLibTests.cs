@@ -164,6 +164,15 @@ public class UserLibTests
     }
 
     [Fact]
+    public void OptimizerStepsOnItsLastIteration()
+    {
+        var optimizer = new Optimizer { MaxIterations = 1, Precision = 1e-10, StepSize = 1e-7 };
+        double[] x = [0];
+        Assert.Throws<ArgumentException>(() => optimizer.Solve(v => Math.Pow(v[0] - 3, 2), x));
+        Assert.NotEqual(0, x[0]);
+    }
+
+    [Fact]
     public void CalculatesStandardErrors()
     {
         var (model, solution) = Estimate(Read(Groups));

@@ -164,7 +164,7 @@ public class Fletcher
                 stop = false;
                 while (!stop)
                 {
-                    if (NumIterations >= MaxIterations) return Status.MaxIterations;
+                    if (NumIterations > MaxIterations) return Status.MaxIterations;
                     for (i = 0; i < numParams; i++) wsp[i] = parameterVector[i] + cc * wsp[numParams + i];
                     f2 = likelihoodFunc.Invoke(wsp);
                     numEval++;
