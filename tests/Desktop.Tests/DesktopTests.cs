@@ -912,4 +912,18 @@ public class DesktopTests
         Assert.Equal(0.9163, Rounded(estimate, "a").Item1);
         Assert.Equal(0.4055, Rounded(estimate, "b").Item1);
     }
+
+    [Fact]
+    public void AddingADataSourceTwiceIsRejected()
+    {
+        var sources = ImportGroups().ActiveWorkspace.DataSources;
+        var file = TempFile("twice.txt", "aliveA: 3\n");
+        var first = (DataSourceOperation)sources.AddDataSourceOperation.StartNew();
+        first.Filename = file;
+        first.AcceptChanges();
+        var second = (DataSourceOperation)sources.AddDataSourceOperation.StartNew();
+        second.Filename = file;
+        Assert.Equal("DuplicateDataSourceError", Assert.Throws<ValidationException>(second.AcceptChanges).MessageKey);
+        Assert.Single(sources.DataSources);
+    }
 }

@@ -24,7 +24,9 @@ public abstract partial class OperationBase<T>(Func<T, Task> validate, Action<T>
 
     public void AcceptChanges()
     {
-        validateFunction((T)this);
+        // An asynchronous validation is waited for, so it ends before the accept and its error
+        // stops it.
+        validateFunction((T)this).GetAwaiter().GetResult();
         onAccepted((T)this);
     }
 
