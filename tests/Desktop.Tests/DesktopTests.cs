@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Text;
 using CommunityToolkit.Mvvm.Messaging;
 using UserLib;
@@ -925,5 +926,25 @@ public class DesktopTests
         second.Filename = file;
         Assert.Equal("DuplicateDataSourceError", Assert.Throws<ValidationException>(second.AcceptChanges).MessageKey);
         Assert.Single(sources.DataSources);
+    }
+
+    [Fact]
+    public void ParameterAddedWhileAGridRowIsPendingGetsItsOwnRow()
+    {
+        var app = ImportGroups();
+        var rows = app.ActiveWorkspace.Model.AllParameters.Parameters;
+        rows.AddNew();
+        AddParameter(app, "k");
+        Assert.Equal(app.ActiveWorkspace.Model.Parameters, rows.Select(r => r.Item));
+    }
+
+    [Fact]
+    public void ClearedGridIsReset()
+    {
+        var rows = ImportGroups().ActiveWorkspace.Model.AllParameters.Parameters;
+        var changes = new List<ListChangedType>();
+        rows.ListChanged += (_, e) => changes.Add(e.ListChangedType);
+        rows.Clear();
+        Assert.Equal([ListChangedType.Reset], changes);
     }
 }

@@ -24,6 +24,10 @@ public class WrapperBindingList<TItem, TWrapper> : ObservableObject, IEnumerable
     /// pending at a time.
     /// </summary>
     private int addedIndex = -1;
+    /// <summary>
+    /// True only while EndNew inserts the pending row's item into innerList.
+    /// </summary>
+    private bool isEndingNew;
 
     public WrapperBindingList(ObservableCollection<TItem> list, Func<TWrapper> wrapperFactory)
     {
@@ -143,9 +147,11 @@ public class WrapperBindingList<TItem, TWrapper> : ObservableObject, IEnumerable
         {
             // EndEdit runs before the insert, so innerList observers see the finished item.
             wrappers[itemIndex].EndEdit();
+            // The Add handler recognises this commit by isEndingNew and must not wrap the item a
+            // second time.
+            isEndingNew = true;
             innerList.Insert(itemIndex, wrappers[itemIndex].Item);
-            // Reset only after the insert: the Add handler recognises this commit by
-            // NewStartingIndex == addedIndex and must not wrap the item a second time.
+            isEndingNew = false;
             addedIndex = -1;
         }
     }
@@ -246,8 +252,9 @@ public class WrapperBindingList<TItem, TWrapper> : ObservableObject, IEnumerable
                 {
 
                     // This is EndNew committing the pending row, whose wrapper is already in
-                    // place, so only the notification is raised.
-                    if (e.NewStartingIndex == addedIndex)
+                    // place, so only the notification is raised. An append made elsewhere while
+                    // the row is pending lands at the same index, and is wrapped below.
+                    if (isEndingNew)
                     {
                         OnListChanged(new ListChangedEventArgs(ListChangedType.ItemAdded, e.NewStartingIndex));
                     }
@@ -316,6 +323,7 @@ public class WrapperBindingList<TItem, TWrapper> : ObservableObject, IEnumerable
                     }
                     wrappers.Clear();
                     wrappers.AddRange(innerList.Select(Wrap));
+                    OnListChanged(new ListChangedEventArgs(ListChangedType.Reset, -1));
                     break;
                 }
         }
