@@ -182,9 +182,12 @@ public class WrapperBindingList<TItem, TWrapper> : ObservableObject, IEnumerable
 
     public void Remove(object value)
     {
-        // An unknown value gives -1. With no pending row this equals addedIndex and nothing
-        // happens.
-        RemoveAt(IndexOf(value));
+        // An unknown value gives -1, and nothing happens.
+        int index = IndexOf(value);
+        if (index != -1)
+        {
+            RemoveAt(index);
+        }
     }
 
     public void RemoveAt(int index)
