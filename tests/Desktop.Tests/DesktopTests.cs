@@ -444,6 +444,7 @@ public class DesktopTests
     [Theory]
     [InlineData("counts.txt", "aliveA: 3\n\ndeadA:4\naliveA:1\n", false, false, -1)]
     [InlineData("counts.csv", "label,n\n\"aliveA\",4\ndeadA,4\n", true, true, 1)]
+    [InlineData("upper.CSV", "label,n\n\"aliveA\",4\ndeadA,4\n", true, true, 1)]
     [InlineData("rows.csv", "aliveA\ndeadA\naliveA\ndeadA\naliveA\ndeadA\naliveA\ndeadA\n", false, false, -1)]
     public async Task DataSourceCountsLoadIntoTheWorkspace(string name, string text, bool headers, bool quotes, int countsColumn)
     {
@@ -946,5 +947,13 @@ public class DesktopTests
         rows.ListChanged += (_, e) => changes.Add(e.ListChangedType);
         rows.Clear();
         Assert.Equal([ListChangedType.Reset], changes);
+    }
+
+    [Fact]
+    public async Task CsvFileWithAnUpperCaseExtensionOpensAsCsv()
+    {
+        var operation = (DataSourceOperation)ImportGroups().ActiveWorkspace.DataSources.AddDataSourceOperation.StartNew();
+        await operation.Open(TempFile("opened.CSV", "aliveA,4\n"));
+        Assert.IsType<CsvDataSourceSettings>(operation.Settings);
     }
 }

@@ -152,9 +152,9 @@ namespace WELROREL.User.Desktop.Adapters
 
         private void UpdateSettingsForFile(string filename)
         {
-            // Only the exact lowercase ".csv" selects CSV settings. Any other extension, including
-            // none or ".CSV", selects counts settings.
-            if (Path.GetExtension(filename) == ".csv")
+            // ".csv", in any letter case, selects CSV settings. Any other extension, including
+            // none, selects counts settings.
+            if (Path.GetExtension(filename).Equals(".csv", StringComparison.OrdinalIgnoreCase))
             {
                 // Existing settings of the matching type are kept, so edits to them survive
                 // reopening.

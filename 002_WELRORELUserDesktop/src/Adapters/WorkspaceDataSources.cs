@@ -31,14 +31,14 @@ public partial class WorkspaceDataSources : ObservableIssueProvider, IDocumentSo
 
     /// <summary>
     /// Loads saved data sources. The type is not saved, so it is decided from the extension as
-    /// DataSourceOperation does: ".csv" is CSV, anything else a counts file.
+    /// DataSourceOperation does: ".csv", in any letter case, is CSV, anything else a counts file.
     /// </summary>
     public WorkspaceDataSources(Workspace workspace, IEnumerable<Model.Data.DataSource> dataSources) : this(workspace)
     {
         foreach (Model.Data.DataSource dataSource in dataSources)
         {
             WorkspaceDataSource loaded = new(workspace, dataSource);
-            loaded.Type = Path.GetExtension(loaded.AbsolutePath) == ".csv" ? DataSourceType.CSV : DataSourceType.Counts;
+            loaded.Type = Path.GetExtension(loaded.AbsolutePath).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? DataSourceType.CSV : DataSourceType.Counts;
             DataSources.Add(loaded);
         }
     }
