@@ -956,4 +956,16 @@ public class DesktopTests
         await operation.Open(TempFile("opened.CSV", "aliveA,4\n"));
         Assert.IsType<CsvDataSourceSettings>(operation.Settings);
     }
+
+    [Fact]
+    public void SelectingADataSourceRequeriesRemoveAndImport()
+    {
+        var workspace = NewApplication().ActiveWorkspace;
+        var sources = workspace.DataSources;
+        var requeried = new List<object>();
+        sources.RemoveSelectedDataSourceCommand.CanExecuteChanged += (command, _) => requeried.Add(command);
+        sources.ImportSelectedDataSourceCommand.CanExecuteChanged += (command, _) => requeried.Add(command);
+        sources.SelectedDataSource = new WorkspaceDataSource(workspace);
+        Assert.Equal([sources.RemoveSelectedDataSourceCommand, sources.ImportSelectedDataSourceCommand], requeried);
+    }
 }

@@ -15,7 +15,8 @@ public partial class WorkspaceDataSources : ObservableIssueProvider, IDocumentSo
 {
     private readonly Workspace workspace;
     [ObservableProperty] private ObservableCollection<WorkspaceDataSource> dataSources;
-    [ObservableProperty] private WorkspaceDataSource? selectedDataSource;
+    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(RemoveSelectedDataSourceCommand)), NotifyCanExecuteChangedFor(nameof(ImportSelectedDataSourceCommand))]
+    private WorkspaceDataSource? selectedDataSource;
     [ObservableProperty] private bool clearWorkspaceOnEstimation;
 
     public WorkspaceDataSources(Workspace workspace) : base(workspace.Messenger)
