@@ -968,4 +968,16 @@ public class DesktopTests
         sources.SelectedDataSource = new WorkspaceDataSource(workspace);
         Assert.Equal([sources.RemoveSelectedDataSourceCommand, sources.ImportSelectedDataSourceCommand], requeried);
     }
+
+    [Fact]
+    public void IssuesPaneShownAgainFollowsTheWorkspace()
+    {
+        var app = NewApplication();
+        AddFunction(app, "f", "");
+        var tool = (UserIssuesTool)app.Tools[1];
+        tool.Hide();
+        app.NewWorkspace();
+        app.ShowIssues();
+        Assert.Equal(ValidationIssueSeverity.None, Assert.Single(tool.Issues).Severity);
+    }
 }
