@@ -96,6 +96,7 @@ namespace WELROREL.User.Desktop.Helpers
 
 			public void Dispose()
 			{
+				SourcePropertyDescriptor.RemoveValueChanged(this.collectionViewSource, this.SourcePropertyChangedCallback);
 				this.DetachFromCollectionSource();
 				foreach (var item in this.oldList)
 				{
@@ -362,6 +363,7 @@ namespace WELROREL.User.Desktop.Helpers
 				{
 					uiElement.PreviewGotKeyboardFocus -= UndoScopeOnPreviewGotKeyboardFocus;
 					uiElement.PreviewLostKeyboardFocus -= UndoScopeOnPreviewLostKeyboardFocus;
+					uiElement.RemoveHandler(CommandManager.PreviewExecutedEvent, new ExecutedRoutedEventHandler(UndoScopeOnPreviewExecuted));
 					foreach (var commandBinding in (CommandBinding[])uiElement.GetValue(UndoScopeCommandBindingsProperty))
 						uiElement.CommandBindings.Remove(commandBinding);
 					uiElement.SetValue(UndoManagerProperty, null);
