@@ -165,11 +165,12 @@ namespace WELROREL.User.Desktop.Helpers
 				{
 					case ListChangedType.ItemAdded:
 						// see the comment of addedIndex
-						if (this.IsAddingNew)
+						if (this.IsAddingNew && e.NewIndex != this.addedIndex)
 						{
 							// Items created through AddNew are not attached or recorded. If an
 							// item is then deleted at this index, the add was cancelled, and that
-							// deletion is not recorded either.
+							// deletion is not recorded either. A second ItemAdded at this index
+							// commits the item, which is then attached and recorded below.
 							this.addedIndex = e.NewIndex;
 							break;
 						}
