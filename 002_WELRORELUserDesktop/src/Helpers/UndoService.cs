@@ -551,21 +551,25 @@ namespace WELROREL.User.Desktop.Helpers
 
 						// The snapshot is set one below the current count (5 becomes 4), so the
 						// text step about to be undone is not pushed again on the next flush.
-						if (undoManager.UndoStack.First() is TextBoxUndoUnit u && u.Owner == textBox)
+						if (undoManager.UndoStack.FirstOrDefault() is TextBoxUndoUnit u && u.Owner == textBox)
 							textBox.SetValue(ScopedTextBoxUndoCountProperty, GetUndoCount(textBox) - 1);
 
-						undoManager.Undo(1);
+						// As with Redo, the command is marked handled even when there is nothing
+						// to undo.
+						if (undoManager.CanUndo)
+							undoManager.Undo(1);
 						e.Handled = true;
 					}
 					else if (e.Command == ApplicationCommands.Redo)
 					{
 						// Raising the snapshot by one keeps the redone text step from being
-						// flushed again as new typing. The command is marked handled even when
-						// there is nothing to redo.
-						textBox.SetValue(ScopedTextBoxUndoCountProperty, GetUndoCount(textBox) + 1);
-
+						// flushed again as new typing, so it is raised only when something is
+						// redone. The command is marked handled even when there is nothing to redo.
 						if (undoManager.CanRedo)
+						{
+							textBox.SetValue(ScopedTextBoxUndoCountProperty, GetUndoCount(textBox) + 1);
 							undoManager.Redo(1);
+						}
 						e.Handled = true;
 					}
 				}
