@@ -157,9 +157,10 @@ namespace WELROREL.User.Desktop.Adapters
             if (Path.GetExtension(filename).Equals(".csv", StringComparison.OrdinalIgnoreCase))
             {
                 // Existing settings of the matching type are kept, so edits to them survive
-                // reopening.
+                // reopening. Replaced ones are disposed, which closes the file they loaded.
                 if (Settings is not CsvDataSourceSettings)
                 {
+                    Settings?.Dispose();
                     Settings = new CsvDataSourceSettings();
                 }
             }
@@ -167,6 +168,7 @@ namespace WELROREL.User.Desktop.Adapters
             {
                 if (Settings is not CountsDataSourceSettings)
                 {
+                    Settings?.Dispose();
                     Settings = new CountsDataSourceSettings();
                 }
             }
