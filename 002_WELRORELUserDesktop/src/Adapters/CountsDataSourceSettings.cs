@@ -38,9 +38,10 @@ public partial class CountsDataSourceSettings : DataSourceSettingsBase
                 if (DataPreview.Count < 100) lock (dataPreviewLock) DataPreview.Add(new CountsRow(counts.Value.Label, counts.Value.Counts));
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            // Reports the file name and the reader's current line number.
+            // Reports the file name and the reader's current line number; a cancellation stays
+            // one.
             throw new ValidationException("CountsFileInvalid", ex, file.Name, reader.LineNumber);
         }
     }

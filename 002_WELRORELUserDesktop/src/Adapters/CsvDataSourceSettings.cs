@@ -218,10 +218,10 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
             {
             return await reader.ReadAsync(cancellationToken);
         }
-        catch (Exception e)
+        catch (Exception e) when (e is not OperationCanceledException)
             {
-            // Any reader failure becomes a validation error carrying the file name and the
-            // reader's line number.
+            // Any reader failure but a cancellation becomes a validation error carrying the file
+            // name and the reader's line number.
             throw new ValidationException(
                 "CsvFileInvalid",
                 e,
