@@ -126,6 +126,7 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
             {
             fileStream?.Dispose();
             fileStream = null;
+            loadingTokenSource?.Dispose();
         }
 
         base.Dispose(disposing);
@@ -263,12 +264,11 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
         lock (loadingTokenSourceLock)
             {
             loadingTokenSource?.Cancel();
-            loadingTokenSource = new CancellationTokenSource();
+            loadingTokenSource?.Dispose();
+            // One source, linked to the caller's token: the next load cancels and disposes it.
+            loadingTokenSource = CancellationTokenSource.CreateLinkedTokenSource(externalCancellation);
 
-            return CancellationTokenSource.CreateLinkedTokenSource(
-                    loadingTokenSource.Token,
-                    externalCancellation)
-                .Token;
+            return loadingTokenSource.Token;
         }
     }
 
