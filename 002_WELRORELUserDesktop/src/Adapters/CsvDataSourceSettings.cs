@@ -434,7 +434,8 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
 
         public override object? GetValue(object? component)
         {
-            return ((CsvRow)component!).Values[columnIndex];
+            // A row shorter than the widest one has no value in its missing columns.
+            return ((CsvRow)component!).Values.ElementAtOrDefault(columnIndex);
         }
 
         public override void ResetValue(object component)
