@@ -52,8 +52,8 @@ namespace WELROREL.User.Desktop.Services
                 base.Dispose(disposing);
                 int retries = 0;
                 // Only UnauthorizedAccessException is retried; any other exception escapes from
-                // Dispose. If every attempt fails, the loop ends without throwing and the target
-                // is left as it was.
+                // Dispose. If every attempt fails, the last one's exception escapes too, and the
+                // target is left as it was.
                 while (retries < MaxCommitRetries)
                 {
                     try
@@ -61,7 +61,7 @@ namespace WELROREL.User.Desktop.Services
                         File.Move(tempPath, this.targetPath, true);
                         break;
                     }
-                    catch (UnauthorizedAccessException)
+                    catch (UnauthorizedAccessException) when (retries < MaxCommitRetries - 1)
                     {
                         ++retries;
                         Thread.Sleep(RetryDelayInMilliseconds);
@@ -70,8 +70,11 @@ namespace WELROREL.User.Desktop.Services
             }
             else
             {
-                // Without Commit the target path is never touched.
+                // Without Commit the target path is never touched, and the temporary file is
+                // deleted.
+                var tempPath = ((FileStream)this.BaseStream).Name;
                 base.Dispose(disposing);
+                File.Delete(tempPath);
             }
         }
     }
