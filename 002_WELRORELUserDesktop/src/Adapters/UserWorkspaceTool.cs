@@ -11,6 +11,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using System.Runtime.CompilerServices;
 
 namespace WELROREL.User.Desktop.Adapters {
     /// <summary>
@@ -266,10 +267,10 @@ namespace WELROREL.User.Desktop.Adapters {
             workspaceCollection.RemoveAt(index);
 
             // We need to remove the property handler we have bound such that our map object does not leak
-            if (CollectionPropertyChangedHandlers.ContainsKey(workspaceCollection)) {
+            if (CollectionPropertyChangedHandlers.TryGetValue(workspaceCollection, out PropertyChangedEventHandler? handler)) {
                 // The handler is one shared delegate per collection, so removing that same
                 // instance from the item detaches it.
-                reusableWorkspaceItem.PropertyChanged -= CollectionPropertyChangedHandlers[workspaceCollection];
+                reusableWorkspaceItem.PropertyChanged -= handler;
             }
         }
 
@@ -293,19 +294,20 @@ namespace WELROREL.User.Desktop.Adapters {
         /// Automatically resorts the collection when the item is renamed via GUI.
         /// </summary>
         private static T ResortOnRename<T>(ObservableCollection<T> collection, T workspaceItem) where T: ICanRename, INotifyPropertyChanged {
-            // Only one handler is created per collection and kept in the static map. Every item in
-            // that collection shares it, and RemoveSorted can unhook it by lookup.
-            if (!CollectionPropertyChangedHandlers.ContainsKey(collection)) {
-                CollectionPropertyChangedHandlers.Add(collection, (sender, e) => {
+            // Only one handler is created per collection and kept in the static table. Every item
+            // in that collection shares it, and RemoveSorted can unhook it by lookup.
+            if (!CollectionPropertyChangedHandlers.TryGetValue(collection, out PropertyChangedEventHandler? handler)) {
+                handler = (sender, e) => {
                     // nameof is evaluated at compile time, so workspaceItem is not captured. The
                     // sender is used to find the item that changed.
                     if (e.PropertyName == nameof(workspaceItem.Name)) {
                         ResortCollection(collection, (T)sender!);
                     }
-                });
+                };
+                CollectionPropertyChangedHandlers.Add(collection, handler);
             }
 
-            workspaceItem.PropertyChanged += CollectionPropertyChangedHandlers[collection];
+            workspaceItem.PropertyChanged += handler;
 
             return workspaceItem;
         }
@@ -375,8 +377,9 @@ namespace WELROREL.User.Desktop.Adapters {
         }
 
         /// <summary>
-        /// Needed to resort workspace items on rename.
+        /// Needed to resort workspace items on rename. The table holds a collection no longer than
+        /// the tree does, so the lists a workspace or model change replaces are let go.
         /// </summary>
-        private static readonly Dictionary<object, PropertyChangedEventHandler> CollectionPropertyChangedHandlers = new Dictionary<object, PropertyChangedEventHandler>();
+        private static readonly ConditionalWeakTable<object, PropertyChangedEventHandler> CollectionPropertyChangedHandlers = new ConditionalWeakTable<object, PropertyChangedEventHandler>();
     }
 }
