@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Text;
 using CommunityToolkit.Mvvm.Messaging;
 using UserLib;
@@ -443,6 +444,7 @@ public class DesktopTests
     [Theory]
     [InlineData("counts.txt", "aliveA: 3\n\ndeadA:4\naliveA:1\n", false, false, -1)]
     [InlineData("counts.csv", "label,n\n\"aliveA\",4\ndeadA,4\n", true, true, 1)]
+    [InlineData("upper.CSV", "label,n\n\"aliveA\",4\ndeadA,4\n", true, true, 1)]
     [InlineData("rows.csv", "aliveA\ndeadA\naliveA\ndeadA\naliveA\ndeadA\naliveA\ndeadA\n", false, false, -1)]
     public async Task DataSourceCountsLoadIntoTheWorkspace(string name, string text, bool headers, bool quotes, int countsColumn)
     {
@@ -911,5 +913,71 @@ public class DesktopTests
             """);
         Assert.Equal(0.9163, Rounded(estimate, "a").Item1);
         Assert.Equal(0.4055, Rounded(estimate, "b").Item1);
+    }
+
+    [Fact]
+    public void AddingADataSourceTwiceIsRejected()
+    {
+        var sources = ImportGroups().ActiveWorkspace.DataSources;
+        var file = TempFile("twice.txt", "aliveA: 3\n");
+        var first = (DataSourceOperation)sources.AddDataSourceOperation.StartNew();
+        first.Filename = file;
+        first.AcceptChanges();
+        var second = (DataSourceOperation)sources.AddDataSourceOperation.StartNew();
+        second.Filename = file;
+        Assert.Equal("DuplicateDataSourceError", Assert.Throws<ValidationException>(second.AcceptChanges).MessageKey);
+        Assert.Single(sources.DataSources);
+    }
+
+    [Fact]
+    public void ParameterAddedWhileAGridRowIsPendingGetsItsOwnRow()
+    {
+        var app = ImportGroups();
+        var rows = app.ActiveWorkspace.Model.AllParameters.Parameters;
+        rows.AddNew();
+        AddParameter(app, "k");
+        Assert.Equal(app.ActiveWorkspace.Model.Parameters, rows.Select(r => r.Item));
+    }
+
+    [Fact]
+    public void ClearedGridIsReset()
+    {
+        var rows = ImportGroups().ActiveWorkspace.Model.AllParameters.Parameters;
+        var changes = new List<ListChangedType>();
+        rows.ListChanged += (_, e) => changes.Add(e.ListChangedType);
+        rows.Clear();
+        Assert.Equal([ListChangedType.Reset], changes);
+    }
+
+    [Fact]
+    public async Task CsvFileWithAnUpperCaseExtensionOpensAsCsv()
+    {
+        var operation = (DataSourceOperation)ImportGroups().ActiveWorkspace.DataSources.AddDataSourceOperation.StartNew();
+        await operation.Open(TempFile("opened.CSV", "aliveA,4\n"));
+        Assert.IsType<CsvDataSourceSettings>(operation.Settings);
+    }
+
+    [Fact]
+    public void SelectingADataSourceRequeriesRemoveAndImport()
+    {
+        var workspace = NewApplication().ActiveWorkspace;
+        var sources = workspace.DataSources;
+        var requeried = new List<object>();
+        sources.RemoveSelectedDataSourceCommand.CanExecuteChanged += (command, _) => requeried.Add(command);
+        sources.ImportSelectedDataSourceCommand.CanExecuteChanged += (command, _) => requeried.Add(command);
+        sources.SelectedDataSource = new WorkspaceDataSource(workspace);
+        Assert.Equal([sources.RemoveSelectedDataSourceCommand, sources.ImportSelectedDataSourceCommand], requeried);
+    }
+
+    [Fact]
+    public void IssuesPaneShownAgainFollowsTheWorkspace()
+    {
+        var app = NewApplication();
+        AddFunction(app, "f", "");
+        var tool = (UserIssuesTool)app.Tools[1];
+        tool.Hide();
+        app.NewWorkspace();
+        app.ShowIssues();
+        Assert.Equal(ValidationIssueSeverity.None, Assert.Single(tool.Issues).Severity);
     }
 }

@@ -126,6 +126,7 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
             {
             fileStream?.Dispose();
             fileStream = null;
+            loadingTokenSource?.Dispose();
         }
 
         base.Dispose(disposing);
@@ -218,10 +219,10 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
             {
             return await reader.ReadAsync(cancellationToken);
         }
-        catch (Exception e)
+        catch (Exception e) when (e is not OperationCanceledException)
             {
-            // Any reader failure becomes a validation error carrying the file name and the
-            // reader's line number.
+            // Any reader failure but a cancellation becomes a validation error carrying the file
+            // name and the reader's line number.
             throw new ValidationException(
                 "CsvFileInvalid",
                 e,
@@ -263,12 +264,11 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
         lock (loadingTokenSourceLock)
             {
             loadingTokenSource?.Cancel();
-            loadingTokenSource = new CancellationTokenSource();
+            loadingTokenSource?.Dispose();
+            // One source, linked to the caller's token: the next load cancels and disposes it.
+            loadingTokenSource = CancellationTokenSource.CreateLinkedTokenSource(externalCancellation);
 
-            return CancellationTokenSource.CreateLinkedTokenSource(
-                    loadingTokenSource.Token,
-                    externalCancellation)
-                .Token;
+            return loadingTokenSource.Token;
         }
     }
 
@@ -434,7 +434,8 @@ public partial class CsvDataSourceSettings : DataSourceSettingsBase
 
         public override object? GetValue(object? component)
         {
-            return ((CsvRow)component!).Values[columnIndex];
+            // A row shorter than the widest one has no value in its missing columns.
+            return ((CsvRow)component!).Values.ElementAtOrDefault(columnIndex);
         }
 
         public override void ResetValue(object component)

@@ -152,14 +152,15 @@ namespace WELROREL.User.Desktop.Adapters
 
         private void UpdateSettingsForFile(string filename)
         {
-            // Only the exact lowercase ".csv" selects CSV settings. Any other extension, including
-            // none or ".CSV", selects counts settings.
-            if (Path.GetExtension(filename) == ".csv")
+            // ".csv", in any letter case, selects CSV settings. Any other extension, including
+            // none, selects counts settings.
+            if (Path.GetExtension(filename).Equals(".csv", StringComparison.OrdinalIgnoreCase))
             {
                 // Existing settings of the matching type are kept, so edits to them survive
-                // reopening.
+                // reopening. Replaced ones are disposed, which closes the file they loaded.
                 if (Settings is not CsvDataSourceSettings)
                 {
+                    Settings?.Dispose();
                     Settings = new CsvDataSourceSettings();
                 }
             }
@@ -167,6 +168,7 @@ namespace WELROREL.User.Desktop.Adapters
             {
                 if (Settings is not CountsDataSourceSettings)
                 {
+                    Settings?.Dispose();
                     Settings = new CountsDataSourceSettings();
                 }
             }
