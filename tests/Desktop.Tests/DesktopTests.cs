@@ -1,8 +1,10 @@
 using System.Text;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
 using UserLib;
 using WELROREL.User.Desktop.Adapters;
 using WELROREL.User.Desktop.Data;
+using WELROREL.User.Desktop.Helpers;
 using WELROREL.User.Desktop.Helpers.Undo;
 using WELROREL.User.Desktop.Model;
 using WELROREL.User.Desktop.Model.Data;
@@ -911,5 +913,17 @@ public class DesktopTests
             """);
         Assert.Equal(0.9163, Rounded(estimate, "a").Item1);
         Assert.Equal(0.4055, Rounded(estimate, "b").Item1);
+    }
+
+    public record Built(string Name);
+
+    [Fact]
+    public void BuilderBuildsTheTargetWithItsParameter()
+    {
+        var services = new ServiceCollection();
+        services.AddTransient<Built>();
+        services.AddBuilder<Built, string>();
+        var builder = services.BuildServiceProvider().GetRequiredService<IBuilder<Built, string>>();
+        Assert.Equal("groups", builder.Build("groups").Name);
     }
 }

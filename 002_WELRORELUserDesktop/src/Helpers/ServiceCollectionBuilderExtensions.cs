@@ -11,7 +11,7 @@ public static class ServiceCollectionBuilderExtensions
 {
 	public static void AddBuilder<TTarget, TParameter>(this ServiceCollection self)
 	{
-		self.AddTransient(typeof(TTarget), services => new ServiceBuilder<TTarget, TParameter>(self, services));
+		self.AddTransient(typeof(IBuilder<TTarget, TParameter>), services => new ServiceBuilder<TTarget, TParameter>(self, services));
 	}
 
 	private class ServiceBuilder<TTarget, TParameter> : IBuilder<TTarget, TParameter>
