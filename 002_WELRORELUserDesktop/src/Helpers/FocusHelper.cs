@@ -151,9 +151,9 @@ public static class FocusHelper {
 	}
 
 	private static void ElementLostFocus(object sender, RoutedEventArgs e) {
-		// LostFocus bubbles, so the command and parameter are read from e.Source, the element that
-		// actually lost focus, not from sender.
-		if (e.Source is UIElement element) GetLostFocusCommand(element)?.Execute(GetLostFocusCommandParameter(element));
+		// LostFocus bubbles, so an ancestor with a command of its own sees it too; only the element
+		// that actually lost focus (e.Source) runs its command, once.
+		if (e.Source == sender && e.Source is UIElement element) GetLostFocusCommand(element)?.Execute(GetLostFocusCommandParameter(element));
 	}
 
 	private static void SelectAllOnFocusPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
@@ -184,6 +184,8 @@ public static class FocusHelper {
 			if (e.NewValue is true) {
 				// Guard against throwing on a duplicate key when an entry already exists.
 				if (!WindowFocusStacks.ContainsKey(window)) WindowFocusStacks.Add(window, []);
+				// A closed window's entry is dropped, so the static dictionary does not keep it alive.
+				window.Closed += (_, _) => WindowFocusStacks.Remove(window);
 			} else {
 				WindowFocusStacks.Remove(window);
 			}
@@ -282,10 +284,14 @@ public static class FocusHelper {
 				//	Some docking content takes a while to initialise so we'll let it run at a low priority and then set the focus
 				dockingManager.Dispatcher.BeginInvoke(() => {
 					// Checked again after the wait; if there is still no layout item, nothing
-					// happens.
+					// happens. Its view may have loaded meanwhile, and then takes focus now.
 					if (dockingManager.Layout.ActiveContent is not null && dockingManager.GetLayoutItemFromModel(dockingManager.Layout.ActiveContent) is not null) {
 						var layoutItem = dockingManager.GetLayoutItemFromModel(dockingManager.Layout.ActiveContent);
-						SetFocusOnLayoutItemLoaded(dockingManager, layoutItem);
+						if (layoutItem.View.IsLoaded) {
+							SetFocusForActiveContent(dockingManager);
+						} else {
+							SetFocusOnLayoutItemLoaded(dockingManager, layoutItem);
+						}
 					}
 				}, DispatcherPriority.Background);
 			}
@@ -305,10 +311,10 @@ public static class FocusHelper {
 
 	private static void SetFocusForActiveContent(DockingManager dockingManager) {
 		// ActiveContent is read again at focus time and may differ from the item that was waited
-		// on.
-		var layoutItem = dockingManager.GetLayoutItemFromModel(dockingManager.Layout.ActiveContent)!;
-		//	Only change focus if it's not already there
-		if (TreeHelper.IsDescendantOf(Keyboard.FocusedElement as DependencyObject, layoutItem.View)) return;
+		// on, or be gone by then.
+		var layoutItem = dockingManager.GetLayoutItemFromModel(dockingManager.Layout.ActiveContent);
+		//	Only change focus if there's content and focus is not already there
+		if (layoutItem is null || TreeHelper.IsDescendantOf(Keyboard.FocusedElement as DependencyObject, layoutItem.View)) return;
 
 		// Moves focus to the first focusable element inside the view.
 		layoutItem?.View?.MoveFocus(new(FocusNavigationDirection.First));
