@@ -61,7 +61,8 @@ public static class ViewFilter
 
     private static void SourceChanged(object sender, EventArgs e)
     {
-        if (sender is CollectionViewSource collectionViewSource)
+        // A null Source has no view to filter.
+        if (sender is CollectionViewSource collectionViewSource && collectionViewSource.View != null)
         {
             // Puts the current predicate on the view that was just created for the new Source.
             collectionViewSource.View.Filter = GetPredicate(collectionViewSource);

@@ -14,10 +14,11 @@ public class TypeDataTemplateSelector : DataTemplateSelector
 
     public override DataTemplate SelectTemplate(object item, DependencyObject container)
     {
-        var type = item.GetType();
+        var type = item?.GetType();
 
-        // Matches the exact runtime type only; subclasses fall back to the base selector.
-        if (TemplateDictionary.ContainsKey(type))
+        // Matches the exact runtime type only; subclasses and null content fall back to the base
+        // selector.
+        if (type != null && TemplateDictionary.ContainsKey(type))
             return TemplateDictionary[type];
 
         return base.SelectTemplate(item, container);

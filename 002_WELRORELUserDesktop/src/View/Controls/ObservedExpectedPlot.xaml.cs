@@ -46,13 +46,14 @@ namespace WELROREL.User.Desktop.View.Controls
 
         /// <summary>
         /// Moves the CollectionChanged subscription from the old view to the new one, so edits to a
-        /// collection that is no longer bound stop redrawing this plot.
+        /// collection that is no longer bound stop redrawing this plot. A null DataSource is shown as
+        /// the empty default.
         /// </summary>
         private static void DataSourcePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var plot = (ObservedExpectedPlot)d;
             ((INotifyCollectionChanged)plot.dataSourceView).CollectionChanged -= plot.DataSourceChanged;
-            plot.dataSourceView = CollectionViewSource.GetDefaultView(e.NewValue);
+            plot.dataSourceView = CollectionViewSource.GetDefaultView(e.NewValue ?? Enumerable.Empty<EstimateResidual>());
             ((INotifyCollectionChanged)plot.dataSourceView).CollectionChanged += plot.DataSourceChanged;
             plot.ResetPlot();
         }

@@ -45,13 +45,13 @@ namespace WELROREL.User.Desktop.View.Controls
 
         /// <summary>
         /// Detaches from the old view and attaches to the new one, so only the bound collection
-        /// triggers redraws.
+        /// triggers redraws. A null DataSource is shown as the empty default.
         /// </summary>
         private static void DataSourcePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var plot = (ResidualsPlot)d;
             ((INotifyCollectionChanged)plot.dataSourceView).CollectionChanged -= plot.DataSourceChanged;
-            plot.dataSourceView = CollectionViewSource.GetDefaultView(e.NewValue);
+            plot.dataSourceView = CollectionViewSource.GetDefaultView(e.NewValue ?? Enumerable.Empty<EstimateResidual>());
             ((INotifyCollectionChanged)plot.dataSourceView).CollectionChanged += plot.DataSourceChanged;
             plot.ResetPlot();
         }
