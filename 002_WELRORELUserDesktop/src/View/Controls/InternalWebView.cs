@@ -45,10 +45,17 @@ namespace WELROREL.User.Desktop.View.Controls
             // https://github.com/MicrosoftEdge/WebView2Feedback/issues/4473
             Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "WELROREL.User.Desktop"));
 
+            // A failed creation still sets the event, so no loaded handler waits for it forever.
             CoreWebView2Environment.CreateAsync(null, null, options).ContinueWith(e =>
             {
-                webViewEnvironment = e.Result;
-                WebViewEnvironmentSet.Set();
+                try
+                {
+                    webViewEnvironment = e.Result;
+                }
+                finally
+                {
+                    WebViewEnvironmentSet.Set();
+                }
             });
         }
 
@@ -118,9 +125,18 @@ namespace WELROREL.User.Desktop.View.Controls
                 else if (e.Request.Uri.StartsWith(AbsoluteBaseUrl))
                 {
                     var resourceUri = new Uri(ResourceRootRelativeUri, e.Request.Uri.Substring(AbsoluteBaseUrl.Length));
-                    var resourceStream = Application.GetResourceStream(resourceUri);
 
-                    e.Response = webViewEnvironment.CreateWebResourceResponse(resourceStream.Stream, 200, "OK", string.Empty);
+                    try
+                    {
+                        var resourceStream = Application.GetResourceStream(resourceUri);
+
+                        e.Response = webViewEnvironment.CreateWebResourceResponse(resourceStream.Stream, 200, "OK", string.Empty);
+                    }
+                    catch (IOException)
+                    {
+                        // Not an embedded resource, such as the page's automatic icon request.
+                        e.Response = webViewEnvironment.CreateWebResourceResponse(null, 404, "Not Found", string.Empty);
+                    }
                 }
             }
         }
