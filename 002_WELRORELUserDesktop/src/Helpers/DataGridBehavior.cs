@@ -152,7 +152,7 @@ public static class DataGridBehavior
       else
       {
         var rowHeader = PathEvaluator.GetValue(e.Item, GetClipboardRowHeader(grid));
-        e.ClipboardRowContent.Insert(0, new DataGridClipboardCellContent(rowHeader, null, rowHeader.ToString()));
+        e.ClipboardRowContent.Insert(0, new DataGridClipboardCellContent(rowHeader, null, rowHeader?.ToString() ?? string.Empty));
       }
     }
   }

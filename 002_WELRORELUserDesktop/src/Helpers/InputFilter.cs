@@ -67,8 +67,9 @@ public static partial class InputFilter
 
   private static void HandlePastingNonDigitInput(object sender, DataObjectPastingEventArgs e)
   {
-    // Only string clipboard data is checked. Other formats pass through untouched.
-    if (e.DataObject.TryGetData<string>(out var pastedText))
-      e.Handled = NonDigitRegex().IsMatch(pastedText);
+    // Only string clipboard data is checked. Other formats pass through untouched. Handled would
+    // not stop the paste, so it is cancelled.
+    if (e.DataObject.TryGetData<string>(out var pastedText) && NonDigitRegex().IsMatch(pastedText))
+      e.CancelCommand();
   }
 }

@@ -10,11 +10,11 @@ namespace WELROREL.User.Desktop.Helpers;
 public class OpenDialog : FileDialog<OpenFileDialog>
 {
   public static readonly DependencyProperty MultiselectProperty =
-    DependencyProperty.Register(nameof(Multiselect), typeof(bool), typeof(SaveDialog),
+    DependencyProperty.Register(nameof(Multiselect), typeof(bool), typeof(OpenDialog),
       new PropertyMetadata((sender, e) => ((OpenDialog) sender).Dialog.Multiselect = (bool) e.NewValue));
 
   public static readonly DependencyProperty ShowReadOnlyProperty =
-    DependencyProperty.Register(nameof(ShowReadOnly), typeof(bool), typeof(SaveDialog),
+    DependencyProperty.Register(nameof(ShowReadOnly), typeof(bool), typeof(OpenDialog),
       new PropertyMetadata((sender, e) => ((OpenDialog) sender).Dialog.ShowReadOnly = (bool) e.NewValue));
 
   public bool Multiselect

@@ -53,8 +53,9 @@ public static partial class Placeholder
 			textBox.LostKeyboardFocus += UpdateAdornerOnChange;
 		}
 
-		// Redraw at once so a changed hint shows without waiting for the next text or focus event.
-		if (e.NewValue != null && GetOrCreateAdorner(textBox, out PlaceholderAdorner adorner))
+		// Redraw at once so a changed or cleared hint shows without waiting for the next text or
+		// focus event.
+		if (GetOrCreateAdorner(textBox, out PlaceholderAdorner adorner))
 		{
 			adorner.InvalidateVisual();
 		}
@@ -62,9 +63,10 @@ public static partial class Placeholder
 
 	private static void InitializeAdornerOnLoad(object sender, RoutedEventArgs e)
 	{
+		// Creates the adorner and sets its visibility, as a box may already hold text or focus.
 		if (sender is TextBox textBox)
 		{
-			_ = GetOrCreateAdorner(textBox, out _);
+			UpdateAdornerOnChange(textBox, e);
 		}
 	}
 
