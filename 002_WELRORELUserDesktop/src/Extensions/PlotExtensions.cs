@@ -117,11 +117,12 @@ public static class PlotExtensions
             Dictionary<ScottPlot.IPanel, float> sizes = panels.Select(p => new KeyValuePair<ScottPlot.IPanel, float>(p, MeasurePanel(p, paint))).ToDictionary();
             Dictionary<ScottPlot.IPanel, float> offsets = GetPanelOffsets(panels, sizes);
 
+            // An edge's margin reaches past its outermost panel, at that panel's offset plus its size.
             // Max throws on an empty sequence, so each of the four edges needs at least one panel.
-            float panelMarginLeft = sizes.Union(offsets).Where(p => p.Key.Edge == ScottPlot.Edge.Left).Max(p => p.Value);
-            float panelMarginRight = sizes.Union(offsets).Where(p => p.Key.Edge == ScottPlot.Edge.Right).Max(p => p.Value);
-            float panelMarginBottom = sizes.Union(offsets).Where(p => p.Key.Edge == ScottPlot.Edge.Bottom).Max(p => p.Value);
-            float panelMarginTop = sizes.Union(offsets).Where(p => p.Key.Edge == ScottPlot.Edge.Top).Max(p => p.Value);
+            float panelMarginLeft = panels.Where(p => p.Edge == ScottPlot.Edge.Left).Max(p => offsets[p] + sizes[p]);
+            float panelMarginRight = panels.Where(p => p.Edge == ScottPlot.Edge.Right).Max(p => offsets[p] + sizes[p]);
+            float panelMarginBottom = panels.Where(p => p.Edge == ScottPlot.Edge.Bottom).Max(p => offsets[p] + sizes[p]);
+            float panelMarginTop = panels.Where(p => p.Edge == ScottPlot.Edge.Top).Max(p => offsets[p] + sizes[p]);
 
             // Example: an 800x600 figure with margins of 50 left, 10 right, 40 bottom and 10 top
             // leaves 740x550, so the side is 550. X then spans 145..695 and y spans 10..560.

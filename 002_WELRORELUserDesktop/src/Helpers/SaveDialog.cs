@@ -23,7 +23,7 @@ public class SaveDialog : FileDialog<SaveFileDialog>
 		nameof(OverwritePrompt),
 		typeof(bool),
 		typeof(SaveDialog),
-		new PropertyMetadata((sender, e) => ((SaveDialog)sender).Dialog.OverwritePrompt = (bool)e.NewValue));
+		new PropertyMetadata(true, (sender, e) => ((SaveDialog)sender).Dialog.OverwritePrompt = (bool)e.NewValue));
 
 	public bool CreatePrompt
 	{

@@ -41,16 +41,16 @@ public static class SyncLayout
 			return;
 		}
 
-		// Null detaches: handlers are removed and the entry is dropped so the static map no longer
-		// holds the manager.
-		if(e.NewValue is null)
+		// The old synchronizer is detached, also when another replaces it: handlers are removed and
+		// the entry is dropped so the static map no longer holds the manager.
+		if(e.OldValue is not null)
 		{
 			ILayoutSynchronizer oldSynchronizer = (ILayoutSynchronizer)e.OldValue;
 			oldSynchronizer.DockStateRequested -= SerializeLayout;
 			oldSynchronizer.DockStateUpdated -= DeserializeLayout;
 			SynchronizedManagers.Remove(oldSynchronizer);
 		}
-		else
+		if(e.NewValue is not null)
 		{
 			ILayoutSynchronizer newSynchronizer = (ILayoutSynchronizer)e.NewValue;
 			newSynchronizer.DockStateRequested += SerializeLayout;

@@ -5,12 +5,19 @@ namespace WELROREL.User.Desktop.Services;
 
 public class UnhandledExceptionService : IApplicationLifecycleService
 {
+    private Exception dispatcherException;
+
     public void OnStartup()
     {
-        // Catches exceptions from any thread, including ones no other handler saw.
-        AppDomain.CurrentDomain.UnhandledException += (sender, e) => LogUnhandledException((Exception)e.ExceptionObject);
+        // Catches exceptions from any thread, including ones no other handler saw. The one the
+        // dispatcher has shown already reaches it as it ends the app, and is not shown again.
+        AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
+        {
+            if (e.ExceptionObject != dispatcherException)
+                LogUnhandledException((Exception)e.ExceptionObject);
+        };
         // Handled is left unset, so the exception still ends the app after the dialog.
-        App.Current.Dispatcher.UnhandledException += (sender, e) => LogUnhandledException(e.Exception);
+        App.Current.Dispatcher.UnhandledException += (sender, e) => LogUnhandledException(dispatcherException = e.Exception);
     }
 
     public bool   OnSessionEnding() => true;
