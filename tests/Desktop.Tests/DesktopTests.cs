@@ -1,9 +1,11 @@
 using System.ComponentModel;
 using System.Text;
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
 using UserLib;
 using WELROREL.User.Desktop.Adapters;
 using WELROREL.User.Desktop.Data;
+using WELROREL.User.Desktop.Helpers;
 using WELROREL.User.Desktop.Helpers.Undo;
 using WELROREL.User.Desktop.Model;
 using WELROREL.User.Desktop.Model.Data;
@@ -979,5 +981,17 @@ public class DesktopTests
         app.NewWorkspace();
         app.ShowIssues();
         Assert.Equal(ValidationIssueSeverity.None, Assert.Single(tool.Issues).Severity);
+    }
+
+    public record Built(string Name);
+
+    [Fact]
+    public void BuilderBuildsTheTargetWithItsParameter()
+    {
+        var services = new ServiceCollection();
+        services.AddTransient<Built>();
+        services.AddBuilder<Built, string>();
+        var builder = services.BuildServiceProvider().GetRequiredService<IBuilder<Built, string>>();
+        Assert.Equal("groups", builder.Build("groups").Name);
     }
 }
