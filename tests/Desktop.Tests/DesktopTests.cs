@@ -504,15 +504,18 @@ public class DesktopTests
         Assert.False(app.IsBusy);
     }
 
-    [Fact]
-    public async Task ProfileLikelihoodBoundsOfABinomial()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(-0.6)]
+    [InlineData(-1.2)]
+    public async Task ProfileLikelihoodBoundsOfABinomial(double shift)
     {
-        // 30 of 50: the 95% profile-likelihood interval of p around 0.6.
-        var (lower, upper, _) = await ProfileLikelihoodEstimator.CalculateBoundsAsync(new NullMessageLogger(), new NullMessageLogger(),
-            ProfileLikelihoodEstimator.Confidence05, null, [0.6], new Parameter("p", 0),
-            v => -(30 * Math.Log(v[0]) + 20 * Math.Log(1 - v[0])), new ManualResetEvent(true), default);
-        Assert.Equal(0.46172, lower.Value, 3);
-        Assert.Equal(0.72827, upper.Value, 3);
+        // 30 of 50: the 95% profile-likelihood interval of p around 0.6, shifted to an estimate of 0 or below.
+        var bounds = await ProfileLikelihoodEstimator.CalculateBoundsAsync(new NullMessageLogger(), new NullMessageLogger(),
+            ProfileLikelihoodEstimator.Confidence05, null, [0.6 + shift], new Parameter("p", 0),
+            v => -(30 * Math.Log(v[0] - shift) + 20 * Math.Log(1 - v[0] + shift)), new ManualResetEvent(true), default);
+        Assert.Equal(0.46172 + shift, bounds.Lower.Value, 3);
+        Assert.Equal(0.72827 + shift, bounds.Upper.Value, 3);
     }
 
     [Fact]

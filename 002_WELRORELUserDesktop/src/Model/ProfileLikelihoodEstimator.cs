@@ -20,7 +20,7 @@ namespace WELROREL.User.Desktop.Model
         public static readonly double Confidence10 = 2.705543454095414;
 
         /// <summary>
-        /// Estimates above this start with a step of 40% of their value. All others start with 10%.
+        /// Estimates above this in size start with a step of 40% of their size. All others start with 10%.
         /// </summary>
         private const double MLEStepSizeThreshold = 1e3;
         /// <summary>
@@ -36,7 +36,7 @@ namespace WELROREL.User.Desktop.Model
         /// Finds the lower bound first, then the upper bound. Any exception, including
         /// cancellation, gives (null, null, null).
         /// </summary>
-        public static async Task<(double? Lower, double? Center, double? Upper)> 
+        public static async Task<(double? Lower, double? Upper, double? Precision)> 
             CalculateBoundsAsync(IMessageLogger lowerBoundLogger, IMessageLogger upperBoundLogger, 
                 double quantile, double? customPrecision, double[] estimates, IEquation function,
                 Func<double[], double> likelihoodFunction, WaitHandle continueHandle, CancellationToken cancellationToken)
@@ -101,10 +101,10 @@ namespace WELROREL.User.Desktop.Model
                 const double mleStepSizeLimit = 0.4;
                 const double mleStepSizeDefault = 0.1;
 
-                // Example: an estimate of 5000 starts with step 2000, and an estimate of 50 starts
-                // with step 5. A zero or negative estimate gives a non-positive step, so the
-                // stepping loop below does not run.
-                double stepSize = value * (value > MLEStepSizeThreshold ? mleStepSizeLimit : mleStepSizeDefault);
+                // Example: an estimate of 5000 starts with step 2000, and an estimate of 50 or -50
+                // starts with step 5. A zero estimate has no size to scale by and starts with step
+                // 0.1, as one of 1 would.
+                double stepSize = (value == 0 ? 1 : Abs(value)) * (Abs(value) > MLEStepSizeThreshold ? mleStepSizeLimit : mleStepSizeDefault);
                 double lagrangeMultiplier = initialLagrangeMultiplier ?? optimizer.InitialLagrangeMultiplier;
 
                 // Expected number of halvings, used only for progress. Step 5 and target 1e-3 give
