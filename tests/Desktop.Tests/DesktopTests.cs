@@ -915,4 +915,14 @@ public class DesktopTests
         Assert.Equal(0.9163, Rounded(estimate, "a").Item1);
         Assert.Equal(0.4055, Rounded(estimate, "b").Item1);
     }
+
+    [Fact]
+    public async Task PackageLeavesOutACovarianceThatFailed()
+    {
+        // s2 is in no likelihood, so the covariance matrix is singular.
+        var estimate = await Estimated(Groups.Replace("aliveB, s2,\ndeadB, 1 - s2;", "aliveB, s1,\ndeadB, 1 - s1;"));
+        estimate.ExportEstimatePackage(TempFile("package.zip"));
+        using var package = System.IO.Compression.ZipFile.OpenRead(TempFile("package.zip"));
+        Assert.DoesNotContain("covariance.csv", package.Entries.Select(e => e.Name));
+    }
 }

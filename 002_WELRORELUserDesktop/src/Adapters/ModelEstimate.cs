@@ -1005,13 +1005,13 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		WriteEntry(archive, "estimation-log.txt", ExportEstimationLog);
 		WriteEntry(archive, "model-snapshot.cbruser-model", ExportModelSnapshot);
 		WriteEntry(archive, "estimation-report.html", ExportEstimateReport);
-		// Optional files are added only when their results exist or were requested. The estimate
-		// file is named from SafeName.
+		// Optional files are added only when their results exist. A covariance that was requested
+		// but failed or was cancelled has none. The estimate file is named from SafeName.
 		if (ProfileLikelihoodEstimates.Count > 0)
 		{
 			WriteEntry(archive, "profile-likelihood-estimates.csv", ExportProfileLikelihoods);
 		}
-		if (IsCovarianceEstimateRequested)
+		if (IsCovarianceEstimateComplete)
 		{
 			WriteEntry(archive, "covariance.csv", ExportCovariance);
 			WriteEntry(archive, "correlation.csv", ExportCorrelation);
