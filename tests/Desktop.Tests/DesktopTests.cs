@@ -925,4 +925,16 @@ public class DesktopTests
         using var package = System.IO.Compression.ZipFile.OpenRead(TempFile("package.zip"));
         Assert.DoesNotContain("covariance.csv", package.Entries.Select(e => e.Name));
     }
+
+    [Fact]
+    public async Task EmptySeedIsKeptOnSaveAndOpen()
+    {
+        var app = NewApplication();
+        AddParameter(app, "k").Seed = "";
+        var file = TempFile("empty-seed.cbruser-workspace");
+        app.Save(file);
+        await app.OpenWorkspace(file);
+        var k = Assert.Single(app.ActiveWorkspace.Model.Parameters);
+        Assert.Equal(("k", ParameterType.Generic, ""), (k.Name, k.ParameterType, k.Seed));
+    }
 }

@@ -171,7 +171,17 @@ public record DataParameter(
             iEmits.Add(Type.ToString().ToLower());
         }
 
-        AddIfValueNotEmpty(iEmits, SeedKey, Seed);
+        // A type that takes a seed writes it even when empty: an absent seed reads back as the
+        // default, and a name alone would read back as the short fixed form.
+        if (Type == ParameterType.Fixed)
+        {
+            AddIfValueNotEmpty(iEmits, SeedKey, Seed);
+        }
+        else
+        {
+            iEmits.Add(SeedKey);
+            iEmits.Add(Seed);
+        }
         AddIfValueNotEmpty(iEmits, ValueKey, Value);
         AddIfValueNotEmpty(iEmits, ConfidenceKey, Confidence.ToYaml());
         AddIfValueNotEmpty(iEmits, DocumentationKey, Documentation);
