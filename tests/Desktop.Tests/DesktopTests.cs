@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using CommunityToolkit.Mvvm.Messaging;
 using UserLib;
@@ -936,5 +937,25 @@ public class DesktopTests
         await app.OpenWorkspace(file);
         var k = Assert.Single(app.ActiveWorkspace.Model.Parameters);
         Assert.Equal(("k", ParameterType.Generic, ""), (k.Name, k.ParameterType, k.Seed));
+    }
+
+    [Fact]
+    public async Task EstimateFileNumbersReadTheSameUnderADecimalComma()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var app = NewApplication();
+            await app.OpenWorkspace(TempFile("comma.cbruser-estimate", Estimate.Replace("aic: 4", "aic: 4.5").Replace("groupA: -2", "groupA: -2.5")));
+            var estimate = app.ActiveWorkspace.Estimates[0];
+            Assert.Equal((4.5, -2.5, 0.0048), (estimate.AkaikeInformationCriterion, estimate.LogLikelihoods[0].LogLikelihood, estimate.ToData().CovarianceMatrix[0, 0]));
+            estimate.ExportEstimateFile(TempFile("comma-saved.cbruser-estimate"));
+            Assert.Contains("aic: 4.5", File.ReadAllText(TempFile("comma-saved.cbruser-estimate")));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using YamlDotNet.Core;
 using YamlDotNet.RepresentationModel;
 
@@ -46,12 +47,12 @@ public record DataEstimate(
     {
         IDictionary<YamlNode, YamlNode> map = node.AsMappingDictionary();
         string name = map[NameKey].AsScalarValue();
-        // Numbers are parsed under the current culture, just as ToYaml formats them with
-        // ToString(), so reading and writing must use the same number format.
-        double aic = double.Parse(map[AkaikeInformationCriterionKey].AsScalarValue());
-        double oll = double.Parse(map[OverallLogLikelihoodKey].AsScalarValue());
-        ReadOnlyDictionary<string, double> lls = map[LogLikelihoodsKey].ToDictionary(double.Parse);
-        int min = int.Parse(map[MinimumSufficientStatisticKey].AsScalarValue());
+        // Numbers are parsed in the invariant culture, just as ToYaml formats them, so a file reads
+        // the same on a machine with a decimal comma as on one with a decimal point.
+        double aic = double.Parse(map[AkaikeInformationCriterionKey].AsScalarValue(), CultureInfo.InvariantCulture);
+        double oll = double.Parse(map[OverallLogLikelihoodKey].AsScalarValue(), CultureInfo.InvariantCulture);
+        ReadOnlyDictionary<string, double> lls = map[LogLikelihoodsKey].ToDictionary(v => double.Parse(v, CultureInfo.InvariantCulture));
+        int min = int.Parse(map[MinimumSufficientStatisticKey].AsScalarValue(), CultureInfo.InvariantCulture);
         ReadOnlyCollection<DataEstimateValue> estimates = [.. map[EstimatesKey].AsSequence().Children.Select(DataEstimateValue.FromYaml)];
         double[,]? covar = ReadMatrix(map.GetValueOrDefault(CovarianceMatrixKey));
         double[,]? corr = ReadMatrix(map.GetValueOrDefault(CorrelationMatrixKey));
@@ -75,10 +76,10 @@ public record DataEstimate(
         // must be a key followed by its value.
         List<YamlNode> children = [
             NameKey, Name,
-            AkaikeInformationCriterionKey, AkaikeInformationCriterion.ToString(),
-            OverallLogLikelihoodKey, OverallLogLikelihood.ToString(),
-            LogLikelihoodsKey, LogLikelihoods.ToYaml(),
-            MinimumSufficientStatisticKey, MinimumSufficientStatistic.ToString(),
+            AkaikeInformationCriterionKey, AkaikeInformationCriterion.ToString(CultureInfo.InvariantCulture),
+            OverallLogLikelihoodKey, OverallLogLikelihood.ToString(CultureInfo.InvariantCulture),
+            LogLikelihoodsKey, new YamlMappingNode(LogLikelihoods.Select(p => new KeyValuePair<YamlNode, YamlNode>(p.Key, p.Value.ToString(CultureInfo.InvariantCulture)))),
+            MinimumSufficientStatisticKey, MinimumSufficientStatistic.ToString(CultureInfo.InvariantCulture),
             EstimatesKey, new YamlSequenceNode(Estimates.Select(e => e.ToYaml())),
             ResidualsKey, new YamlSequenceNode(Residuals.Select(r => r.ToYaml())),
             LogKey, new YamlScalarNode(Log) { Style = ScalarStyle.Literal },
@@ -128,7 +129,7 @@ public record DataEstimate(
 
             for (int i = 0; i < n; i++)
             {
-                matrix[i, j] = double.Parse(entryNode[i].AsScalar().Value!);
+                matrix[i, j] = double.Parse(entryNode[i].AsScalar().Value!, CultureInfo.InvariantCulture);
             }
         }
 
@@ -153,7 +154,7 @@ public record DataEstimate(
 
             for (int i = 0; i < matrix.GetLength(0); i++)
             {
-                entriesNode.Add(matrix[i, j].ToString());
+                entriesNode.Add(matrix[i, j].ToString(CultureInfo.InvariantCulture));
             }
 
             rowsNode.Add(new YamlSequenceNode(entriesNode));
