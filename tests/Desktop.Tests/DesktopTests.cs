@@ -958,4 +958,24 @@ public class DesktopTests
             CultureInfo.CurrentCulture = culture;
         }
     }
+
+    [Fact]
+    public async Task CsvExportWritesPointDecimalsUnderADecimalComma()
+    {
+        var app = NewApplication();
+        await app.OpenWorkspace(TempFile("point.cbruser-estimate", Estimate));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            app.ActiveWorkspace.Estimates[0].ExportEstimatedValues(TempFile("point.csv"));
+            app.ActiveWorkspace.Estimates[0].ExportCovariance(TempFile("point-covariance.csv"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal("Name,Estimate,StandardError\ns1,0.6,0.07\n", File.ReadAllText(TempFile("point.csv")));
+        Assert.Equal("Covariance,s1\ns1,0.0048\n", File.ReadAllText(TempFile("point-covariance.csv")));
+    }
 }

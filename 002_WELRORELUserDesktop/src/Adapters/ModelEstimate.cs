@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -855,7 +856,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Name,Estimate,StandardError");
 		foreach (var estimate in Estimates)
 		{
-			writer.WriteLine($"{estimate.Name},{estimate.Estimate},{NaNToNA(estimate.StandardError)}");
+			writer.WriteLine(FormattableString.Invariant($"{estimate.Name},{estimate.Estimate},{NaNToNA(estimate.StandardError)}"));
 		}
 	}
 
@@ -872,7 +873,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Name,Alpha,Estimate,LowerBound,UpperBound");
 		foreach (var estimate in ProfileLikelihoodEstimates)
 		{
-			writer.WriteLine($"{estimate.Name},{estimate.Alpha},{NaNToNA(estimate.Estimate)},{NaNToNA(estimate.LowerBound)},{NaNToNA(estimate.UpperBound)}");
+			writer.WriteLine(FormattableString.Invariant($"{estimate.Name},{estimate.Alpha},{NaNToNA(estimate.Estimate)},{NaNToNA(estimate.LowerBound)},{NaNToNA(estimate.UpperBound)}"));
 		}
 	}
 
@@ -890,7 +891,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Covariance," + string.Join(',', paramNames));
 		for (var i = 0; i < paramNames.Count; i++)
 		{
-			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CovarianceMatrix![i, x]);
+			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CovarianceMatrix![i, x].ToString(CultureInfo.InvariantCulture));
 			writer.WriteLine($"{paramNames[i]},{string.Join(',', row)}");
 		}
 	}
@@ -909,7 +910,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Correlation," + string.Join(',', paramNames));
 		for (var i = 0; i < paramNames.Count; i++)
 		{
-			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CorrelationMatrix![i, x]);
+			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CorrelationMatrix![i, x].ToString(CultureInfo.InvariantCulture));
 			writer.WriteLine($"{paramNames[i]},{string.Join(',', row)}");
 		}
 	}
@@ -984,9 +985,10 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 	}
 
 	/// <summary>
-	/// NaN is written as "NA" so that missing values in the CSV files are marked as missing.
+	/// NaN is written as "NA" so that missing values in the CSV files are marked as missing. Numbers
+	/// take a decimal point whatever the culture, since a decimal comma would split the column.
 	/// </summary>
-	private static string NaNToNA(double value) => double.IsNaN(value) ? "NA" : value.ToString();
+	private static string NaNToNA(double value) => double.IsNaN(value) ? "NA" : value.ToString(CultureInfo.InvariantCulture);
 
 	[RelayCommand]
 	public void ExportEstimatePackage(string filename)
