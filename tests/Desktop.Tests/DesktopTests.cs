@@ -371,6 +371,7 @@ public class DesktopTests
     [InlineData("p * ()", "EX0009")]
     [InlineData("2 * f", "CF0003")]
     [InlineData("", "CF0001")]
+    [InlineData("p)", "EX0001")]
     public void DefinitionFaultIsItsIssue(string definition, string code)
     {
         var app = NewApplication();

@@ -88,12 +88,16 @@ public record UserExpression(string LeadingTrivia, TermExpression Expression)
                                        (Func<string, TermExpression>)(t => new MissingOperandExpression(t))));
 
         // The fallback is used only if termParser fails without consuming input. The input's
-        // leading whitespace is kept apart so term offsets can be shifted by it.
+        // leading whitespace is kept apart so term offsets can be shifted by it. Text that no term
+        // takes, such as a stray ")", is kept after the expression as an unknown token.
         ParserResult<UserExpression, Unit>.Success? success
-            = Map(And(TriviaParser,
-                      Choice(termParser, UnknownExpressionParser)),
-                  t => new UserExpression(t.Item1,
-                                          t.Item2))
+            = Map(And(And(TriviaParser,
+                          Choice(termParser, UnknownExpressionParser)),
+                      UnknownExpressionParser),
+                  t => new UserExpression(t.Item1.Item1,
+                                          t.Item2.TextLength == 0
+                                              ? t.Item1.Item2
+                                              : new ErrorGroupExpression([t.Item1.Item2, t.Item2])))
               .Run(expression)
               .AsSuccess();
 
