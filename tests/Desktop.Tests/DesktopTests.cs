@@ -372,6 +372,7 @@ public class DesktopTests
     [InlineData("2 * f", "CF0003")]
     [InlineData("", "CF0001")]
     [InlineData("p)", "EX0001")]
+    [InlineData("k p", "EX0002")]
     public void DefinitionFaultIsItsIssue(string definition, string code)
     {
         var app = NewApplication();

@@ -65,7 +65,9 @@ public class IssueGeneratingVisitor : ExpressionVisitor
     public override void Visit(ErrorGroupExpression expression)
     {
         // Checks adjacent pairs: two neighbouring expressions that are not errors mean an operator
-        // is missing between them. For "a b" the issue is placed at the start of b.
+        // is missing between them. For "a b" the issue is placed at the start of b. Each
+        // expression, the first one too, is visited once, so its own issues are reported.
+        expression.Expressions[0].Visit(this);
         for (var i = 0; i < expression.Expressions.Count - 1; i++)
         {
             if ((expression.Expressions[i] is not ErrorExpression) && (expression.Expressions[i + 1] is not ErrorExpression))
@@ -73,12 +75,7 @@ public class IssueGeneratingVisitor : ExpressionVisitor
                 definitionExpression.TryGetSpan(expression.Expressions[i + 1], out var startIndex, out _);
                 addIssue(WorkspaceValidationIssue.MissingOperatorInExpression(source, name, target, startIndex, expression.Expressions[i].ToString(), expression.Expressions[i + 1].ToString()));
             }
-            else
-            {
-                // When either neighbour is an error, the second one is visited so its own issue is
-                // reported.
-                expression.Expressions[i + 1].Visit(this);
-            }
+            expression.Expressions[i + 1].Visit(this);
         }
     }
 
