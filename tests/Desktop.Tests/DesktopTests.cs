@@ -980,4 +980,14 @@ public class DesktopTests
         Assert.Equal("Name,Estimate,StandardError\ns1,0.6,0.07\n", File.ReadAllText(TempFile("point.csv")));
         Assert.Equal("Covariance,s1\ns1,0.0048\n", File.ReadAllText(TempFile("point-covariance.csv")));
     }
+
+    [Fact]
+    public void MissingLeftOperandIsPlacedAtTheStart()
+    {
+        var app = NewApplication();
+        AddParameter(app, "p");
+        AddFunction(app, "f", "* p");
+        var issue = Assert.Single(app.ActiveWorkspace.Issues);
+        Assert.Equal((0, 0), ((int, int))((DocumentFragment)issue.DocumentSource).Fragment);
+    }
 }

@@ -20,8 +20,8 @@ public record MissingOperandExpression(string OperandTrivia) : ErrorExpression
 
     public override bool TryGetOffsetOfTerm(TermExpression term, out int offset)
     {
-        // Offset is -1 whether or not the term matches.
-        offset = -1;
+        // The placeholder is its own only term, so a match is at offset 0, as for any leaf.
+        offset = 0;
         return term == this;
     }
 
