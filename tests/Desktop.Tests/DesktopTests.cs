@@ -990,4 +990,17 @@ public class DesktopTests
         var issue = Assert.Single(app.ActiveWorkspace.Issues);
         Assert.Equal((0, 0), ((int, int))((DocumentFragment)issue.DocumentSource).Fragment);
     }
+
+    [Fact]
+    public void MutualReferenceStaysAnIssueUntilItEnds()
+    {
+        var app = NewApplication();
+        var f = AddFunction(app, "f", "g");
+        AddFunction(app, "g", "f");
+        Assert.Equal("CF0002", Assert.Single(app.ActiveWorkspace.Issues).Code);
+        f.Definition = "2 * g";
+        Assert.Equal("CF0002", Assert.Single(app.ActiveWorkspace.Issues).Code);
+        f.Definition = "2";
+        Assert.Empty(app.ActiveWorkspace.Issues);
+    }
 }

@@ -270,6 +270,14 @@ public partial class ModelConvenienceFunction : ObservableIssueProvider,
         if (reference.Reference == this || !ConvenienceFunctionReferences.Contains(reference))
             return;
 
+        // The dependency or the dependent is leaving, so any mutual-reference issue recorded for it
+        // no longer applies.
+        if (circularReferenceIssues.ContainsKey(reference.Reference))
+        {
+            RemoveIssue(nameof(Definition), circularReferenceIssues[reference.Reference]);
+            circularReferenceIssues.Remove(reference.Reference);
+        }
+
         if (reference.IsDependency)
         {
             reference.Reference.PropertyChanged -= ConvenienceFunctionPropertyChanged;
@@ -278,14 +286,6 @@ public partial class ModelConvenienceFunction : ObservableIssueProvider,
         }
         else
         {
-            // The dependent is leaving, so any mutual-reference issue recorded for it no longer
-            // applies.
-            if (circularReferenceIssues.ContainsKey(reference.Reference))
-            {
-                RemoveIssue(nameof(Definition), circularReferenceIssues[reference.Reference]);
-                circularReferenceIssues.Remove(reference.Reference);
-            }
-
             foreach (var parameterReference in ParameterReferences
                 .Where(r => r.IsDependency && r.Level == 0)
                 .ToList())
@@ -449,8 +449,11 @@ public partial class ModelConvenienceFunction : ObservableIssueProvider,
         // While loading, parsing is deferred. EndInit runs it once all items exist.
         if (!initializing)
         {
-            // Clears stale issues before they are produced again from the new text.
+            // Clears stale issues before they are produced again from the new text. A mutual
+            // reference is not found in the text, so its issue is raised again while recorded.
             ClearIssues(nameof(Definition));
+            foreach (var issue in circularReferenceIssues.Values)
+                AddIssue(nameof(Definition), issue);
 
             DefinitionExpression = UserExpression.Parse<ModelParameter, ModelConvenienceFunction>(model, value);
             // A missing operand counts as empty, and the visitors are skipped.
