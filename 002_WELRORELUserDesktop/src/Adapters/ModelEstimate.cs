@@ -792,14 +792,14 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 
 	private async Task GenerateReportAsync()
 	{
-		// Each render uses its own HtmlRenderer with only logging registered. The component
-		// renders on that renderer's dispatcher.
+		// Each render uses its own HtmlRenderer with only logging registered, disposed with its
+		// services once rendered. The component renders on that renderer's dispatcher.
 		var services = new ServiceCollection();
 		services.AddLogging();
-		var serviceProvider = services.BuildServiceProvider();
+		await using var serviceProvider = services.BuildServiceProvider();
 
 		var loggerFactory = serviceProvider.GetRequiredService<ILoggerFactory>();
-		var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
+		await using var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
 		Report = await renderer.Dispatcher.InvokeAsync(async () =>
 		{
 			Plot plotObserved = new();
@@ -823,10 +823,10 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 	{
 		var services = new ServiceCollection();
 		services.AddLogging();
-		var serviceProvider = services.BuildServiceProvider();
+		await using var serviceProvider = services.BuildServiceProvider();
 
 		var loggerFactory = serviceProvider.GetRequiredService<ILoggerFactory>();
-		var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
+		await using var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
 		ModelSnapshotHtml = await renderer.Dispatcher.InvokeAsync(async () =>
 		{
 			var parameters = new Dictionary<string, object?>
