@@ -982,13 +982,11 @@ public class DesktopTests
     }
 
     [Fact]
-    public void MissingLeftOperandIsPlacedAtTheStart()
+    public void MissingOperandAndTheTermAfterItArePlacedInTheText()
     {
         var app = NewApplication();
-        AddParameter(app, "p");
-        AddFunction(app, "f", "* p");
-        var issue = Assert.Single(app.ActiveWorkspace.Issues);
-        Assert.Equal((0, 0), ((int, int))((DocumentFragment)issue.DocumentSource).Fragment);
+        AddFunction(app, "f", "* k");
+        Assert.Equal([(0, 0), (2, 1)], app.ActiveWorkspace.Issues.Select(i => ((int, int))((DocumentFragment)i.DocumentSource).Fragment));
     }
 
     [Fact]

@@ -3,12 +3,12 @@ using System.Collections.Generic;
 namespace WELROREL.User.Desktop.Model;
 
 /// <summary>
-/// Placeholder for an absent operand. It takes one position of term length, though ToString returns
-/// only OperandTrivia.
+/// Placeholder for an absent operand. It takes one position of term length, so it can be marked,
+/// but its text is only OperandTrivia, as ToString returns, so the terms after it keep their places.
 /// </summary>
 public record MissingOperandExpression(string OperandTrivia) : ErrorExpression
 {
-    public override int TextLength => OperandTrivia.Length + 1;
+    public override int TextLength => OperandTrivia.Length;
 
     public override int TermLength => 1;
 
