@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Globalization;
 using System.Text;
 using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
@@ -373,6 +374,8 @@ public class DesktopTests
     [InlineData("p * ()", "EX0009")]
     [InlineData("2 * f", "CF0003")]
     [InlineData("", "CF0001")]
+    [InlineData("p)", "EX0001")]
+    [InlineData("k p", "EX0002")]
     public void DefinitionFaultIsItsIssue(string definition, string code)
     {
         var app = NewApplication();
@@ -508,15 +511,18 @@ public class DesktopTests
         Assert.False(app.IsBusy);
     }
 
-    [Fact]
-    public async Task ProfileLikelihoodBoundsOfABinomial()
+    [Theory]
+    [InlineData(0)]
+    [InlineData(-0.6)]
+    [InlineData(-1.2)]
+    public async Task ProfileLikelihoodBoundsOfABinomial(double shift)
     {
-        // 30 of 50: the 95% profile-likelihood interval of p around 0.6.
-        var (lower, upper, _) = await ProfileLikelihoodEstimator.CalculateBoundsAsync(new NullMessageLogger(), new NullMessageLogger(),
-            ProfileLikelihoodEstimator.Confidence05, null, [0.6], new Parameter("p", 0),
-            v => -(30 * Math.Log(v[0]) + 20 * Math.Log(1 - v[0])), new ManualResetEvent(true), default);
-        Assert.Equal(0.46172, lower.Value, 3);
-        Assert.Equal(0.72827, upper.Value, 3);
+        // 30 of 50: the 95% profile-likelihood interval of p around 0.6, shifted to an estimate of 0 or below.
+        var bounds = await ProfileLikelihoodEstimator.CalculateBoundsAsync(new NullMessageLogger(), new NullMessageLogger(),
+            ProfileLikelihoodEstimator.Confidence05, null, [0.6 + shift], new Parameter("p", 0),
+            v => -(30 * Math.Log(v[0] - shift) + 20 * Math.Log(1 - v[0] + shift)), new ManualResetEvent(true), default);
+        Assert.Equal(0.46172 + shift, bounds.Lower.Value, 3);
+        Assert.Equal(0.72827 + shift, bounds.Upper.Value, 3);
     }
 
     [Fact]
@@ -993,5 +999,88 @@ public class DesktopTests
         services.AddBuilder<Built, string>();
         var builder = services.BuildServiceProvider().GetRequiredService<IBuilder<Built, string>>();
         Assert.Equal("groups", builder.Build("groups").Name);
+    }
+
+    [Fact]
+    public async Task PackageLeavesOutACovarianceThatFailed()
+    {
+        // s2 is in no likelihood, so the covariance matrix is singular.
+        var estimate = await Estimated(Groups.Replace("aliveB, s2,\ndeadB, 1 - s2;", "aliveB, s1,\ndeadB, 1 - s1;"));
+        estimate.ExportEstimatePackage(TempFile("package.zip"));
+        using var package = System.IO.Compression.ZipFile.OpenRead(TempFile("package.zip"));
+        Assert.DoesNotContain("covariance.csv", package.Entries.Select(e => e.Name));
+    }
+
+    [Fact]
+    public async Task EmptySeedIsKeptOnSaveAndOpen()
+    {
+        var app = NewApplication();
+        AddParameter(app, "k").Seed = "";
+        var file = TempFile("empty-seed.cbruser-workspace");
+        app.Save(file);
+        await app.OpenWorkspace(file);
+        var k = Assert.Single(app.ActiveWorkspace.Model.Parameters);
+        Assert.Equal(("k", ParameterType.Generic, ""), (k.Name, k.ParameterType, k.Seed));
+    }
+
+    [Fact]
+    public async Task EstimateFileNumbersReadTheSameUnderADecimalComma()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var app = NewApplication();
+            await app.OpenWorkspace(TempFile("comma.cbruser-estimate", Estimate.Replace("aic: 4", "aic: 4.5").Replace("groupA: -2", "groupA: -2.5")));
+            var estimate = app.ActiveWorkspace.Estimates[0];
+            Assert.Equal((4.5, -2.5, 0.0048), (estimate.AkaikeInformationCriterion, estimate.LogLikelihoods[0].LogLikelihood, estimate.ToData().CovarianceMatrix[0, 0]));
+            estimate.ExportEstimateFile(TempFile("comma-saved.cbruser-estimate"));
+            Assert.Contains("aic: 4.5", File.ReadAllText(TempFile("comma-saved.cbruser-estimate")));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public async Task CsvExportWritesPointDecimalsUnderADecimalComma()
+    {
+        var app = NewApplication();
+        await app.OpenWorkspace(TempFile("point.cbruser-estimate", Estimate));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            app.ActiveWorkspace.Estimates[0].ExportEstimatedValues(TempFile("point.csv"));
+            app.ActiveWorkspace.Estimates[0].ExportCovariance(TempFile("point-covariance.csv"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+        Assert.Equal("Name,Estimate,StandardError\ns1,0.6,0.07\n", File.ReadAllText(TempFile("point.csv")));
+        Assert.Equal("Covariance,s1\ns1,0.0048\n", File.ReadAllText(TempFile("point-covariance.csv")));
+    }
+
+    [Fact]
+    public void MissingOperandAndTheTermAfterItArePlacedInTheText()
+    {
+        var app = NewApplication();
+        AddFunction(app, "f", "* k");
+        Assert.Equal([(0, 0), (2, 1)], app.ActiveWorkspace.Issues.Select(i => ((int, int))((DocumentFragment)i.DocumentSource).Fragment));
+    }
+
+    [Fact]
+    public void MutualReferenceStaysAnIssueUntilItEnds()
+    {
+        var app = NewApplication();
+        var f = AddFunction(app, "f", "g");
+        AddFunction(app, "g", "f");
+        Assert.Equal("CF0002", Assert.Single(app.ActiveWorkspace.Issues).Code);
+        f.Definition = "2 * g";
+        Assert.Equal("CF0002", Assert.Single(app.ActiveWorkspace.Issues).Code);
+        f.Definition = "2";
+        Assert.Empty(app.ActiveWorkspace.Issues);
     }
 }

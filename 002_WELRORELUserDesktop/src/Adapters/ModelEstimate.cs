@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -791,14 +792,14 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 
 	private async Task GenerateReportAsync()
 	{
-		// Each render uses its own HtmlRenderer with only logging registered. The component
-		// renders on that renderer's dispatcher.
+		// Each render uses its own HtmlRenderer with only logging registered, disposed with its
+		// services once rendered. The component renders on that renderer's dispatcher.
 		var services = new ServiceCollection();
 		services.AddLogging();
-		var serviceProvider = services.BuildServiceProvider();
+		await using var serviceProvider = services.BuildServiceProvider();
 
 		var loggerFactory = serviceProvider.GetRequiredService<ILoggerFactory>();
-		var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
+		await using var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
 		Report = await renderer.Dispatcher.InvokeAsync(async () =>
 		{
 			Plot plotObserved = new();
@@ -822,10 +823,10 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 	{
 		var services = new ServiceCollection();
 		services.AddLogging();
-		var serviceProvider = services.BuildServiceProvider();
+		await using var serviceProvider = services.BuildServiceProvider();
 
 		var loggerFactory = serviceProvider.GetRequiredService<ILoggerFactory>();
-		var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
+		await using var renderer = new HtmlRenderer(serviceProvider, loggerFactory);
 		ModelSnapshotHtml = await renderer.Dispatcher.InvokeAsync(async () =>
 		{
 			var parameters = new Dictionary<string, object?>
@@ -855,7 +856,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Name,Estimate,StandardError");
 		foreach (var estimate in Estimates)
 		{
-			writer.WriteLine($"{estimate.Name},{estimate.Estimate},{NaNToNA(estimate.StandardError)}");
+			writer.WriteLine(FormattableString.Invariant($"{estimate.Name},{estimate.Estimate},{NaNToNA(estimate.StandardError)}"));
 		}
 	}
 
@@ -872,7 +873,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Name,Alpha,Estimate,LowerBound,UpperBound");
 		foreach (var estimate in ProfileLikelihoodEstimates)
 		{
-			writer.WriteLine($"{estimate.Name},{estimate.Alpha},{NaNToNA(estimate.Estimate)},{NaNToNA(estimate.LowerBound)},{NaNToNA(estimate.UpperBound)}");
+			writer.WriteLine(FormattableString.Invariant($"{estimate.Name},{estimate.Alpha},{NaNToNA(estimate.Estimate)},{NaNToNA(estimate.LowerBound)},{NaNToNA(estimate.UpperBound)}"));
 		}
 	}
 
@@ -890,7 +891,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Covariance," + string.Join(',', paramNames));
 		for (var i = 0; i < paramNames.Count; i++)
 		{
-			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CovarianceMatrix![i, x]);
+			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CovarianceMatrix![i, x].ToString(CultureInfo.InvariantCulture));
 			writer.WriteLine($"{paramNames[i]},{string.Join(',', row)}");
 		}
 	}
@@ -909,7 +910,7 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		writer.WriteLine("Correlation," + string.Join(',', paramNames));
 		for (var i = 0; i < paramNames.Count; i++)
 		{
-			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CorrelationMatrix![i, x]);
+			var row = Enumerable.Range(0, paramNames.Count).Select(x => data.CorrelationMatrix![i, x].ToString(CultureInfo.InvariantCulture));
 			writer.WriteLine($"{paramNames[i]},{string.Join(',', row)}");
 		}
 	}
@@ -984,9 +985,10 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 	}
 
 	/// <summary>
-	/// NaN is written as "NA" so that missing values in the CSV files are marked as missing.
+	/// NaN is written as "NA" so that missing values in the CSV files are marked as missing. Numbers
+	/// take a decimal point whatever the culture, since a decimal comma would split the column.
 	/// </summary>
-	private static string NaNToNA(double value) => double.IsNaN(value) ? "NA" : value.ToString();
+	private static string NaNToNA(double value) => double.IsNaN(value) ? "NA" : value.ToString(CultureInfo.InvariantCulture);
 
 	[RelayCommand]
 	public void ExportEstimatePackage(string filename)
@@ -1005,13 +1007,13 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 		WriteEntry(archive, "estimation-log.txt", ExportEstimationLog);
 		WriteEntry(archive, "model-snapshot.cbruser-model", ExportModelSnapshot);
 		WriteEntry(archive, "estimation-report.html", ExportEstimateReport);
-		// Optional files are added only when their results exist or were requested. The estimate
-		// file is named from SafeName.
+		// Optional files are added only when their results exist. A covariance that was requested
+		// but failed or was cancelled has none. The estimate file is named from SafeName.
 		if (ProfileLikelihoodEstimates.Count > 0)
 		{
 			WriteEntry(archive, "profile-likelihood-estimates.csv", ExportProfileLikelihoods);
 		}
-		if (IsCovarianceEstimateRequested)
+		if (IsCovarianceEstimateComplete)
 		{
 			WriteEntry(archive, "covariance.csv", ExportCovariance);
 			WriteEntry(archive, "correlation.csv", ExportCorrelation);

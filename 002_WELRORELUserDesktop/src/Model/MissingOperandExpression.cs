@@ -3,12 +3,12 @@ using System.Collections.Generic;
 namespace WELROREL.User.Desktop.Model;
 
 /// <summary>
-/// Placeholder for an absent operand. It takes one position of term length, though ToString returns
-/// only OperandTrivia.
+/// Placeholder for an absent operand. It takes one position of term length, so it can be marked,
+/// but its text is only OperandTrivia, as ToString returns, so the terms after it keep their places.
 /// </summary>
 public record MissingOperandExpression(string OperandTrivia) : ErrorExpression
 {
-    public override int TextLength => OperandTrivia.Length + 1;
+    public override int TextLength => OperandTrivia.Length;
 
     public override int TermLength => 1;
 
@@ -20,8 +20,8 @@ public record MissingOperandExpression(string OperandTrivia) : ErrorExpression
 
     public override bool TryGetOffsetOfTerm(TermExpression term, out int offset)
     {
-        // Offset is -1 whether or not the term matches.
-        offset = -1;
+        // The placeholder is its own only term, so a match is at offset 0, as for any leaf.
+        offset = 0;
         return term == this;
     }
 
