@@ -1031,11 +1031,13 @@ public class DesktopTests
         try
         {
             var app = NewApplication();
-            await app.OpenWorkspace(TempFile("comma.cbruser-estimate", Estimate.Replace("aic: 4", "aic: 4.5").Replace("groupA: -2", "groupA: -2.5")));
+            await app.OpenWorkspace(TempFile("comma.cbruser-estimate", Estimate.Replace("aic: 4", "aic: 4.5").Replace("groupA: -2", "groupA: -2.5").Replace("residual: 0", "residual: 0.5")));
             var estimate = app.ActiveWorkspace.Estimates[0];
             Assert.Equal((4.5, -2.5, 0.0048), (estimate.AkaikeInformationCriterion, estimate.LogLikelihoods[0].LogLikelihood, estimate.ToData().CovarianceMatrix[0, 0]));
+            Assert.Equal((0.6, 0.46, 0.5), (estimate.Estimates[0].Estimate, estimate.ProfileLikelihoodEstimates[0].LowerBound, estimate.Residuals[0].AnscombeResidual));
             estimate.ExportEstimateFile(TempFile("comma-saved.cbruser-estimate"));
             Assert.Contains("aic: 4.5", File.ReadAllText(TempFile("comma-saved.cbruser-estimate")));
+            Assert.Contains("estimate: 0.6", File.ReadAllText(TempFile("comma-saved.cbruser-estimate")));
         }
         finally
         {

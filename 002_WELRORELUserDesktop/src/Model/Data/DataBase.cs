@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using YamlDotNet.RepresentationModel;
 
 namespace WELROREL.User.Desktop.Model.Data;
@@ -76,8 +77,9 @@ abstract public record DataBase
     {
         if (value != null)
         {
-            // Only null yields null. Text that is not a number throws instead of giving null.
-            return double.Parse(value);
+            // Only null yields null. Text that is not a number throws instead of giving null. The
+            // invariant culture reads a file the same whatever the machine's.
+            return double.Parse(value, CultureInfo.InvariantCulture);
         }
 
         return null;

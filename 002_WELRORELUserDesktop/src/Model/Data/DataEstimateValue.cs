@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using YamlDotNet.RepresentationModel;
 
@@ -34,8 +35,8 @@ namespace WELROREL.User.Desktop.Model.Data
             // non-numeric scalar makes double.Parse throw.
             IDictionary<YamlNode, YamlNode> yaml = node.AsMappingDictionary();
             string name = yaml[NameKey].AsScalarValue();
-            double estimatedValue = double.Parse(yaml[EstimatedValueKey].AsScalarValue());
-            double standardError = double.Parse(yaml[StandardErrorKey].AsScalarValue());
+            double estimatedValue = double.Parse(yaml[EstimatedValueKey].AsScalarValue(), CultureInfo.InvariantCulture);
+            double standardError = double.Parse(yaml[StandardErrorKey].AsScalarValue(), CultureInfo.InvariantCulture);
 
             // Profile likelihoods are optional, so a missing key leaves the list null here.
             YamlNode? profileLikelihoodsNode = yaml.GetValueOrDefault(ProfileLikelihoodKey);
@@ -65,9 +66,9 @@ namespace WELROREL.User.Desktop.Model.Data
                 NameKey,
                 Name,
                 EstimatedValueKey,
-                EstimatedValue.ToString(),
+                EstimatedValue.ToString(CultureInfo.InvariantCulture),
                 StandardErrorKey,
-                StandardError.ToString()
+                StandardError.ToString(CultureInfo.InvariantCulture)
             ];
             // An empty list is left out. FromYaml reads the missing key back as an empty list, so
             // the round trip keeps it unchanged.

@@ -1,4 +1,5 @@
 namespace WELROREL.User.Desktop.Model.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using YamlDotNet.RepresentationModel;
@@ -69,13 +70,13 @@ public record DataProfileLikelihoodEstimate(
     public override YamlNode ToYaml() =>
         new YamlMappingNode(
             AlphaKey,
-            Alpha.ToString(),
+            Alpha.ToString(CultureInfo.InvariantCulture),
             LowerBoundKey,
-            LowerBound.ToString(),
+            LowerBound.ToString(CultureInfo.InvariantCulture),
             UpperBoundKey,
-            UpperBound.ToString(),
+            UpperBound.ToString(CultureInfo.InvariantCulture),
             PrecisionKey,
-            Precision.ToString()
+            Precision.ToString(CultureInfo.InvariantCulture)
         );
 
     /// <inheritdoc />

@@ -1,4 +1,5 @@
 namespace WELROREL.User.Desktop.Model.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using YamlDotNet.RepresentationModel;
@@ -51,13 +52,13 @@ public record DataResidual(string Category, uint Observed, double Expected, doub
         // All four keys are required, and none has a default.
         var iMap = node.AsMappingDictionary();
         // uint.Parse rejects negative, fractional or too-large observed counts, so only 0 to
-        // 4294967295 loads. The double values use the same current-culture format that ToYaml
-        // writes.
+        // 4294967295 loads. The double values use the same invariant format that ToYaml writes,
+        // so a file reads the same whatever the culture.
         return new DataResidual(
             iMap[CategoryKey].AsScalarValue(),
             uint.Parse(iMap[ObservedKey].AsScalarValue()),
-            double.Parse(iMap[ExpectedKey].AsScalarValue()),
-            double.Parse(iMap[ResidualKey].AsScalarValue())
+            double.Parse(iMap[ExpectedKey].AsScalarValue(), CultureInfo.InvariantCulture),
+            double.Parse(iMap[ResidualKey].AsScalarValue(), CultureInfo.InvariantCulture)
         );
     }
 
@@ -69,9 +70,9 @@ public record DataResidual(string Category, uint Observed, double Expected, doub
             ObservedKey,
             Observed.ToString(),
             ExpectedKey,
-            Expected.ToString(),
+            Expected.ToString(CultureInfo.InvariantCulture),
             ResidualKey,
-            AnscombeResidual.ToString()
+            AnscombeResidual.ToString(CultureInfo.InvariantCulture)
         );
 
     /// <inheritdoc />
