@@ -12,14 +12,15 @@ namespace WELROREL.User.Desktop.Helpers;
 [ContentProperty(nameof(Filter))]
 public abstract class FileDialog<T> : Freezable where T : FileDialog, new() {
 	/// <summary>
-	/// Callbacks fire only on change, so a value left at its default (false, null, empty Guid) is
-	/// never written and the dialog keeps its own setting.
+	/// Callbacks fire only on change, so a value left at its default (the dialog's own for
+	/// AddExtension, CheckPathExists and DereferenceLinks; false, null, empty Guid) is never written
+	/// and the dialog keeps its own setting.
 	/// </summary>
 	public static readonly DependencyProperty AddExtensionProperty = DependencyProperty.Register(
 		nameof(AddExtension),
 		typeof(bool),
 		typeof(FileDialog<T>),
-		new PropertyMetadata((sender, e) => ((FileDialog<T>)sender).Dialog.AddExtension = (bool)e.NewValue)
+		new PropertyMetadata(true, (sender, e) => ((FileDialog<T>)sender).Dialog.AddExtension = (bool)e.NewValue)
 		);
 
 	public static readonly DependencyProperty CheckFileExistsProperty = DependencyProperty.Register(
@@ -33,7 +34,7 @@ public abstract class FileDialog<T> : Freezable where T : FileDialog, new() {
 		nameof(CheckPathExists),
 		typeof(bool),
 		typeof(FileDialog<T>),
-		new PropertyMetadata((sender, e) => ((FileDialog<T>)sender).Dialog.CheckPathExists = (bool)e.NewValue)
+		new PropertyMetadata(true, (sender, e) => ((FileDialog<T>)sender).Dialog.CheckPathExists = (bool)e.NewValue)
 		);
 
 	public static readonly DependencyProperty DefaultExtensionProperty = DependencyProperty.Register(
@@ -47,7 +48,7 @@ public abstract class FileDialog<T> : Freezable where T : FileDialog, new() {
 		nameof(DereferenceLinks),
 		typeof(bool),
 		typeof(FileDialog<T>),
-		new PropertyMetadata((sender, e) => ((FileDialog<T>)sender).Dialog.DereferenceLinks = (bool)e.NewValue)
+		new PropertyMetadata(true, (sender, e) => ((FileDialog<T>)sender).Dialog.DereferenceLinks = (bool)e.NewValue)
 		);
 
 	/// <summary>
