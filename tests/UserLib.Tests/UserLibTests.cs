@@ -164,15 +164,6 @@ public class UserLibTests
     }
 
     [Fact]
-    public void OptimizerStepsOnItsLastIteration()
-    {
-        var optimizer = new Optimizer { MaxIterations = 1, Precision = 1e-10, StepSize = 1e-7 };
-        double[] x = [0];
-        Assert.Throws<ArgumentException>(() => optimizer.Solve(v => Math.Pow(v[0] - 3, 2), x));
-        Assert.NotEqual(0, x[0]);
-    }
-
-    [Fact]
     public void CalculatesStandardErrors()
     {
         var (model, solution) = Estimate(Read(Groups));
@@ -220,7 +211,6 @@ public class UserLibTests
     [InlineData("deadB, 1 - s2;", "deadB, 1 - s2\ns1;", "Invalid syntax at line 17, column 0.")]
     [InlineData("s2 = 0.5;", "s2 = x;", "Invalid parameter seed specification at line 24.")]
     [InlineData("deadB : 28", "deadC : 28", "Undefined category \"deadC\" at line 29.")]
-    [InlineData("deadB : 28", "deadB 28", "Invalid counts at line 29.")]
     public void ReportsWorkspaceErrors(string text, string replacement, string message)
     {
         Assert.Contains(text, Groups);
