@@ -78,7 +78,7 @@ public record DataEstimate(
             NameKey, Name,
             AkaikeInformationCriterionKey, AkaikeInformationCriterion.ToString(CultureInfo.InvariantCulture),
             OverallLogLikelihoodKey, OverallLogLikelihood.ToString(CultureInfo.InvariantCulture),
-            LogLikelihoodsKey, new YamlMappingNode(LogLikelihoods.Select(p => new KeyValuePair<YamlNode, YamlNode>(p.Key, p.Value.ToString(CultureInfo.InvariantCulture)))),
+            LogLikelihoodsKey, LogLikelihoods.ToYaml(),
             MinimumSufficientStatisticKey, MinimumSufficientStatistic.ToString(CultureInfo.InvariantCulture),
             EstimatesKey, new YamlSequenceNode(Estimates.Select(e => e.ToYaml())),
             ResidualsKey, new YamlSequenceNode(Residuals.Select(r => r.ToYaml())),

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using YamlDotNet.RepresentationModel;
 
 namespace WELROREL.User.Desktop.Model.Data;
@@ -154,13 +155,14 @@ public static class YamlExtensions
 	}
 
 	/// <summary>
-	/// Converts a dictionary into an assumed-YAML mapping node.
+	/// Converts a dictionary into an assumed-YAML mapping node. Numbers are written in the invariant
+	/// culture, so the file reads the same whatever the machine's.
 	/// </summary>
 	/// <param name="self">
 	/// A YAML object.
 	/// </param>
 	public static YamlNode ToYaml<T>(this ReadOnlyDictionary<string, T> self)
-		=> new YamlMappingNode(self.Select(p => new KeyValuePair<YamlNode, YamlNode>(p.Key, p.Value.ToString())));
+		=> new YamlMappingNode(self.Select(p => new KeyValuePair<YamlNode, YamlNode>(p.Key, Convert.ToString(p.Value, CultureInfo.InvariantCulture)!)));
 
 	/// <summary>
 	/// Converts a readonly collection into an assumed-YAML sequence node.
