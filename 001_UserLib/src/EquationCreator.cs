@@ -33,13 +33,13 @@ namespace UserLib
                 else if (tokenLabel == "exp")
                 {
                     // exp and log take a single operand.
-                    IEquation exponand = stack.Pop();
-                    stack.Push(new ExponentialEquation(exponand));
+                    IEquation operand = stack.Pop();
+                    stack.Push(new ExponentialEquation(operand));
                 }
                 else if (tokenLabel == "log")
                 {
-                    IEquation exponand = stack.Pop();
-                    stack.Push(new LogEquation(exponand));
+                    IEquation operand = stack.Pop();
+                    stack.Push(new LogEquation(operand));
                 }
                 else if (operatorTokens.Contains(tokenLabel))
                 {

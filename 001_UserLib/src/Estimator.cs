@@ -45,28 +45,28 @@ public class Estimator
         {
             messageLogger.LogMessage("Re-estimating...");
             fletch.Solve(model.EvaluateNegLogLikelihood, seeds);
-            double oldestValue = fletch.Value;
+            double latestValue = fletch.Value;
             cancellationToken.ThrowIfCancellationRequested();
             messageLogger.ReportProgress(0.6);
-            messageLogger.LogMessage("Ending function value: " + oldestValue);
+            messageLogger.LogMessage("Ending function value: " + latestValue);
             messageLogger.LogMessage("Number of iterations: " + fletch.NumIterations);
             
-            // newValue holds the previous run's value and oldestValue the latest. A NaN value
+            // newValue holds the previous run's value and latestValue the latest. A NaN value
             // makes this comparison false and stops the loop. Otherwise only cancellation or a
             // MaxValue result ends it.
-            while (Math.Abs(newValue - oldestValue) > model.OptimizerEndingCriterion)
+            while (Math.Abs(newValue - latestValue) > model.OptimizerEndingCriterion)
             {
                 messageLogger.LogMessage("Re-estimating...");
-                newValue = oldestValue;
+                newValue = latestValue;
                 // Every run starts from the same seeds array.
                 fletch.Solve(model.EvaluateNegLogLikelihood, seeds);
-                oldestValue = fletch.Value;
+                latestValue = fletch.Value;
                 cancellationToken.ThrowIfCancellationRequested();
                 messageLogger.ReportProgress(0.8);
-                messageLogger.LogMessage("Ending function value: " + oldestValue);
+                messageLogger.LogMessage("Ending function value: " + latestValue);
                 messageLogger.LogMessage("Number of interations: " + fletch.NumIterations);
            
-                if (oldestValue == double.MaxValue)
+                if (latestValue == double.MaxValue)
                 {
                     messageLogger.ReportProgress(1.0);
                     messageLogger.LogMessage("Estimation failed, unable to optimize function.");

@@ -21,8 +21,7 @@ public class Likelihood
         var quotePattern = new Regex("\"");
         var index = quotePattern.Match(likelihoodSection.Heading).Index;
         var unparsedString = likelihoodSection.Heading.Substring(index);
-        var quotePattern2 = new Regex("\"");
-        Name = quotePattern2.Replace(unparsedString.Trim(), string.Empty);
+        Name = quotePattern.Replace(unparsedString.Trim(), string.Empty);
         var lookingForLabel = true;
         var lookingForNp = false;
         var lookingForAbundanceParameter = false;
@@ -45,8 +44,7 @@ public class Likelihood
             }
             else if (lookingForNp)
             {
-                var equation = ParseEquation(component);
-                UnobservedProbability = equation;
+                UnobservedProbability = ParseEquation(component);
                 lookingForAbundanceParameter = true;
                 lookingForNp = false;
             }
@@ -94,10 +92,10 @@ public class Likelihood
             // Returns null when the abundance is below the observed total. By then the factorial
             // terms have already been subtracted from value. This check also keeps the gammln
             // argument at 1 or above.
-            var newMax = AbundanceParameter.Evaluate(parameters) - totalCounts;
-            if (newMax < 0.0)
+            var unobservedCount = AbundanceParameter.Evaluate(parameters) - totalCounts;
+            if (unobservedCount < 0.0)
                 return null;
-            value -= gammln(newMax + 1.0);
+            value -= gammln(unobservedCount + 1.0);
             value += gammln(AbundanceParameter.Evaluate(parameters) + 1.0);
             for (var index = 0; index < CategoryCounts.Count; index++)
             {
@@ -107,7 +105,7 @@ public class Likelihood
                     value += CategoryCounts[index] * Math.Log(CategoryProbabilities[index].Evaluate(parameters));
             }
 
-            value += newMax * Math.Log(UnobservedProbability.Evaluate(parameters));
+            value += unobservedCount * Math.Log(UnobservedProbability.Evaluate(parameters));
             return value;
         }
 

@@ -46,7 +46,7 @@ namespace UserLib
         /// </summary>
         public double[] CreateTestParameterVector()
         {
-            double delta = (0.95 - .05) / (double)Parameters.Count();
+            double delta = (0.95 - .05) / Parameters.Count();
             double initialVal = .05;
 
             double[] testVector = new double[Parameters.Count()];
@@ -89,7 +89,7 @@ namespace UserLib
             Likelihoods = new List<Likelihood>();
             CategoryCountsMap = new Dictionary<string, int>();
 
-            WorkspaceSection parameterSeedsSection = null;
+            WorkspaceSection parametersSection = null;
             WorkspaceSection variablesSection = null;
             List<WorkspaceSection> likelihoodSections = new List<WorkspaceSection>();
             WorkspaceSection optimizerSettingsSection = null;
@@ -104,11 +104,9 @@ namespace UserLib
                 {
                     case (WorkspaceTokens.ParametersSection):
 
-                        // Despite its name, parameterSeedsSection holds the "parameters" section;
-                        // the seed values are held in parameterSeeds.
-                        if (parameterSeedsSection != null) throw new WorkspaceFileException(ws.StartingLineNumber, "Duplicate \"parameters\" found.");
+                        if (parametersSection != null) throw new WorkspaceFileException(ws.StartingLineNumber, "Duplicate \"parameters\" found.");
 
-                        parameterSeedsSection = ws;
+                        parametersSection = ws;
                         break;
 
                     case (WorkspaceTokens.VariablesSection):
@@ -151,7 +149,7 @@ namespace UserLib
 
                         // Any heading starting with "likelihood" is also treated as a likelihood
                         // section.
-                        if (ws.Heading.StartsWith("likelihood"))
+                        if (ws.Heading.StartsWith(WorkspaceTokens.LikelihoodSection))
                         {
                             likelihoodSections.Add(ws);
                             break;
@@ -161,7 +159,7 @@ namespace UserLib
                 }
             }
 
-            if (parameterSeedsSection == null) throw new WorkspaceFileException("\"parameters\" section missing.");
+            if (parametersSection == null) throw new WorkspaceFileException("\"parameters\" section missing.");
             if (likelihoodSections.Count() == 0) throw new WorkspaceFileException("No likelihood sections found.");
 
             if (parameterSeeds == null) throw new WorkspaceFileException("\"parameterSeeds\" section missing.");
@@ -172,7 +170,7 @@ namespace UserLib
             int nextIndex = 0;
             // A parameter's index is its position in the "parameters" section. Parameter.Evaluate
             // reads the vector at that index.
-            foreach (SectionComponent sc in parameterSeedsSection.SectionComponents)
+            foreach (SectionComponent sc in parametersSection.SectionComponents)
             {
                 string parameterName = sc.ComponentLines[0].Content;
                 Parameters.Add(new Parameter(parameterName, nextIndex++));

@@ -24,12 +24,10 @@ namespace UserLib
         public override double Evaluate(double[] parameters)
         {
            
-                double rhs = Lhs.Evaluate(parameters);
-                double lhs = Rhs.Evaluate(parameters);
+                double lhs = Lhs.Evaluate(parameters);
+                double rhs = Rhs.Evaluate(parameters);
 
-                // The result is Lhs times Rhs; the local names are swapped, but multiplication
-                // does not depend on order.
-                return rhs * lhs;
+                return lhs * rhs;
             
         }
 

@@ -32,9 +32,7 @@ namespace UserLib
             // A heading that ends in ';' is a section with no components.
             if (line[line.Length - 1] == WorkspaceTokens.SectionTerminator)
             {
-                string heading = line;
-                heading = heading.Substring(0, heading.Length - 1);
-                ws.Heading = heading;
+                ws.Heading = line.Substring(0, line.Length - 1);
                 return ws;
             }
             else
@@ -145,7 +143,7 @@ namespace UserLib
         /// Each line produces two components, the label and then the count, so components alternate
         /// label and count.
         /// </summary>
-        private void ParseLegacyCategoryCountsLine(string line, int lineNumber, WorkspaceSection categegoryCountsSection)
+        private void ParseLegacyCategoryCountsLine(string line, int lineNumber, WorkspaceSection categoryCountsSection)
         {
             SectionComponent sc = new SectionComponent();
 
@@ -153,11 +151,11 @@ namespace UserLib
             if (toks.Length < 2) throw new WorkspaceFileException(lineNumber, "Invalid counts");
 
             sc.ComponentLines.Add(new ComponentLine() { Content = toks[0].Trim(), LineNumber = lineNumber });
-            categegoryCountsSection.SectionComponents.Add(sc);
+            categoryCountsSection.SectionComponents.Add(sc);
 
             sc = new SectionComponent();
             sc.ComponentLines.Add(new ComponentLine() { Content = toks[1].Trim(), LineNumber = lineNumber });
-            categegoryCountsSection.SectionComponents.Add(sc);
+            categoryCountsSection.SectionComponents.Add(sc);
         }
     }
 }
