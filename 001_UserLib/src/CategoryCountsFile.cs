@@ -18,7 +18,7 @@ namespace UserLib
             parser.Parse(reader);
             // Takes the first section whose heading is exactly "categoryCounts". The match is
             // case-sensitive.
-            CategoryCountsSection = parser.WorkspaceSections.Find(x => x.Heading == "categoryCounts");
+            CategoryCountsSection = parser.WorkspaceSections.Find(x => x.Heading == WorkspaceTokens.CategoryCountsSection);
             if (CategoryCountsSection == null) throw new Exception("Category counts not found in file \"" + fileName + ".\"");
         }
     }

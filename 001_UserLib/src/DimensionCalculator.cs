@@ -51,8 +51,7 @@ namespace UserLib
 
             Matrix<double> design = CreateMatrix.DenseOfArray(designArray);
             // One is subtracted per likelihood. For example, rank 5 with two likelihoods gives 3.
-            int dim = design.Rank() - model.Likelihoods.Count();          
-            return dim;
+            return design.Rank() - model.Likelihoods.Count();
         }
     }
 }

@@ -10,8 +10,7 @@ namespace UserLib
 
         public override void CollectFactors(HashSet<string> factors)
         {
-            string equationString = ToString();
-            factors.Add(equationString);
+            factors.Add(ToString());
         }
 
         public override double Evaluate(double[] parameters)

@@ -31,7 +31,7 @@ namespace UserLib
             EndingCriterion = DefaultEndingCriterion;
 
             SectionComponent sc = optimizerSettingsSection.SectionComponents.First();
-            if(sc.ComponentLines.First().Content.Trim() != "fletch")
+            if(sc.ComponentLines.First().Content.Trim() != WorkspaceTokens.FletchOptimizer)
             {
                 throw new WorkspaceFileException(sc.ComponentLines.First().LineNumber, "Currently the only supported optimizer is \"fletch.\".");
             }
@@ -59,7 +59,7 @@ namespace UserLib
 
                 switch (key)
                 {
-                    case ("usePreviousEstimatesAsSeeds"):
+                    case (WorkspaceTokens.OptimizerUsePreviousEstimates):
 
                         // Only the exact words "yes" and "no" are accepted.
                         if (!(val == "yes" || val == "no")) throw new WorkspaceFileException(lineNumber, "Invalid value specified.");
@@ -67,14 +67,14 @@ namespace UserLib
                         UsePreviousEstimatesAsSeeds = val == "yes";
                         break;
 
-                    case ("maxIterations"):
+                    case (WorkspaceTokens.FletchMaxIterations):
 
                         if (!int.TryParse(val, out vali)) throw new WorkspaceFileException(lineNumber, "Invalid value specified.");
 
                         MaxIterations = vali;
                         break;
 
-                    case ("precision"):
+                    case (WorkspaceTokens.FletchPrecision):
 
                         // double.TryParse uses the current culture, so the decimal separator
                         // accepted depends on it.
@@ -83,14 +83,14 @@ namespace UserLib
                         Precision = vald;
                         break;
 
-                    case ("stepSize"):
+                    case (WorkspaceTokens.FletchStepSize):
 
                         if (!double.TryParse(val, out vald)) throw new WorkspaceFileException(lineNumber, "Invalid value specified.");
 
                         StepSize = vald;
                         break;
 
-                    case ("endingCriterion"):
+                    case (WorkspaceTokens.EndingCriterion):
 
                         if (!double.TryParse(val, out vald)) throw new WorkspaceFileException(lineNumber, "Invalid value specified.");
 
@@ -98,7 +98,7 @@ namespace UserLib
                         break;
 
                     // Accepted so files that contain this key still load; the value is ignored.
-                    case ("calculateCovariance"):
+                    case (WorkspaceTokens.OptimizerCalculateCovariance):
 
                         break;
 

@@ -84,9 +84,7 @@ namespace UserLib
                     // counts 30 and 20 leaves 50.
                     foreach (double count in l.CategoryCounts)
                     {
-                        int i = (int)count;
-
-                        obs -= i;
+                        obs -= (int)count;
                     }
 
                     Observed.Add(obs);

@@ -25,7 +25,7 @@ namespace UserLib
 
             // Skipped lines still advance LineNumber, so it stays the 1-based file line of the
             // returned text.
-            while(string.IsNullOrEmpty(line) || line.Substring(0, 1) == "#")
+            while(string.IsNullOrEmpty(line) || line.Substring(0, 1) == WorkspaceTokens.Comment)
             {
                 LineNumber++;
                 line = getLine();
@@ -42,7 +42,7 @@ namespace UserLib
             string line = sr.ReadLine();
             if (line == null) return null;
 
-            int index = line.IndexOf("#");                    
+            int index = line.IndexOf(WorkspaceTokens.Comment);                    
             // A '#' at position 0 is left in place here; ReadLine then drops that whole line as a
             // comment.
             if (index > 0) line = line.Substring(0, index);

@@ -1,8 +1,7 @@
 namespace UserLib
 {
     /// <summary>
-    /// Heading and key strings of the workspace format. The optimizer keys equal the literals
-    /// OptimizerSettingsCreator compares against, so change both together.
+    /// Heading and key strings of the workspace format.
     /// </summary>
     public static class WorkspaceTokens
     {
@@ -16,7 +15,7 @@ namespace UserLib
         public const string OptimizerSection = "optimizer";
 
         public const string OptimizerUsePreviousEstimates = "usePreviousEstimatesAsSeeds";
-        public const string OptimizerCalcualateCovariance = "calculateCovariance";
+        public const string OptimizerCalculateCovariance = "calculateCovariance";
         public const string EndingCriterion = "endingCriterion";
 
         public const string FletchOptimizer = "fletch";

@@ -16,7 +16,7 @@ namespace Solver
         public double InitialLagrangeMultiplier { get; }
         public Optimizer()
         {
-            InitialLagrangeMultiplier = 5000;
+            InitialLagrangeMultiplier = Fletcher.InitialLagrangeMultiplier;
         }
 
         public void Solve(Func<double[], double> function, double[] parameters)
