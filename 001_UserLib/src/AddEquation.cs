@@ -17,16 +17,14 @@ namespace UserLib
         /// </summary>
         public override void CollectFactors(HashSet<string> factors)
         {
-            string equationString = ToString();
-            factors.Add(equationString);
+            factors.Add(ToString());
         }
 
         public override double Evaluate(double[] parameters)
         {
             double lhsValue = Lhs.Evaluate(parameters);
             double rhsValue = Rhs.Evaluate(parameters);
-            double result = lhsValue + rhsValue;
-            return result;
+            return lhsValue + rhsValue;
         }
 
         public override double EvaluateDerivative(double[] parameters, string parameterName)

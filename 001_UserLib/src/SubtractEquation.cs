@@ -22,10 +22,10 @@ namespace UserLib
         public override double Evaluate(double[] parameters)
         {
             
-            double rhs = Lhs.Evaluate(parameters);
-            double lhs = Rhs.Evaluate(parameters);
+            double lhs = Lhs.Evaluate(parameters);
+            double rhs = Rhs.Evaluate(parameters);
 
-            return rhs - lhs;
+            return lhs - rhs;
         }
 
         public override double EvaluateDerivative(double[] parameters, string parameterName)
