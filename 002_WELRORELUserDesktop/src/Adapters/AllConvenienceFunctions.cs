@@ -82,7 +82,7 @@ namespace WELROREL.User.Desktop.Adapters
                 yaml.Save(writer, assignAnchors: true);
             }
             stream.Position = 0;
-            data.SetData("WELROREL-USER Partial Model", stream);
+            data.SetData(UserApplication.PartialModelClipboardFormat, stream);
         }
 
         /// <inheritdoc />

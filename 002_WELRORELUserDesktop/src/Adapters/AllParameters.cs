@@ -97,7 +97,7 @@ namespace WELROREL.User.Desktop.Adapters
             }
             // Rewinds the stream so a reader starts at the YAML's first byte.
             stream.Position = 0;
-            data.SetData("WELROREL-USER Partial Model", stream);
+            data.SetData(UserApplication.PartialModelClipboardFormat, stream);
         }
         
         /// <inheritdoc />

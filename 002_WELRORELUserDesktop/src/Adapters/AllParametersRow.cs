@@ -14,7 +14,7 @@ public partial class AllParametersRow : RowBase<ModelParameter>
     {
         this.messenger = messenger;
         Name = string.Empty;
-        Seed = "0.5";
+        Seed = ModelParameter.DefaultGenericSeed;
         Documentation = string.Empty;
     }
 

@@ -486,8 +486,8 @@ public partial class ModelConvenienceFunction : ObservableIssueProvider,
         {
             if (ReferenceEquals(function, expression.ConvenienceFunction))
             {
-                definitionExpression.TryGetSpan(expression, out var start, out var end);
-                addIssue(WorkspaceValidationIssue.SelfReferenceInConvenienceFunction(function, start, end));
+                definitionExpression.TryGetSpan(expression, out var start, out var length);
+                addIssue(WorkspaceValidationIssue.SelfReferenceInConvenienceFunction(function, start, length));
             }
         }
     }

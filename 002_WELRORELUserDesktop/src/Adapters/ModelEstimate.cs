@@ -719,20 +719,20 @@ public partial class ModelEstimate : ObservableObject, IDocumentSource, ISearcha
 				{
 					// Result rethrows a faulted bounds task as an AggregateException. Null bounds
 					// or precision become NaN.
-					EstimateProfileLikelihood plEstimate = new(name, alpha, element.Evaluate(estimates), boundsTask.Result.Item1 ?? double.NaN, boundsTask.Result.Item2 ?? double.NaN, boundsTask.Result.Item3 ?? double.NaN);
-					var isScalar = ModelSnapshot.Parameters.Any(p => p.Name == name);
+					EstimateProfileLikelihood plEstimate = new(name, alpha, element.Evaluate(estimates), boundsTask.Result.Lower ?? double.NaN, boundsTask.Result.Upper ?? double.NaN, boundsTask.Result.Precision ?? double.NaN);
+					var isParameter = ModelSnapshot.Parameters.Any(p => p.Name == name);
 					// Parameters before functions, then by name, then in order of ascending alpha
 					for (var i = 0; i < ProfileLikelihoodEstimates.Count; i++)
 					{
-						var element = ProfileLikelihoodEstimates[i];
-						var pElement = ModelSnapshot.Parameters.Any(p => p.Name == element.Name);
-						var cmpName = element.Name.CompareTo(plEstimate.Name);
+						var existing = ProfileLikelihoodEstimates[i];
+						var existingIsParameter = ModelSnapshot.Parameters.Any(p => p.Name == existing.Name);
+						var cmpName = existing.Name.CompareTo(plEstimate.Name);
 						// Parameters sort before functions, then by name, then by ascending alpha.
 						// A function entry never inserts ahead of a parameter, so it keeps
 						// scanning past them and lands among the functions. For example, inserting
 						// "b" at alpha 0.05 into [a 0.01, b 0.10, f 0.05] puts it just before "b
 						// 0.10".
-						if ((isScalar && !pElement) || ((isScalar == pElement) && (cmpName > 0 || ((cmpName == 0) && element.Alpha > plEstimate.Alpha))))
+						if ((isParameter && !existingIsParameter) || ((isParameter == existingIsParameter) && (cmpName > 0 || ((cmpName == 0) && existing.Alpha > plEstimate.Alpha))))
 						{
 							ProfileLikelihoodEstimates.Insert(i, plEstimate);
 							return;

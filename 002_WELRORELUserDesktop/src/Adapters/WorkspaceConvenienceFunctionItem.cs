@@ -60,7 +60,7 @@ public partial class WorkspaceConvenienceFunction : WorkspaceItem<ModelConvenien
 
         // The stream is rewound so readers of the clipboard start at the beginning.
         stream.Position = 0;
-        data.SetData("WELROREL-USER Partial Model", stream);
+        data.SetData(UserApplication.PartialModelClipboardFormat, stream);
     }
 
     public override bool Match(string search) => Item.Match(search);

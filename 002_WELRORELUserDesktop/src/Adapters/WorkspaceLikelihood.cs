@@ -44,7 +44,7 @@ public partial class WorkspaceLikelihood(ModelLikelihood likelihood, WorkspaceMo
         // Rewinds so whoever reads the clipboard data starts at the first byte.
         stream.Position = 0;
 
-        data.SetData("WELROREL-USER Partial Model", stream);
+        data.SetData(UserApplication.PartialModelClipboardFormat, stream);
     }
 
     public override bool Match(string search) => Item.Match(search);

@@ -135,7 +135,7 @@ public partial class WorkspaceModel : ObservableIssueProvider, IModelInformation
         }
         // Rewinds so a reader starts at the beginning of the YAML.
         memory.Position = 0;
-        data.SetData("WELROREL-USER Partial Model", memory);
+        data.SetData(UserApplication.PartialModelClipboardFormat, memory);
     }
 
     /// <summary>

@@ -74,7 +74,7 @@ public partial class WorkspaceParameter : WorkspaceItem<ModelParameter>
         // Rewound so readers start at the beginning of the YAML.
         yamlStream.Position = 0;
         // Readers look the data up under this exact format name.
-        data.SetData("WELROREL-USER Partial Model", yamlStream);
+        data.SetData(UserApplication.PartialModelClipboardFormat, yamlStream);
     }
 
     /// <inheritdoc />
