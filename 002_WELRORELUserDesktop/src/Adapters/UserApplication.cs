@@ -921,7 +921,7 @@ namespace WELROREL.User.Desktop.Adapters
             // The layout comes from whichever handler fills the args. With no handler attached,
             // the args' initial value is returned.
             DockStateRequested?.Invoke(this, args);
-            return args.SerialiedDockState;
+            return args.SerializedDockState;
         }
 
         private void UpdateDockLayout(string dockLayout)

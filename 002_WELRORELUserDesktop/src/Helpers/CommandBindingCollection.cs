@@ -45,8 +45,8 @@ public class CommandBindingCollection : FreezableCollection<CommandBindingBase>
 
 		elements.Add(element);
 
-		foreach (CommandBindingBase freezable in this)
-			freezable.Attach(element);
+		foreach (CommandBindingBase binding in this)
+			binding.Attach(element);
 	}
 
 	public void Detach(UIElement element)
@@ -55,8 +55,8 @@ public class CommandBindingCollection : FreezableCollection<CommandBindingBase>
 
 		elements.Remove(element);
 
-		foreach (CommandBindingBase freezable in this)
-			freezable.Detach(element);
+		foreach (CommandBindingBase binding in this)
+			binding.Detach(element);
 	}
 
 	protected override Freezable CreateInstanceCore() => new CommandBindingCollection();

@@ -93,12 +93,12 @@ public class DialogCommandBinding : CommandBindingBase
     // A dialog doesn't have minimise and maximise buttons (= WS_MINIMIZEBOX and WS_MAXIMIZEBOX).
     nint windowStyle = GetWindowLongPtr(helper.Handle, GWL.STYLE);
     // Only the two named bits are cleared; all other style bits are kept.
-    windowStyle &= ~(nint)(0x10000 | 0x20000);
+    windowStyle &= ~(nint)(WS.MAXIMIZEBOX | WS.MINIMIZEBOX);
     SetWindowLongPtr(helper.Handle, GWL.STYLE, windowStyle);
 
     // The title bar icon must be cleared. (= WS_EX_DLGMODALFRAME)
     nint windowExStyle = GetWindowLongPtr(helper.Handle, GWL.EXSTYLE);
-    windowExStyle |= 0x1;
+    windowExStyle |= (nint)WS_EX.DLGMODALFRAME;
     SetWindowLongPtr(helper.Handle, GWL.EXSTYLE, windowExStyle);
 
     // Small (0) and big (1) icons.

@@ -5,7 +5,7 @@ public class DockStateRequestedEventArgs : EventArgs
   /// <summary>
   /// Filled in by a handler; it stays null if no handler sets it.
   /// </summary>
-  public string SerialiedDockState { get; set; }
+  public string SerializedDockState { get; set; }
 }
 
 public class DockStateUpdatedEventArgs(string dockLayout) : EventArgs

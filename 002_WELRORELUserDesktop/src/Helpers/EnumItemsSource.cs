@@ -76,8 +76,7 @@ public class EnumItemsSource : Freezable, INotifyCollectionChanged, IList, IColl
     if (EnumType != null)
       return Enum.GetValues(EnumType).GetEnumerator();
     // A null EnumType enumerates as empty rather than throwing.
-    IEnumerator emptyEnumerator = Enumerable.Empty<object>().GetEnumerator();
-    return emptyEnumerator;
+    return Enumerable.Empty<object>().GetEnumerator();
   }
 
   protected override Freezable CreateInstanceCore()

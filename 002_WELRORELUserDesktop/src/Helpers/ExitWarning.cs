@@ -35,11 +35,11 @@ public class ExitWarning : Freezable
   /// </summary>
   private class DontCancelExitCommand : ICommand
   {
-    private ExitWarning instance;
+    private ExitWarning parent;
 
     public DontCancelExitCommand(ExitWarning parent)
     {
-      this.instance = parent;
+      this.parent = parent;
     }
 
     #region ICommand implementation
@@ -51,7 +51,7 @@ public class ExitWarning : Freezable
     /// <summary>
     /// Running this during the warning action is the only way to let the exit go ahead.
     /// </summary>
-    public void Execute(object parameter) => instance.shouldCancel = false;
+    public void Execute(object parameter) => parent.shouldCancel = false;
     #endregion
   }
 

@@ -27,15 +27,15 @@ public class ExitWarningCollection : FreezableCollection<ExitWarning> {
 
 	public void Attach(Window window) {
 		this.window = window;
-		var b = new MultiBinding {
+		var multiBinding = new MultiBinding {
 			Converter = new BooleanOrConverter()
 		};
-		foreach (var i in this) {
-			b.Bindings.Add(new Binding(ExitWarning.ShouldWarnProperty.Name) {
-				Source = i
+		foreach (var warning in this) {
+			multiBinding.Bindings.Add(new Binding(ExitWarning.ShouldWarnProperty.Name) {
+				Source = warning
 			});
 		}
-		BindingOperations.SetBinding(this.window, ExitCommandBinding.HasWarningsProperty, b);
+		BindingOperations.SetBinding(this.window, ExitCommandBinding.HasWarningsProperty, multiBinding);
 	}
 
 	public void Detach(Window window) {

@@ -46,7 +46,7 @@ public static partial class InputFilter
   {
     if (d is not TextBox textBox) return;
 
-    if (e.NewValue is bool restict && restict)
+    if (e.NewValue is bool restrict && restrict)
     {
       textBox.PreviewTextInput += HandleNonDigitInput;
       textBox.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(HandlePastingNonDigitInput));

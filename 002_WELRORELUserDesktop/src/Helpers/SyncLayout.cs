@@ -71,7 +71,7 @@ public static class SyncLayout
 			XmlLayoutSerializer xmlLayoutSerializer = new(SynchronizedManagers[synchronizer]);
 			using StringWriter stringWriter = new();
 			xmlLayoutSerializer.Serialize(stringWriter);
-			e.SerialiedDockState = stringWriter.ToString();
+			e.SerializedDockState = stringWriter.ToString();
 		}
 	}
 

@@ -175,15 +175,15 @@ namespace WELROREL.User.Desktop.Helpers
 							break;
 						}
 						this.addedIndex = -1;
-						var x = (IUndoEdits)list[e.NewIndex]!;
-						this.AttachToCollectionItem(x);
+						var addedItem = (IUndoEdits)list[e.NewIndex]!;
+						this.AttachToCollectionItem(addedItem);
 
 						undoManager.Open(undoUnit);
 						undoManager.Add(new ListAddUndoUnit(list, e.NewIndex));
 						undoManager.Close(undoUnit, true);
 
 						// Inserting at the same index keeps the mirror aligned with the source.
-						this.oldList.Insert(e.NewIndex, x);
+						this.oldList.Insert(e.NewIndex, addedItem);
 						break;
 					case ListChangedType.ItemDeleted:
 						// see the comment of addedIndex
@@ -193,11 +193,11 @@ namespace WELROREL.User.Desktop.Helpers
 							break;
 						}
 						// The item is already gone from the list, so it is taken from the mirror.
-						var y = this.oldList[e.NewIndex];
-						this.DetachFromCollectionItem(y);
+						var removedItem = this.oldList[e.NewIndex];
+						this.DetachFromCollectionItem(removedItem);
 
 						undoManager.Open(undoUnit);
-						undoManager.Add(new ListRemoveUndoUnit(list, e.NewIndex, y));
+						undoManager.Add(new ListRemoveUndoUnit(list, e.NewIndex, removedItem));
 						undoManager.Close(undoUnit, true);
 
 						this.oldList.RemoveAt(e.NewIndex);
@@ -298,16 +298,16 @@ namespace WELROREL.User.Desktop.Helpers
 
 			private static void TargetPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 			{
-				var w = d as PropertyWatcher;
-				if (w != null)
+				var watcher = d as PropertyWatcher;
+				if (watcher != null)
 				{
 					if (e.OldValue != null)
 					{
-						var property = GetUndoChangesTo(w.source);
-						var undoManager = GetUndoManager(w.source);
+						var property = GetUndoChangesTo(watcher.source);
+						var undoManager = GetUndoManager(watcher.source);
 						var undoUnit = new ParentUndoUnit();
 						undoManager.Open(undoUnit);
-						undoManager.Add(new PropertyChangeUndoUnit(property, w.source, e.OldValue));
+						undoManager.Add(new PropertyChangeUndoUnit(property, watcher.source, e.OldValue));
 						undoManager.Close(undoUnit, true);
 					}
 				}
@@ -551,7 +551,7 @@ namespace WELROREL.User.Desktop.Helpers
 
 						// The snapshot is set one below the current count (5 becomes 4), so the
 						// text step about to be undone is not pushed again on the next flush.
-						if (undoManager.UndoStack.FirstOrDefault() is TextBoxUndoUnit u && u.Owner == textBox)
+						if (undoManager.UndoStack.FirstOrDefault() is TextBoxUndoUnit textBoxUnit && textBoxUnit.Owner == textBox)
 							textBox.SetValue(ScopedTextBoxUndoCountProperty, GetUndoCount(textBox) - 1);
 
 						// As with Redo, the command is marked handled even when there is nothing

@@ -41,14 +41,14 @@ namespace WELROREL.User.Desktop.Helpers
 			// arguments than FormatData supplies.
 			var error = this.ErrorMessages.First(m => m.Key == ex.MessageKey);
 			var hWnd = new System.Windows.Interop.WindowInteropHelper(owner).Handle;
-			var task = new System.Windows.Forms.TaskDialogPage
+			var page = new System.Windows.Forms.TaskDialogPage
 			{
 				Caption = this.Title!,
 				Text = string.Format(error.Message!, ex.FormatData),
 				Icon = System.Windows.Forms.TaskDialogIcon.Error,
 			};
-			task.Buttons.Add(System.Windows.Forms.TaskDialogButton.OK);
-			System.Windows.Forms.TaskDialog.ShowDialog(hWnd, task);
+			page.Buttons.Add(System.Windows.Forms.TaskDialogButton.OK);
+			System.Windows.Forms.TaskDialog.ShowDialog(hWnd, page);
 		}
 
 		/// <summary>

@@ -34,14 +34,14 @@ public class ListItemEditParentUndoUnit(IList list, int index, object oldValue) 
     public void Do()
     {
         // Throws if the item at the index does not implement IUndoEdits.
-        var changedTableCell = (IUndoEdits)list[index];
+        var changedRow = (IUndoEdits)list[index];
         // The reverse unit captures the state now present, so the next undo or redo can put it
         // back.
-        var current = new ListItemEditParentUndoUnit(list, index, changedTableCell.CurrentState);
+        var current = new ListItemEditParentUndoUnit(list, index, changedRow.CurrentState);
         // Needs SetUndoManager to have run, which happens when this unit was opened at top level
         // on the manager.
         undoManager.Open(current);
-        changedTableCell.CurrentState = oldValue;
+        changedRow.CurrentState = oldValue;
         undoManager.Close(current, true);
     }
 

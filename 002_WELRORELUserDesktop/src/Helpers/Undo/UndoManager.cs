@@ -112,9 +112,9 @@ public class UndoManager
         state = UndoManagerState.Undo;
         // Pops and runs every unit above the target; the loop pops the target itself but leaves it
         // for the call below.
-        while (undoStack.TryPop(out var d) && d != unit)
+        while (undoStack.TryPop(out var poppedUnit) && poppedUnit != unit)
         {
-            d.Do();
+            poppedUnit.Do();
         }
 
         unit.Do();
@@ -129,9 +129,9 @@ public class UndoManager
         }
 
         state = UndoManagerState.Redo;
-        while (redoStack.TryPop(out var d) && d != unit)
+        while (redoStack.TryPop(out var poppedUnit) && poppedUnit != unit)
         {
-            d.Do();
+            poppedUnit.Do();
         }
 
         unit.Do();
