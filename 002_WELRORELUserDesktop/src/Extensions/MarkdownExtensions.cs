@@ -28,9 +28,9 @@ public static partial class MarkdownExtensions
         /// </summary>
         public void Setup(MarkdownPipeline pipeline, IMarkdownRenderer renderer)
         {
-            if (renderer is HtmlRenderer renderer2)
+            if (renderer is HtmlRenderer htmlRenderer)
             {
-                renderer2.ObjectWriteBefore += (r, obj) =>
+                htmlRenderer.ObjectWriteBefore += (r, obj) =>
                 {
                     // Rewrites each link URL just before it is written.
                     if (obj is LinkInline link && link.Url is not null)

@@ -128,17 +128,17 @@ public static class PlotExtensions
             // leaves 740x550, so the side is 550. X then spans 145..695 and y spans 10..560.
             float idealSize = Math.Min(figureRect.Width - panelMarginLeft - panelMarginRight, figureRect.Height - panelMarginBottom - panelMarginTop);
 
-            float xMiddle = (figureRect.Width - idealSize - panelMarginLeft - panelMarginRight) / 2 + figureRect.Left + panelMarginLeft;
+            float xMin = (figureRect.Width - idealSize - panelMarginLeft - panelMarginRight) / 2 + figureRect.Left + panelMarginLeft;
             float xMax = (figureRect.Width - idealSize - panelMarginLeft - panelMarginRight) / 2 + figureRect.Left + idealSize + panelMarginLeft;
-            float yMiddle = (figureRect.Height - idealSize - panelMarginBottom - panelMarginTop) / 2 + figureRect.Top + panelMarginTop;
+            float yMin = (figureRect.Height - idealSize - panelMarginBottom - panelMarginTop) / 2 + figureRect.Top + panelMarginTop;
             float yMax = (figureRect.Height - idealSize - panelMarginBottom - panelMarginTop) / 2 + figureRect.Top + idealSize + panelMarginTop;
 
             // Pixel y grows downward, so the larger y value is the bottom.
             ScottPlot.PixelRect dataRect = new(
-                left: xMiddle,
+                left: xMin,
                 right: xMax,
                 bottom: yMax,
-                top: yMiddle
+                top: yMin
             );
             
             return new ScottPlot.Layout(figureRect, dataRect, sizes, offsets);

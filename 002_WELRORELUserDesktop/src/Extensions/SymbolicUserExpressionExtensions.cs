@@ -19,9 +19,9 @@ namespace WELROREL.User.Desktop.Extensions
         {
             // The root collects exactly one element; e.Single() throws InvalidOperationException
             // if the tree added none or more than one.
-            var b = new ExpressionBuilderVisitor(e => e.Single().Value, []);
-            self.Visit(b);
-            return b.Expression;
+            var visitor = new ExpressionBuilderVisitor(e => e.Single().Value, []);
+            self.Visit(visitor);
+            return visitor.Expression;
         }
         class ExpressionBuilderVisitor : IExpressionVisitor
         {

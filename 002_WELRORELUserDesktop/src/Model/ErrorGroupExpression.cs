@@ -66,8 +66,8 @@ public record ErrorGroupExpression(List<TermExpression> Expressions)
     {
         if (this is T current)
             yield return current;
-        foreach (var a in Expressions.SelectMany(e => e.DescendantsOfType<T>()))
-            yield return a;
+        foreach (var descendant in Expressions.SelectMany(e => e.DescendantsOfType<T>()))
+            yield return descendant;
     }
 
     public override void Visit(IExpressionVisitor visitor)

@@ -65,8 +65,8 @@ public abstract record FunctionExpression(
     {
         if (this is T current)
             yield return current;
-        foreach (var a in Argument.DescendantsOfType<T>())
-            yield return a;
+        foreach (var descendant in Argument.DescendantsOfType<T>())
+            yield return descendant;
     }
 
     /// <summary>

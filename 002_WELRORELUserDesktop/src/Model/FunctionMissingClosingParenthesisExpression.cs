@@ -63,8 +63,8 @@ public record FunctionMissingClosingParenthesisExpression(
     {
         if (this is T current)
             yield return current;
-        foreach (var a in IncompleteArgument.DescendantsOfType<T>())
-            yield return a;
+        foreach (var descendant in IncompleteArgument.DescendantsOfType<T>())
+            yield return descendant;
     }
     public override void Visit(IExpressionVisitor visitor)
         => visitor.Visit(this);

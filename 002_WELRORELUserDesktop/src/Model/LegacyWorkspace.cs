@@ -138,9 +138,9 @@ public static partial class LegacyWorkspace
             var definition = string.Join('\n', 
                 new [] { components[1].Trim() }.Concat(
                     variableComponent.ComponentLines.Skip(1).Select(l => l.Content)));
-            var mNewConvenienceFunction = new ModelConvenienceFunction(newModel, name);
-            mNewConvenienceFunction.BeginInit();
-            mNewConvenienceFunction.Definition = definition;
+            var newConvenienceFunction = new ModelConvenienceFunction(newModel, name);
+            newConvenienceFunction.BeginInit();
+            newConvenienceFunction.Definition = definition;
             if (profileLikelihoodSection is not null)
             {
                 foreach (var profileLikelihoodComponent in profileLikelihoodSection.SectionComponents)
@@ -151,19 +151,19 @@ public static partial class LegacyWorkspace
                         switch (profileLikelihoodComponents[1].Trim())
                         {
                             case "0.01":
-                                mNewConvenienceFunction.CalculateConfidence01 = true;
+                                newConvenienceFunction.CalculateConfidence01 = true;
                                 break;
                             case "0.05":
-                                mNewConvenienceFunction.CalculateConfidence05 = true;
+                                newConvenienceFunction.CalculateConfidence05 = true;
                                 break;
                             case "0.10":
-                                mNewConvenienceFunction.CalculateConfidence10 = true;
+                                newConvenienceFunction.CalculateConfidence10 = true;
                                 break;
                         }
                     }
                 }
             }
-            yield return mNewConvenienceFunction;
+            yield return newConvenienceFunction;
         }
     }
     private static IEnumerable<ModelLikelihood> ImportLikelihoods(WorkspaceModel newModel, WorkspaceParser parser)

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 
-#nullable restore
 namespace WELROREL.User.Desktop.Model
 {
     /// <summary>

@@ -52,10 +52,10 @@ namespace WELROREL.User.Desktop.Model
                 offset = 0;
                 return true;
             }
-            if (this.Argument!.TryGetOffsetOfTerm(term, out int offset1))
+            if (this.Argument!.TryGetOffsetOfTerm(term, out int argOffset))
             {
                 // Converts the argument-relative offset to one relative to the start of the name.
-                offset = this.Name.Length + this.NameTrivia.Length + 1 + this.ArgumentLeadingTrivia.Length + offset1;
+                offset = this.Name.Length + this.NameTrivia.Length + 1 + this.ArgumentLeadingTrivia.Length + argOffset;
                 return true;
             }
             offset = 0;
@@ -67,9 +67,9 @@ namespace WELROREL.User.Desktop.Model
         /// </summary>
         public override IEnumerable<T> DescendantsOfType<T>()
         {
-            if (this is T ancestorOfType)
+            if (this is T current)
             {
-                yield return ancestorOfType;
+                yield return current;
             }
             foreach (T descendant in this.Argument!.DescendantsOfType<T>())
             {

@@ -288,23 +288,23 @@ public record UserExpression(string LeadingTrivia, TermExpression Expression)
                    (Func<((((string, string), string), TermExpression), string), TermExpression>)(t =>
                    {
                        string name = t.Item1.Item1.Item1.Item1;
-                       string leadingTrivia1 = t.Item1.Item1.Item1.Item2;
-                       string trailingTrivia1 = t.Item1.Item1.Item2;
+                       string nameTrivia = t.Item1.Item1.Item1.Item2;
+                       string argumentLeadingTrivia = t.Item1.Item1.Item2;
                        TermExpression argument = t.Item1.Item2;
-                       string trailingTrivia2 = t.Item2;
+                       string trailingTrivia = t.Item2;
 
                        // Names are matched case-sensitively. Any other name, including "Log",
                        // still yields a function node with its parsed argument.
                        return name switch
                               {
-                                  "log" => new LogarithmExpression(leadingTrivia1, trailingTrivia1, argument,
-                                                                   trailingTrivia2),
-                                  "exp" => new ExponentialExpression(leadingTrivia1, trailingTrivia1, argument,
-                                                                     trailingTrivia2),
-                                  "logit" => new LogitExpression(leadingTrivia1, trailingTrivia1, argument,
-                                                                 trailingTrivia2),
-                                  _ => new UnknownFunctionExpression(name, leadingTrivia1, trailingTrivia1, argument,
-                                                                     trailingTrivia2)
+                                  "log" => new LogarithmExpression(nameTrivia, argumentLeadingTrivia, argument,
+                                                                   trailingTrivia),
+                                  "exp" => new ExponentialExpression(nameTrivia, argumentLeadingTrivia, argument,
+                                                                     trailingTrivia),
+                                  "logit" => new LogitExpression(nameTrivia, argumentLeadingTrivia, argument,
+                                                                 trailingTrivia),
+                                  _ => new UnknownFunctionExpression(name, nameTrivia, argumentLeadingTrivia, argument,
+                                                                     trailingTrivia)
 
                               };
                    }));
@@ -325,13 +325,13 @@ public record UserExpression(string LeadingTrivia, TermExpression Expression)
                    (Func<(((string, string), string), TermExpression), TermExpression>)(t =>
                    {
                        string name = t.Item1.Item1.Item1;
-                       string leadingTrivia1 = t.Item1.Item1.Item2;
-                       string trailingTrivia = t.Item1.Item2;
+                       string nameTrivia = t.Item1.Item1.Item2;
+                       string argumentLeadingTrivia = t.Item1.Item2;
                        TermExpression argument = t.Item2;
 
                        return new FunctionMissingClosingParenthesisExpression(name,
-                                                                              leadingTrivia1,
-                                                                              trailingTrivia,
+                                                                              nameTrivia,
+                                                                              argumentLeadingTrivia,
                                                                               argument);
                    }));
     }
@@ -346,11 +346,11 @@ public record UserExpression(string LeadingTrivia, TermExpression Expression)
                        TriviaParser),
                    (Func<((string, TermExpression), string), TermExpression>)(t =>
                    {
-                       string trailingTrivia1 = t.Item1.Item1;
+                       string leadingTrivia = t.Item1.Item1;
                        TermExpression innerExpression = t.Item1.Item2;
-                       string trailingTrivia2 = t.Item2;
+                       string trailingTrivia = t.Item2;
 
-                       return new ParentheticalExpression(trailingTrivia1, innerExpression, trailingTrivia2);
+                       return new ParentheticalExpression(leadingTrivia, innerExpression, trailingTrivia);
                    }));
     }
 
@@ -365,10 +365,10 @@ public record UserExpression(string LeadingTrivia, TermExpression Expression)
                        expressionParser),
                    (Func<(string, TermExpression), TermExpression>)(t =>
                    {
-                       string trailingTrivia = t.Item1;
+                       string leadingTrivia = t.Item1;
                        TermExpression innerExpression = t.Item2;
 
-                       return new MissingClosingParenthesisExpression(trailingTrivia, innerExpression);
+                       return new MissingClosingParenthesisExpression(leadingTrivia, innerExpression);
                    }));
     }
 
@@ -380,15 +380,15 @@ public record UserExpression(string LeadingTrivia, TermExpression Expression)
     private static FSharpFunc<CharStream<Unit>, Reply<(string, T)>> WithInput<T>(FSharpFunc<CharStream<Unit>, Reply<T>> parser)
         => From<CharStream<Unit>, Reply<(string, T)>>(stream =>
         {
-            CharStreamState<Unit> state = stream.State;
+            CharStreamState<Unit> startState = stream.State;
             Reply<T> reply = parser.Invoke(stream);
-            CharStreamState<Unit> stateTag = stream.State;
+            CharStreamState<Unit> endState = stream.State;
 
             if (reply.Status == ReplyStatus.Ok)
             {
                 StringBuilder inputStringBuilder = new();
-                stream.BacktrackTo(state);
-                while (stream.State.Tag != stateTag.Tag)
+                stream.BacktrackTo(startState);
+                while (stream.State.Tag != endState.Tag)
                 {
                     inputStringBuilder.Append(stream.Read());
                 }

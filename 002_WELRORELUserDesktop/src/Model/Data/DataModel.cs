@@ -60,7 +60,7 @@ public record DataModel(
 
   public override YamlNode ToYaml()
   {
-    var dict = new List<YamlNode>();
+    var nodes = new List<YamlNode>();
 
     var parametersNode = Parameters.ToYaml();
     var convenienceNode = ConvenienceFunctions.ToYaml();
@@ -68,11 +68,11 @@ public record DataModel(
 
     // Empty sections are left out, so a model holding only likelihoods is saved with just the
     // "likelihoods" key.
-    AddIfValueNotEmpty(dict, ParametersKey, parametersNode);
-    AddIfValueNotEmpty(dict, ConvenienceFunctionsKey, convenienceNode);
-    AddIfValueNotEmpty(dict, LikelihoodsKey, likelihoodsNode);
+    AddIfValueNotEmpty(nodes, ParametersKey, parametersNode);
+    AddIfValueNotEmpty(nodes, ConvenienceFunctionsKey, convenienceNode);
+    AddIfValueNotEmpty(nodes, LikelihoodsKey, likelihoodsNode);
 
     // With no sections at all, an empty scalar is written instead of an empty mapping.
-    return dict.Count == 0 ? string.Empty : new YamlMappingNode(dict);
+    return nodes.Count == 0 ? string.Empty : new YamlMappingNode(nodes);
   }
 }

@@ -41,16 +41,16 @@ public record DataOptimizerSettings(
   {
     // Both flags are always written, as "True" or "False" from bool.ToString, so a saved file
     // never falls back to the missing-key default.
-    var dict = new List<YamlNode>
+    var nodes = new List<YamlNode>
     {
       UsePreviousAsSeedsKey, UsePreviousAsSeeds.ToString(),
       CalculateCovarianceKey, CalculateCovariance.ToString(),
     };
     // Precision and fletch settings are left out when empty and come back as empty or default on
     // reading.
-    AddIfValueNotEmpty(dict, ProfileLikelihoodPrecisionKey, ProfileLikelihoodPrecision);
-    AddIfValueNotEmpty(dict, FletchKey, FletchSettings.ToYaml());
+    AddIfValueNotEmpty(nodes, ProfileLikelihoodPrecisionKey, ProfileLikelihoodPrecision);
+    AddIfValueNotEmpty(nodes, FletchKey, FletchSettings.ToYaml());
 
-    return new YamlMappingNode(dict);
+    return new YamlMappingNode(nodes);
   }
 }

@@ -30,15 +30,15 @@ public record DataSourceSnapshot(
 
     public override YamlNode ToYaml()
     {
-        var keys = new List<YamlNode>() { DataKey, Counts.ToYaml() };
+        var nodes = new List<YamlNode>() { DataKey, Counts.ToYaml() };
 
         // Path is written only for external sources, so FromYaml restores IsExternal.
         if (IsExternal)
         {
-            keys.Add(PathKey);
-            keys.Add(Path);
+            nodes.Add(PathKey);
+            nodes.Add(Path);
         }
 
-        return new YamlMappingNode(keys);
+        return new YamlMappingNode(nodes);
     }
 }

@@ -72,8 +72,7 @@ public record DataWorkspace(int Version, DataModel Model, ReadOnlyCollection<Dat
 		var optimizerSettings = DataOptimizerSettings.FromYaml(rootMapping.GetValueOrDefault(OptimizerKey));
 		var estimates = (rootMapping.GetValueOrDefault(EstimatesKey)?.AsSequence()?.Children?.Select(DataEstimate.FromYaml).ToList()) ?? [];
 		var estimatesReadOnly = new ReadOnlyCollection<DataEstimate>(estimates);
-		var workspace = new DataWorkspace(version, model, dataSourcesReadOnly, optimizerSettings, estimatesReadOnly);
-		return workspace;
+		return new DataWorkspace(version, model, dataSourcesReadOnly, optimizerSettings, estimatesReadOnly);
 	}
 
 	/// <summary>
@@ -95,8 +94,7 @@ public record DataWorkspace(int Version, DataModel Model, ReadOnlyCollection<Dat
 		AddIfValueNotEmpty(childNodes, EstimatesKey, estimates);
 		// This wraps the mapping under "workspace", which is the shape FromYaml expects at its
 		// root.
-		var workspaceMapping = new YamlMappingNode(WorkspaceKey, new YamlMappingNode(childNodes));
-		return workspaceMapping;
+		return new YamlMappingNode(WorkspaceKey, new YamlMappingNode(childNodes));
 	}
 
 	/// <summary>

@@ -93,20 +93,20 @@ public static class YamlExtensions
 		}
 
 		// Recorre las entradas del nodo
-		foreach (var children in ((YamlMappingNode)self).Children) {
+		foreach (var entry in ((YamlMappingNode)self).Children) {
 			// Only flat mappings are accepted. A nested mapping or sequence throws rather than
 			// being flattened.
-			if (children.Key.NodeType is not YamlNodeType.Scalar) {
-				throw new ArgumentException($"Key '{children.Key}' in mapping must be a scalar.", nameof(self));
+			if (entry.Key.NodeType is not YamlNodeType.Scalar) {
+				throw new ArgumentException($"Key '{entry.Key}' in mapping must be a scalar.", nameof(self));
 			}
 
-			if (children.Value.NodeType is not YamlNodeType.Scalar) {
-				throw new ArgumentException($"Value '{children.Value}' in mapping must be a scalar.", nameof(self));
+			if (entry.Value.NodeType is not YamlNodeType.Scalar) {
+				throw new ArgumentException($"Value '{entry.Value}' in mapping must be a scalar.", nameof(self));
 			}
 
 			// A null scalar value is stored as an empty string. Add throws ArgumentException if
 			// two keys produce the same string.
-			dictionary.Add(children.Key.ToString(), children.Value.AsScalarValue() ?? string.Empty);
+			dictionary.Add(entry.Key.ToString(), entry.Value.AsScalarValue() ?? string.Empty);
 		}
 
 		return new ReadOnlyDictionary<string, string>(dictionary);
@@ -135,20 +135,20 @@ public static class YamlExtensions
 		}
 
 		// Recorre las entradas del nodo
-		foreach (var children in ((YamlMappingNode)self).Children) {
+		foreach (var entry in ((YamlMappingNode)self).Children) {
 			// Only flat mappings are accepted. A nested mapping or sequence throws rather than
 			// being flattened.
-			if (children.Key.NodeType is not YamlNodeType.Scalar) {
-				throw new ArgumentException($"Key '{children.Key}' in mapping must be a scalar.", nameof(self));
+			if (entry.Key.NodeType is not YamlNodeType.Scalar) {
+				throw new ArgumentException($"Key '{entry.Key}' in mapping must be a scalar.", nameof(self));
 			}
 
-			if (children.Value.NodeType is not YamlNodeType.Scalar) {
-				throw new ArgumentException($"Value '{children.Value}' in mapping must be a scalar.", nameof(self));
+			if (entry.Value.NodeType is not YamlNodeType.Scalar) {
+				throw new ArgumentException($"Value '{entry.Value}' in mapping must be a scalar.", nameof(self));
 			}
 
 			// Unlike the non-generic overload, a null scalar value reaches the selector unchanged,
 			// so the selector must accept null.
-			dictionary.Add(children.Key.ToString(), selector(children.Value.AsScalarValue()));
+			dictionary.Add(entry.Key.ToString(), selector(entry.Value.AsScalarValue()));
 		}
 
 		return new ReadOnlyDictionary<string, T>(dictionary);
