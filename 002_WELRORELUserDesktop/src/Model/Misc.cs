@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 
 namespace WELROREL.User.Desktop.Model {
-    public record NaturalNumberExpression(string TrailingTrivia) : TermExpression, IEquatable<NaturalNumberExpression> {
-        public string TrailingTrivia { get; init; } = TrailingTrivia;
-
+    public record NaturalNumberExpression(string TrailingTrivia) : TermExpression {
         public override int TextLength {
             // This node renders as one character plus its trailing trivia, so the term is always 1
             // long.
@@ -48,9 +46,7 @@ namespace WELROREL.User.Desktop.Model {
         }
     }
 
-    public record NegateExpression(TermExpression Operand, string OperatorTrivia) : UnaryOperationExpression(OperatorTrivia), IEquatable<NegateExpression> {
-        public TermExpression Operand { get; init; } = Operand;
-
+    public record NegateExpression(TermExpression Operand, string OperatorTrivia) : UnaryOperationExpression(OperatorTrivia) {
         public override int TextLength {
             get { return 1 + OperatorTrivia.Length + Operand.TextLength; }
         }
@@ -119,11 +115,7 @@ namespace WELROREL.User.Desktop.Model {
         }
     }
 
-    public record ParameterExpression<T>(T Parameter, Func<T, string> GetName, string TrailingTrivia) : TermExpression, IEquatable<ParameterExpression<T>> {
-        public T Parameter { get; init; } = Parameter;
-        public Func<T, string> GetName { get; init; } = GetName;
-        public string TrailingTrivia { get; init; } = TrailingTrivia;
-
+    public record ParameterExpression<T>(T Parameter, Func<T, string> GetName, string TrailingTrivia) : TermExpression {
         public override int TextLength {
             // The name is fetched again on every call, so lengths and ToString always match the
             // current name. GetName must return the same text for all of them.
@@ -166,11 +158,7 @@ namespace WELROREL.User.Desktop.Model {
         }
     }
 
-    public record ParentheticalExpression(string LeadingTrivia, TermExpression Expression, string TrailingTrivia) : TermExpression, IEquatable<ParentheticalExpression> {
-        public string LeadingTrivia { get; init; } = LeadingTrivia;
-        public TermExpression Expression { get; init; } = Expression;
-        public string TrailingTrivia { get; init; } = TrailingTrivia;
-
+    public record ParentheticalExpression(string LeadingTrivia, TermExpression Expression, string TrailingTrivia) : TermExpression {
         public override int TextLength {
             get { return 2 + LeadingTrivia.Length + Expression.TextLength + TrailingTrivia.Length; }
         }
@@ -244,10 +232,7 @@ namespace WELROREL.User.Desktop.Model {
         }
     }
 
-    public record PowerExpression(TermExpression Base, TermExpression Exponent, string OperatorTrivia) : BinaryOperationExpression(Base, Exponent, OperatorTrivia), IEquatable<PowerExpression> {
-        public TermExpression Base { get; init; } = Base;
-        public TermExpression Exponent { get; init; } = Exponent;
-
+    public record PowerExpression(TermExpression Base, TermExpression Exponent, string OperatorTrivia) : BinaryOperationExpression(Base, Exponent, OperatorTrivia) {
         public override void Visit(IExpressionVisitor visitor) {
             visitor.Visit(this);
         }
