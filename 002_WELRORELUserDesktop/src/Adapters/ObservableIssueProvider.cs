@@ -231,8 +231,8 @@ public abstract partial class ObservableIssueProvider : ObservableRecipient, INo
 
         if (typeof(ObservableIssueProvider).IsAssignableFrom(typeof(T)))
         {
-            var typeCollection = collection.Cast<ObservableIssueProvider>();
-            foreach(var child in typeCollection)
+            var childProviders = collection.Cast<ObservableIssueProvider>();
+            foreach(var child in childProviders)
             {
                 AddChild(child);
             }

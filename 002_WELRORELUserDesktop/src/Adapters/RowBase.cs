@@ -34,7 +34,7 @@ public abstract partial class RowBase<T> : ObservableObject, IEditableWrapper<T>
             if (this.item is null)
             {
                 this.item = CreateItem();
-                this.item.PropertyChanged += ItemPropertyChanging;
+                this.item.PropertyChanged += ItemPropertyChanged;
                 this.item.ErrorsChanged += OnErrorsChanged;
             }
             return this.item;
@@ -44,7 +44,7 @@ public abstract partial class RowBase<T> : ObservableObject, IEditableWrapper<T>
             // Detach from the old item first so its changes and errors no longer reach this row.
             if (this.item is not null)
             {
-                this.item.PropertyChanged -= ItemPropertyChanging;
+                this.item.PropertyChanged -= ItemPropertyChanged;
             }
             if (this.item is not null)
             {
@@ -53,7 +53,7 @@ public abstract partial class RowBase<T> : ObservableObject, IEditableWrapper<T>
             this.item = value;
             if (this.item is not null)
             {
-                this.item.PropertyChanged += ItemPropertyChanging;
+                this.item.PropertyChanged += ItemPropertyChanged;
             }
             if (this.item is not null)
             {
@@ -120,7 +120,7 @@ public abstract partial class RowBase<T> : ObservableObject, IEditableWrapper<T>
 
     public IEnumerable GetErrors(string propertyName)
     {
-        return ((INotifyDataErrorInfo)this.item)?.GetErrors(propertyName) ?? Enumerable.Empty<object>();
+        return this.item?.GetErrors(propertyName) ?? Enumerable.Empty<object>();
     }
 
     public override bool Equals(object obj)
@@ -169,7 +169,7 @@ public abstract partial class RowBase<T> : ObservableObject, IEditableWrapper<T>
         ErrorsChanged?.Invoke(this, e);
     }
 
-    private void ItemPropertyChanging(object sender, PropertyChangedEventArgs e)
+    private void ItemPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
         // While editing, item changes are ignored so they do not overwrite pending row values.
         if (!IsEditing)

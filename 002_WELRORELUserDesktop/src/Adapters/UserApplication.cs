@@ -311,7 +311,7 @@ namespace WELROREL.User.Desktop.Adapters
         {
             // Captured before ActiveDocument changes, so the back stack records where the user was
             // rather than the target.
-            DocumentFragment? currentTag = ActiveDocument?.Source?.CurrentFragment;
+            DocumentFragment? currentFragment = ActiveDocument?.Source?.CurrentFragment;
 
             if (GetFragmentForTarget(target) is { } fragment)
             {
@@ -326,9 +326,9 @@ namespace WELROREL.User.Desktop.Adapters
                 // NavigateBackward and NavigateForward set isNavigating and push onto the opposite
                 // stack themselves. Only ordinary opens add history and drop the forward stack,
                 // and nothing is pushed when no document was active.
-                if (!isNavigating && currentTag != null)
+                if (!isNavigating && currentFragment != null)
                 {
-                    backStack.Push(currentTag);
+                    backStack.Push(currentFragment);
                     forwardStack.Clear();
                 }
             }
@@ -736,7 +736,7 @@ namespace WELROREL.User.Desktop.Adapters
                 settings.MaxRecentFiles,
                 _ => Task.CompletedTask,
                 UpdateOptions,
-                ResetWindowPosition);
+                ResetWindowLayout);
         }
 
         private AddParameterOperation CreateAddParameterOperation()
@@ -829,10 +829,10 @@ namespace WELROREL.User.Desktop.Adapters
                 settings.MaxRecentFiles = operation.MaxRecentFiles;
             }
 
-            ResetWindowPosition(operation);
+            ResetWindowLayout(operation);
         }
 
-        private void ResetWindowPosition(OptionsOperation operation)
+        private void ResetWindowLayout(OptionsOperation operation)
         {
             if (operation.ShouldResetLayout)
             {

@@ -263,14 +263,14 @@ namespace WELROREL.User.Desktop.Adapters {
             // The item must be in the list. A miss gives a negative index, and the indexer below
             // throws.
             var index = workspaceNames.BinarySearch(getItemName(item), StringComparer.Ordinal);
-            var reusableWorkspaceItem = workspaceCollection[index];
+            var removedWorkspaceItem = workspaceCollection[index];
             workspaceCollection.RemoveAt(index);
 
             // We need to remove the property handler we have bound such that our map object does not leak
             if (CollectionPropertyChangedHandlers.TryGetValue(workspaceCollection, out PropertyChangedEventHandler? handler)) {
                 // The handler is one shared delegate per collection, so removing that same
                 // instance from the item detaches it.
-                reusableWorkspaceItem.PropertyChanged -= handler;
+                removedWorkspaceItem.PropertyChanged -= handler;
             }
         }
 

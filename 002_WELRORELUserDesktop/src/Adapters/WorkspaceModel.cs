@@ -125,7 +125,7 @@ public partial class WorkspaceModel : ObservableIssueProvider, IModelInformation
     [RelayCommand]
     public void CopyAllLikelihoods(DataObject data)
     {
-        var model = new DataModel(ReadOnlyCollection.CreateCollection<DataParameter>(Array.Empty<DataParameter>()), ReadOnlyCollection.CreateCollection<DataConvenienceFunction>(Array.Empty<DataConvenienceFunction>()), ReadOnlyCollection.CreateCollection<DataLikelihood>(Likelihoods.Select(p => p.ToData()).ToArray()));
+        var model = new DataModel(ReadOnlyCollection.CreateCollection<DataParameter>(Array.Empty<DataParameter>()), ReadOnlyCollection.CreateCollection<DataConvenienceFunction>(Array.Empty<DataConvenienceFunction>()), ReadOnlyCollection.CreateCollection<DataLikelihood>(Likelihoods.Select(l => l.ToData()).ToArray()));
         var memory = new MemoryStream();
         // leaveOpen keeps the memory stream usable after the writer is disposed and flushed. The
         // stream is handed to the clipboard and not disposed here.

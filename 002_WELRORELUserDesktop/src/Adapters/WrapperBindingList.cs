@@ -320,9 +320,9 @@ public class WrapperBindingList<TItem, TWrapper> : ObservableObject, IEnumerable
                     // Edits in progress are cancelled before every wrapper is rebuilt from
                     // innerList.
                     CancelNew(addedIndex);
-                    foreach (TWrapper win in wrappers)
+                    foreach (TWrapper wrapper in wrappers)
                     {
-                        win.CancelEdit();
+                        wrapper.CancelEdit();
                     }
                     wrappers.Clear();
                     wrappers.AddRange(innerList.Select(Wrap));
