@@ -78,7 +78,7 @@ namespace WELROREL.User.Desktop.Adapters
             Tools.Add(issuesTool);
 
             // A missing saved state falls back to "normal".
-            WindowState = settings.LastWindowState ?? "normal";
+            WindowState = settings.LastWindowState ?? DataWindowState.NormalState;
             WindowLeft = settings.LastWindowLeft;
             WindowTop = settings.LastWindowTop;
             WindowWidth = settings.LastWindowWidth;

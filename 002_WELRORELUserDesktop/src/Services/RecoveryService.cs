@@ -74,14 +74,12 @@ namespace WELROREL.User.Desktop.Services
             // false when another instance already holds the name.
             processMutex = new Mutex(false, "WELROREL.User.Desktop.Recovery", out bool mutexCreated);
 
-            // This local recoverySession shadows the field. It is the crashed session's id, not
-            // this process's.
             if (args.Length == 2 && args[0].Trim() == RecoveryModeSwitch
-                && Guid.TryParse(args[1].Trim(), out var recoverySession))
+                && Guid.TryParse(args[1].Trim(), out var crashedSession))
             {
                 try
                 {
-                    using (var reader = this.storage.GetRecoveryDataReader(recoverySession))
+                    using (var reader = this.storage.GetRecoveryDataReader(crashedSession))
                     {
                         yamlStream = new YamlStream();
                         yamlStream.Load(reader);
@@ -91,7 +89,7 @@ namespace WELROREL.User.Desktop.Services
                     
                     // The recovery file is deleted only after a successful restore. Any failure
                     // shuts the application down instead.
-                    storage.DisposeRecoverySession(recoverySession);
+                    storage.DisposeRecoverySession(crashedSession);
                 }
                 catch
                 {

@@ -38,7 +38,7 @@ namespace WELROREL.User.Desktop.Services
         /// </summary>
         private bool updateLastOpen = true;
 
-        public string LastWindowState { get; set; } = "normal";
+        public string LastWindowState { get; set; } = DataWindowState.NormalState;
         /// <summary>
         /// NaN means no saved position or size.
         /// </summary>
@@ -48,7 +48,7 @@ namespace WELROREL.User.Desktop.Services
         public double LastWindowHeight { get; set; } = double.NaN;
         public ObservableCollection<string> RecentFiles { get; } = new ObservableCollection<string>();
 
-        private int maxRecentFiles = 100;
+        private int maxRecentFiles = DataApplicationSettings.DefaultMaxRecentFiles;
 
         public SettingsService(StorageService storage, IMessenger messenger)
         {

@@ -42,7 +42,7 @@ namespace WELROREL.User.Desktop.Services
         public void ClearRecoveryData()
         {
             string dataFolder = GetDataFolder();
-            foreach (string file in Directory.GetFiles(Path.Combine(dataFolder)))
+            foreach (string file in Directory.GetFiles(dataFolder))
             {
                 try
                 {
@@ -70,11 +70,11 @@ namespace WELROREL.User.Desktop.Services
 
         private static string GetDataFolder()
         {
-            string local = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ApplicationDataFolderName);
+            string dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ApplicationDataFolderName);
             // Runs on every path lookup, so the folder exists before the first read or write. It
             // has no effect when the folder already exists.
-            Directory.CreateDirectory(local);
-            return local;
+            Directory.CreateDirectory(dataFolder);
+            return dataFolder;
         }
 
         private static string GetRecoveryFilePath(Guid recoverySession)

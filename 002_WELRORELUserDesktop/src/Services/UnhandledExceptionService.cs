@@ -14,16 +14,16 @@ public class UnhandledExceptionService : IApplicationLifecycleService
         AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
         {
             if (e.ExceptionObject != dispatcherException)
-                LogUnhandledException((Exception)e.ExceptionObject);
+                ShowUnhandledException((Exception)e.ExceptionObject);
         };
         // Handled is left unset, so the exception still ends the app after the dialog.
-        App.Current.Dispatcher.UnhandledException += (sender, e) => LogUnhandledException(dispatcherException = e.Exception);
+        App.Current.Dispatcher.UnhandledException += (sender, e) => ShowUnhandledException(dispatcherException = e.Exception);
     }
 
     public bool   OnSessionEnding() => true;
     public void   OnExit()          { }
 
-    private void LogUnhandledException(Exception ex)
+    private void ShowUnhandledException(Exception ex)
     {
         // Modal; blocks until the user presses OK.
         TaskDialog.ShowDialog(new TaskDialogPage

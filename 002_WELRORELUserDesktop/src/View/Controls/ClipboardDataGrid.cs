@@ -26,10 +26,10 @@ public class ClipboardDataGrid : DataGrid
                 else if (format == DataFormats.CommaSeparatedValue)
                 {
                     // byte order mark breaks excel during paste
-                    var newText = (string)clipboardData.GetData(format)!;
+                    var csvText = (string)clipboardData.GetData(format)!;
                     // Encoding.UTF8.GetBytes never adds a preamble, so the stream carries no byte
                     // order mark.
-                    var contents = new MemoryStream(Encoding.UTF8.GetBytes(newText));
+                    var contents = new MemoryStream(Encoding.UTF8.GetBytes(csvText));
                     newData.SetData(format, contents);
                 }
                 else

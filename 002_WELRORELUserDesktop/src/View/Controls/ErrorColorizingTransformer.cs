@@ -53,7 +53,7 @@ public class ErrorColorizingTransformer : DocumentColorizingTransformer
             {
                 // Assumes spans ascend by Start. Example: [2,5), [4,8), [8,9), [10,12) become
                 // [2,9) and [10,12).
-                var current = spans[0].Start;
+                var currentStart = spans[0].Start;
                 var currentEnd = spans[0].End;
 
                 foreach (var span in spans.Skip(1))
@@ -63,8 +63,8 @@ public class ErrorColorizingTransformer : DocumentColorizingTransformer
                     if (span.Start > currentEnd)
                     {
                         // no overlap
-                        errorMarkers.Add(new TextSpan(current, currentEnd));
-                        current = span.Start;
+                        errorMarkers.Add(new TextSpan(currentStart, currentEnd));
+                        currentStart = span.Start;
                         currentEnd = span.End;
                     }
                     else if (span.End > currentEnd)
@@ -74,7 +74,7 @@ public class ErrorColorizingTransformer : DocumentColorizingTransformer
                     }
                 }
 
-                errorMarkers.Add(new TextSpan(current, currentEnd));
+                errorMarkers.Add(new TextSpan(currentStart, currentEnd));
             }
         }
     }

@@ -46,11 +46,11 @@ namespace WELROREL.User.Desktop.View.Controls
             Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "WELROREL.User.Desktop"));
 
             // A failed creation still sets the event, so no loaded handler waits for it forever.
-            CoreWebView2Environment.CreateAsync(null, null, options).ContinueWith(e =>
+            CoreWebView2Environment.CreateAsync(null, null, options).ContinueWith(task =>
             {
                 try
                 {
-                    webViewEnvironment = e.Result;
+                    webViewEnvironment = task.Result;
                 }
                 finally
                 {

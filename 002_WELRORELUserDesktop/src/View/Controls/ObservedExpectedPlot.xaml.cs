@@ -64,11 +64,11 @@ namespace WELROREL.User.Desktop.View.Controls
         /// </summary>
         private void ResetPlot()
         {
-            this.Scott.Plot.Clear();
+            this.PlotControl.Plot.Clear();
             var data = this.dataSourceView.OfType<EstimateResidual>().ToList();
-            var scatter = this.Scott.Plot.AddObservedExpected(data);
+            var scatter = this.PlotControl.Plot.AddObservedExpected(data);
             this.scatterData = scatter.Data;
-            this.Scott.Refresh();
+            this.PlotControl.Refresh();
         }
 
         private void DataSourceChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -83,21 +83,21 @@ namespace WELROREL.User.Desktop.View.Controls
                 // Rebuilt from the view on every move. point.Index indexes this list, so the
                 // plotted points must keep the list's order and count.
                 var data = this.dataSourceView.OfType<EstimateResidual>().ToList();
-                var mousePosition = e.GetPosition(this.Scott);
-                var coordinates = this.Scott.Plot.GetCoordinates(new Pixel(mousePosition.X, mousePosition.Y));
+                var mousePosition = e.GetPosition(this.PlotControl);
+                var coordinates = this.PlotControl.Plot.GetCoordinates(new Pixel(mousePosition.X, mousePosition.Y));
                 // The search uses the last render's axis mapping, so it matches what is on screen.
                 // Points farther than 15 pixels from the pointer count as no hit.
-                var point = this.scatterData.GetNearest(coordinates, this.Scott.Plot.LastRender, 15);
+                var point = this.scatterData.GetNearest(coordinates, this.PlotControl.Plot.LastRender, 15);
                 // Any previous tooltip is removed first, so at most one is shown at a time. If no
                 // point is near, the tooltip simply disappears.
                 if (this.mouseTip is not null)
                 {
-                    this.Scott.Plot.PlottableList.Remove(this.mouseTip);
+                    this.PlotControl.Plot.PlottableList.Remove(this.mouseTip);
                     this.mouseTip = null;
                 }
                 if (point.IsReal)
                 {
-                    var loc = this.Scott.Plot.GetPixel(point.Coordinates);
+                    var loc = this.PlotControl.Plot.GetPixel(point.Coordinates);
                     // Within 64 pixels of the top edge the label is placed 40 pixels below the
                     // point so it is not clipped. Otherwise it goes 32 pixels above.
                     if (mousePosition.Y < 64)
@@ -110,7 +110,7 @@ namespace WELROREL.User.Desktop.View.Controls
                     }
                     // The residual is shown to three decimals, e.g. 1.23456 becomes "Male
                     // (1.235)".
-                    this.mouseTip = this.Scott.Plot.Add.Tooltip(point.Coordinates, $"{data[point.Index].Category} ({data[point.Index].AnscombeResidual:F3})", this.Scott.Plot.GetCoordinates(loc));
+                    this.mouseTip = this.PlotControl.Plot.Add.Tooltip(point.Coordinates, $"{data[point.Index].Category} ({data[point.Index].AnscombeResidual:F3})", this.PlotControl.Plot.GetCoordinates(loc));
                     this.mouseTip.LineStyle.Hairline = true;
                     this.mouseTip.LabelBorderRadiusX = 8;
                     this.mouseTip.LabelBorderRadiusY = 8;
@@ -118,7 +118,7 @@ namespace WELROREL.User.Desktop.View.Controls
 
                 // Refreshes even when nothing was added, so that a removed tooltip is also cleared
                 // from the screen.
-                this.Scott.Refresh();
+                this.PlotControl.Refresh();
             }
         }
     }

@@ -62,11 +62,11 @@ namespace WELROREL.User.Desktop.View.Controls
         /// </summary>
         private void ResetPlot()
         {
-            this.Scott.Plot.Clear();
+            this.PlotControl.Plot.Clear();
             var data = this.dataSourceView.OfType<EstimateResidual>().ToList();
-            var scatter = this.Scott.Plot.AddResidualsPlot(data);
+            var scatter = this.PlotControl.Plot.AddResidualsPlot(data);
             this.scatterData = scatter.Data;
-            this.Scott.Refresh();
+            this.PlotControl.Refresh();
         }
 
         private void DataSourceChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -80,21 +80,21 @@ namespace WELROREL.User.Desktop.View.Controls
                 // The list is rebuilt on every move, and point.Index is used to look it up. This
                 // relies on the plotted points following the same order as the view.
                 var data = this.dataSourceView.OfType<EstimateResidual>().ToList();
-                var mousePosition = e.GetPosition(this.Scott);
-                var coordinates = this.Scott.Plot.GetCoordinates(new Pixel(mousePosition.X, mousePosition.Y));
+                var mousePosition = e.GetPosition(this.PlotControl);
+                var coordinates = this.PlotControl.Plot.GetCoordinates(new Pixel(mousePosition.X, mousePosition.Y));
                 // Uses LastRender for the pixel mapping. A point counts as hit only within 15
                 // pixels of the pointer.
-                var point = this.scatterData.GetNearest(coordinates, this.Scott.Plot.LastRender, 15);
+                var point = this.scatterData.GetNearest(coordinates, this.PlotControl.Plot.LastRender, 15);
                 // Drops the old tooltip before looking for a new one, so moving off all points
                 // leaves none behind.
                 if (this.mouseTip is not null)
                 {
-                    this.Scott.Plot.PlottableList.Remove(this.mouseTip);
+                    this.PlotControl.Plot.PlottableList.Remove(this.mouseTip);
                     this.mouseTip = null;
                 }
                 if (point.IsReal)
                 {
-                    var loc = this.Scott.Plot.GetPixel(point.Coordinates);
+                    var loc = this.PlotControl.Plot.GetPixel(point.Coordinates);
                     // Near the top (y < 64) the label goes 40 pixels below the point to stay
                     // visible. Elsewhere it sits 32 pixels above.
                     if (mousePosition.Y < 64)
@@ -107,14 +107,14 @@ namespace WELROREL.User.Desktop.View.Controls
                     }
                     // Label shows the category and the Anscombe residual rounded to three
                     // decimals, e.g. 0.5 is shown as "(0.500)".
-                    this.mouseTip = this.Scott.Plot.Add.Tooltip(point.Coordinates, $"{data[point.Index].Category} ({data[point.Index].AnscombeResidual:F3})", this.Scott.Plot.GetCoordinates(loc));
+                    this.mouseTip = this.PlotControl.Plot.Add.Tooltip(point.Coordinates, $"{data[point.Index].Category} ({data[point.Index].AnscombeResidual:F3})", this.PlotControl.Plot.GetCoordinates(loc));
                     this.mouseTip.LineStyle.Hairline = true;
                     this.mouseTip.LabelBorderRadiusX = 8;
                     this.mouseTip.LabelBorderRadiusY = 8;
                 }
 
                 // Always redraws, so that a tooltip removal takes effect on screen.
-                this.Scott.Refresh();
+                this.PlotControl.Refresh();
             }
         }
     }

@@ -30,10 +30,10 @@ namespace WELROREL.User.Desktop.View.Controls
 
         public override VisualLineElement ConstructElement(int offset)
         {
-            var m = GetMatch(offset, out var matchOffset);
+            var match = GetMatch(offset, out var matchOffset);
             // Each element covers exactly one document character. A run of three trailing spaces
             // therefore becomes three separate non-breaking spaces.
-            if (m.Success && matchOffset == offset)
+            if (match.Success && matchOffset == offset)
             {
                 return new FormattedTextElement("\u00a0", 1);
             }
