@@ -16,7 +16,7 @@ using YamlDotNet.RepresentationModel;
 
 namespace Desktop.Tests;
 
-// The desktop's jobs (shared/docs/jobs.md D2-D23) through the view-models, where they run without WPF.
+// The desktop's jobs through the view-models, where they run without WPF.
 public class DesktopTests
 {
     const string Groups = """
