@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace WELROREL.User.Desktop.Adapters
 {
     /// <summary>
-    /// Provides an <see cref="OperationBase{TOperation}"/> implementation for editing the settings for a <see cref="DataSource"/>
+    /// Provides an <see cref="OperationBase{TOperation}"/> implementation for editing the settings for a <see cref="WorkspaceDataSource"/>
     /// </summary>
     public partial class DataSourceOperation : OperationBase<DataSourceOperation>
     {
@@ -33,7 +33,7 @@ namespace WELROREL.User.Desktop.Adapters
         public partial bool FilenameNeedsValidation { get; private set; }
 
         /// <summary>
-        /// You must set this to the same command as the document's <see cref="DataSource.ImportCommand"/>.
+        /// You must set this to the same command as the document's <see cref="WorkspaceDataSources.ImportSelectedDataSourceCommand"/>.
         /// </summary>
         public IAsyncRelayCommand? ImportCommand { get; set; }
 
